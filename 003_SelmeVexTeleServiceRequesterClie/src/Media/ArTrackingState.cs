@@ -1,0 +1,13 @@
+namespace SelmeVex.TeleService.RequesterClient.Core.Media
+{
+    /// <summary>
+    /// Tracking state of the AR session.
+    /// </summary>
+    public enum ArTrackingState
+    {
+        Stopped,
+        Initializing,
+        Tracking,
+        ReInitializing
+    }
+}

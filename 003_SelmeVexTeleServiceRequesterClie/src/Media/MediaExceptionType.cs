@@ -1,0 +1,12 @@
+namespace SelmeVex.TeleService.RequesterClient.Core.Media
+{
+    /// <summary>
+    /// Other covers all failures that are not a missing permission.
+    /// </summary>
+    public enum MediaExceptionType
+    {
+        Other,
+        MicrophonePermission,
+        CameraPermission
+    }
+}

@@ -1,0 +1,12 @@
+namespace SelmeVex.TeleService.RequesterClient.Core.Model.Incident
+{
+    /// <summary>
+    /// Download state of a message file.
+    /// </summary>
+    public enum MessageFileModelState
+    {
+        NotDownloaded,
+        Downloading,
+        Downloaded
+    }
+}

@@ -1,0 +1,79 @@
+using System;
+using System.Threading.Tasks;
+using SelmeVex.TeleService.RequesterClient.Core.Resources;
+
+namespace SelmeVex.TeleService.RequesterClient.Core.Notifications
+{
+    /// <summary>
+    /// Notifications created by the app to inform the user in app
+    /// </summary>
+    public sealed class LocalAppNotification : Notification
+    {
+        /// <summary>
+        /// <see cref="LocalAppNotificationType"/>
+        /// </summary>
+        public LocalAppNotificationType Type { get; }
+
+        /// <summary>
+        /// Does the notification have two buttons?
+        /// </summary>
+        public bool HasTwoButtons { get; }
+
+        /// <summary>
+        /// Action to execute when dismissed?
+        /// </summary>
+        public Func<Task> DismissAction { get; } 
+
+        /// <summary>
+        /// Icon aspect fit?
+        /// </summary>
+        public bool IconAspectFit { get; }
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="LocalAppNotification"/> class.
+        /// </summary>
+        public LocalAppNotification(LocalAppNotificationType type, string title = "", string message = "", Func<Task> tapAction = null, Func<Task> dismissAction = null , int duration = 3000, long incidentId = 0, bool hasTwoButtons = false, string iconPath = null, bool iconAspectFit = false)
+        {
+            this.Title = title;
+            this.Message = message;
+            this.Type = type;
+            this.HasTwoButtons = hasTwoButtons;
+            // Two-button notifications get the user placeholder image when no icon is given;
+            // others keep no icon.
+            this.IconPath = iconPath ?? (hasTwoButtons ? ImageResources.ProfilePageUserImagePlaceholder : null);
+
+            // New notifications always start out needing display.
+            this.NeedsDisplay = true;
+            this.TapAction = tapAction;
+            this.DismissAction = dismissAction;
+            this.Duration = duration;
+            this.IncidentId = incidentId;
+            this.IconAspectFit = iconAspectFit;
+        }
+
+        /// <summary>
+        /// Compares this notification to another notification
+        /// </summary>
+        public override int CompareTo(Notification other)
+        {
+            // remote notifications go before app notifications
+            if (other is RemoteNotification remoteOther)
+            {
+                // app notifications are offset by 1000
+                return (((int)this.Type) + 1000).CompareTo((int) remoteOther.Type);
+            }
+
+            // A smaller type value sorts first, so enum order sets priority and reordering the
+            // enum changes which notification shows first.
+            if (other is LocalAppNotification appNot)
+            {
+                // app notifications are compared by type, so that the error type has highest priority
+                return this.Type.CompareTo(appNot.Type);
+            }
+
+            // Any other kind of notification counts as greater, so app notifications sort before
+            // it.
+            return 1;
+        }
+    }
+}

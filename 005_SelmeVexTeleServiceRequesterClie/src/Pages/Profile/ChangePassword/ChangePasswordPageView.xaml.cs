@@ -1,0 +1,14 @@
+using Xamarin.Forms.Xaml;
+
+namespace SelmeVex.TeleService.RequesterClient.Forms.Pages.Profile.ChangePassword
+{
+    [XamlFilePath("Pages\\Profile\\ChangePassword\\ChangePasswordPageView.xaml")]
+	public partial class ChangePasswordPageView : Common.PageView
+    {
+		public ChangePasswordPageView ()
+		{
+			// Binding context comes from the Locator resource, applied during this call.
+			InitializeComponent ();
+		}
+	}
+}

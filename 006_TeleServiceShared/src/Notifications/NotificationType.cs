@@ -1,0 +1,50 @@
+namespace TeleService.Shared.Notifications
+{
+    /// <summary>
+    /// Type of a notification message.
+    /// </summary>
+    public enum NotificationType
+    {
+        /// <summary>
+        /// None.
+        /// </summary>
+        Unknown = 0,
+        NewMessage = 3,
+        NewFile = 4,
+        CreateIncident = 5,
+        AcceptIncident = 6,
+        CloseIncident = 7,
+        ReOpenIncident = 8,
+        ParticipantAdded = 9,
+        ParticipantRemoved = 10,
+        HandoverIncident = 11,
+        CallSummary = 12,
+
+        UserStatusChanged = 50,
+
+        InviteToCall = 100,
+        DeclineCall = 101,
+        AcceptCall = 102,
+        CallAlreadyHandled = 103,
+        StopCall = 104,
+        /// <summary>
+        /// The receiving side should expect this type only on the caller's device.
+        /// </summary>
+        MissedCall = 105, //it is expected to be received only by the caller
+        LeaveCall = 106,
+        ModeratorAssigned = 107,
+        FreezeImageRequest = 108,
+        UnfreezeImageRequest = 109,
+
+        RequestCallState = 200,
+        RequestCallStateUpdate = 201,
+        RequestVideoPermission = 210,
+        AssignVideoPermission = 211,
+        DenyVideoPermission = 212,
+        YieldVideoPermission = 213,
+
+        IncidentMessageRead = 300,
+
+        ArchiveIncident = 301
+    }
+}

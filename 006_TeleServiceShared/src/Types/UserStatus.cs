@@ -1,0 +1,14 @@
+namespace TeleService.Shared.Types
+{
+    /// <summary>
+    /// Backed by short, so stored or serialized values must fit in 16 bits.
+    /// </summary>
+    public enum UserStatus : short
+    {
+        Available = 1,
+        Away = 2,
+        InCall = 3,
+        ManualAway = 4,
+        InCallAway = 5
+    }
+}
