@@ -11,7 +11,12 @@ namespace Remote.Sdk.Models
         ParticipantAdded,
         ParticipantRemoved,
         IncidentHandover,
-        CallEnded
+        CallEnded,
+        Text,
+        Handover,
+        UserInviteToCall,
+        UserJoinedCall,
+        UserLeftCall
     }
 
     public enum IncidentStatus

@@ -9,6 +9,7 @@ using Refit;
 using Remote.Sdk.Models;
 using Remote.Sdk.RefitInternalGenerated;
 using Remote.Sdk.Stream;
+using TeleService.Shared.ApiModel;
 using TeleService.Shared.Types;
 // ReSharper disable RedundantNullableFlowAttribute
 #pragma warning disable 8618

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Refit;
 using Remote.Sdk.Models;
 using Remote.Sdk.Stream;
+using TeleService.Shared.ApiModel;
 using TeleService.Shared.Types;
 
 namespace Remote.Sdk.V1
