@@ -23,25 +23,17 @@ namespace SelmeVex.TeleService.RequesterClient.Core
     using Certificates;
     using CallHandling;
     using Conference;
-    using Conference.Peer.Group;
     using Common;
     using Common.Exception;
-    using Common.Models;
-    using Common.Models.Permission;
     using DevicePairing;
-    using Delegates.Permission;
     using FeatureToggle;
     using Manager;
     using Media;
-    using Models.Tile;
     using Notifications;
-    using QueueScreen.Tile;
     using Repository;
     using Repository.SQLite;
     using Resources;
-    using Exceptions;
     using Extensions;
-    using Model.Common;
     using Model.User;
     using Security;
     using Service;
@@ -49,9 +41,6 @@ namespace SelmeVex.TeleService.RequesterClient.Core
     using Service.Identity;
     using Service.Logout;
     using ViewModel;
-
-
-    using CredentialsManager = Security.CredentialsManager;
 
     public abstract class AppSetup
     {
@@ -104,7 +93,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core
         }
 
         public async Task<Enums.AppInitializationResult> BackgroundInitializeAndConnect(
-            bool shouldWaitForConnect = true)
+            bool shouldWaitForConnect = true, bool checkForNewVersion = true)
         {
             if (this.backgroundTaskCompletionSource != null)
             {
@@ -119,7 +108,10 @@ namespace SelmeVex.TeleService.RequesterClient.Core
 
             await SimpleIoc.Default.GetInstance<ICertificatePinManager>().InitializeCertificatePinning();
 
-            await this.CheckIfAppUpdateIsRequired();
+            if (checkForNewVersion)
+            {
+                await this.CheckIfAppUpdateIsRequired();
+            }
 
             var accountManager = SimpleIoc.Default.GetInstance<IAccountManager>();
 

@@ -100,7 +100,9 @@ namespace SelmeVex.TeleService.RequesterClient.Core
 
         PasswordGuidelinesByInvitePage,
 
-        NetworkStatusPage
+        NetworkStatusPage,
+
+        Settings = SettingsPage
 
     }
 

@@ -3,8 +3,8 @@ namespace SelmeVex.TeleService.RequesterClient.Core.CallHandling
 {
 
     /// <summary>
-    /// Backed by long. Every state but New and Valid marks an invitation that was not taken on this
-    /// device.
+    /// Backed by long. Failed to DeclinedElsewhere mark an invitation that was not taken on this
+    /// device; the members after Valid are the states reported to the native call manager.
     /// </summary>
     public enum CallInvitationState : long
 
@@ -76,7 +76,77 @@ namespace SelmeVex.TeleService.RequesterClient.Core.CallHandling
 
         /// </summary>
 
-        Valid
+        Valid,
+
+
+
+        /// <summary>
+
+        /// An incoming call invitation was received.
+
+        /// </summary>
+
+        InvitationReceived,
+
+
+
+        /// <summary>
+
+        /// The invitation was accepted.
+
+        /// </summary>
+
+        InvitationAccepted,
+
+
+
+        /// <summary>
+
+        /// The call is connected.
+
+        /// </summary>
+
+        Connected,
+
+
+
+        /// <summary>
+
+        /// The invitation was canceled before it was answered.
+
+        /// </summary>
+
+        InvitationCanceled,
+
+
+
+        /// <summary>
+
+        /// The invitation was declined.
+
+        /// </summary>
+
+        InvitationDeclined,
+
+
+
+        /// <summary>
+
+        /// The call has ended.
+
+        /// </summary>
+
+        CallEnded,
+
+
+
+        /// <summary>
+
+        /// The accepted call is being connected.
+
+        /// </summary>
+
+        ConnectionEstablishing
 
     }
 

@@ -37,7 +37,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core.CallHandling
         /// CallHandlingException is checked first so its Type gives the specific text; anything
         /// else goes through GetConferenceErrorType.
         /// </summary>
-        public static string GetConferenceErrorString(Exception e)
+        public static string GetConferenceErrorString(this Exception e)
         {
             if (e is CallHandlingException castedException)
             {

@@ -509,7 +509,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core.CallHandling
 
         {
 
-            var participant = await this.dataManager.GetParticipant(peerUserId, useRemoteData: false, cancellationToken: cancellationToken);
+            var participant = await this.dataManager.GetParticipant(peerUserId, forceUpdate: false, cancellationToken: cancellationToken);
 
 
 

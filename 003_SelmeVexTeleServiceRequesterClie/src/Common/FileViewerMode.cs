@@ -15,7 +15,13 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Common
 
         MediaEditPreview,
 
-        ProfilePicturePreview
+        ProfilePicturePreview,
+
+        ReadOnly,
+
+        GalleryReadonlyMode,
+
+        Edit = MediaEditPreview
 
     }
 

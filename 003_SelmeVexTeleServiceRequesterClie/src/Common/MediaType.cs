@@ -19,7 +19,9 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Common
 
         Image,
 
-        Video
+        Video,
+
+        NoMedia
 
     }
 

@@ -10,8 +10,6 @@ using TeleService.Shared.ApiModel.Ice;
 
 using TeleService.Shared.Hubs.Models;
 
-using TeleService.Shared.Hubs.Requests;
-
 using TeleService.Shared.Types;
 
 

@@ -5,7 +5,6 @@ namespace SelmeVex.TeleService.RequesterClient.Core.DevicePairing
     using System.Threading.Tasks;
     using CallHandling;
     using Enums;
-    using Extensions.ExtensionsBase;
     using GalaSoft.MvvmLight.Messaging;
     using Logger;
     using Manager;

@@ -23,7 +23,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Extensions
             var cancellationTokenSource = new CancellationTokenSource();
             try
             {
-                using var httpClient = SimpleIoc.Default.GetInstance<IHttpManager>().CreateSecureHttpClient(mobileNetwork: true);
+                using var httpClient = SimpleIoc.Default.GetInstance<IHttpManager>().CreateSecureHttpClient();
                 // Starts the timeout just before the request, so creating the client does not eat
                 // into it.
                 cancellationTokenSource.CancelAfter(msTimeout);

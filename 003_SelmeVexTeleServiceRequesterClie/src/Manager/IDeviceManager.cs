@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 
 namespace SelmeVex.TeleService.RequesterClient.Core.Manager
 {
@@ -32,6 +33,16 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Manager
         /// Runs the action on the UI thread.
         /// </summary>
         void InvokeOnMainThread(Action action);
+
+        /// <summary>
+        /// Runs the action on the UI thread; the task completes once it has run.
+        /// </summary>
+        Task InvokeOnMainThreadAsync(Action action);
+
+        /// <summary>
+        /// Runs the function on the UI thread; the task completes with the function's task.
+        /// </summary>
+        Task InvokeOnMainThreadAsync(Func<Task> function);
 
         void OpenUrl(string url);
     }

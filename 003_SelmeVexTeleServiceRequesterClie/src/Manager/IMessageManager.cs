@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using SelmeVex.TeleService.RequesterClient.Core.FileAccess;
-using SelmeVex.TeleService.RequesterClient.Core.Services;
 using SelmeVex.TeleService.RequesterClient.Core.Model.Incident;
 
 namespace SelmeVex.TeleService.RequesterClient.Core.Manager

@@ -13,6 +13,7 @@ using SelmeVex.TeleService.RequesterClient.Core.Repository;
 using SelmeVex.TeleService.RequesterClient.Core.Resources;
 using SelmeVex.TeleService.RequesterClient.Core.Service;
 using SkiaSharp;
+using Incident = SelmeVex.TeleService.RequesterClient.Core.Model.Incident.Incident;
 
 namespace SelmeVex.TeleService.RequesterClient.Core.Manager
 {

@@ -154,7 +154,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Manager
                     }
                     realms.AddRange(realmResult.PageList.Select(x => new Realm(x)));
                     page++;
-                    if (realms.Count == realmResult.TotalCount)
+                    if ((ulong)realms.Count == realmResult.TotalCount)
                     {
                         canLoadMore = false;
                     }

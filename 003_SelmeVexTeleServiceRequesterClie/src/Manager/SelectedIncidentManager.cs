@@ -3,7 +3,6 @@ using SelmeVex.TeleService.RequesterClient.Core.Common;
 using SelmeVex.TeleService.RequesterClient.Core.Common.EventArgs;
 using SelmeVex.TeleService.RequesterClient.Core.Extensions;
 using SelmeVex.TeleService.RequesterClient.Core.Logger;
-using SelmeVex.TeleService.RequesterClient.Core.Model.Group;
 using SelmeVex.TeleService.RequesterClient.Core.Model.Incident;
 using SelmeVex.TeleService.RequesterClient.Core.Model.User;
 using SelmeVex.TeleService.RequesterClient.Core.Resources;

@@ -7,6 +7,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Media
     {
         Other,
         MicrophonePermission,
-        CameraPermission
+        CameraPermission,
+        Undefined
     }
 }

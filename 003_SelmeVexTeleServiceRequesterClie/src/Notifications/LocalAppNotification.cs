@@ -32,7 +32,8 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Notifications
         /// <summary>
         /// Initializes a new instance of the <see cref="LocalAppNotification"/> class.
         /// </summary>
-        public LocalAppNotification(LocalAppNotificationType type, string title = "", string message = "", Func<Task> tapAction = null, Func<Task> dismissAction = null , int duration = 3000, long incidentId = 0, bool hasTwoButtons = false, string iconPath = null, bool iconAspectFit = false)
+        public LocalAppNotification(LocalAppNotificationType type, string title = "", string message = "", Func<Task> tapAction = null, Func<Task> dismissAction = null , int duration = 3000, long incidentId = 0, bool hasTwoButtons = false, string iconPath = null, bool iconAspectFit = false,
+            bool waitForUserDismissal = false, string userImageUrl = null, string imageResource = null, bool manuallyDismissable = false, string filePathToDelele = null, bool timestampForAutomationId = false, int? displayTime = null)
         {
             this.Title = title;
             this.Message = message;
@@ -40,13 +41,13 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Notifications
             this.HasTwoButtons = hasTwoButtons;
             // Two-button notifications get the user placeholder image when no icon is given;
             // others keep no icon.
-            this.IconPath = iconPath ?? (hasTwoButtons ? ImageResources.ProfilePageUserImagePlaceholder : null);
+            this.IconPath = iconPath ?? imageResource ?? userImageUrl ?? (hasTwoButtons ? ImageResources.ProfilePageUserImagePlaceholder : null);
 
             // New notifications always start out needing display.
             this.NeedsDisplay = true;
             this.TapAction = tapAction;
             this.DismissAction = dismissAction;
-            this.Duration = duration;
+            this.Duration = displayTime ?? duration;
             this.IncidentId = incidentId;
             this.IconAspectFit = iconAspectFit;
         }

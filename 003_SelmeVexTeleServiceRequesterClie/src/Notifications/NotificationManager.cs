@@ -127,7 +127,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Notifications
 
                     return Task.CompletedTask;
                 },
-                waitTimeInMillis: 30000);
+                timeout: 30000);
 
             if (cancel)
             {

@@ -176,7 +176,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Service
             // BaseUrl is read when the client is created. Changing the environment needs Reset or
             // a configuration change before it takes effect.
             httpClient.BaseAddress = new Uri(BaseUrl);
-            return RestService.For<TServiceClient>(httpClient);
+            return RestService.For<TServiceClient>(httpClient, new RefitSettings(new NewtonsoftJsonContentSerializer()));
         }
 
         /// <summary>

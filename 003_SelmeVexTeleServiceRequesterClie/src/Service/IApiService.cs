@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
+using TeleService.Shared.ApiModel;
 using TeleService.Shared.Types;
 
 namespace SelmeVex.TeleService.RequesterClient.Core.Service
@@ -27,6 +28,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Service
         /// </summary>
         Task<PagedModel<UserProfile>> SearchProfiles(string query, int page, int pageCount, CancellationToken cancellationToken, Guid? realmId = null);
         Task UpdateUser(Guid id, IEnumerable<PatchParams> patchInfo, CancellationToken cancellationToken);
+        Task UpdateStatusMessage(string statusMessage, CancellationToken cancellationToken);
 
         // -> ContactsApi
         Task<List<Contact>> GetContacts(CancellationToken cancellationToken);
@@ -47,16 +49,22 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Service
         /// to empty, so a bare call uses the server's default window.
         /// </summary>
         Task<List<Message>> GetIncidentMessages(long incidentId, int? pageNumber = null, int? pageCount = null, string olderThanMessageId = "", CancellationToken cancellationToken = default(CancellationToken));
+
+        /// <summary>
+        /// Window of take messages older than startFromMessageId, where skip is the 1-based page;
+        /// take 1, skip 1 from Id + 1 returns the message Id itself. Callers name the arguments.
+        /// </summary>
+        Task<List<Message>> GetIncidentMessages(long incidentId, string startFromMessageId, int take, int skip, CancellationToken cancellationToken = default(CancellationToken));
         Task<Message> SendIncidentMessage(long incidentId, IncidentMessageParameters message, CancellationToken cancellationToken);
 
         /// <summary>
         /// The creator is required, while owner and realm may be null.
         /// </summary>
         Task<Incident> CreateIncident(Guid creator, Guid? owner, Guid? realmId, string title, CancellationToken cancellationToken);
-        Task<Incident> AcceptIncident(long incidentId, CancellationToken cancellationToken);
-        Task<Incident> ReopenIncident(long incidentId, CancellationToken cancellationToken);
+        Task<Incident> AcceptIncident(long incidentId, CancellationToken cancellationToken = default(CancellationToken));
+        Task<Incident> ReopenIncident(long incidentId, CancellationToken cancellationToken = default(CancellationToken));
         Task<Incident> ArchiveIncident(long incidentId, CancellationToken cancellationToken);
-        Task<Incident> CloseIncident(long incidentId, CancellationToken cancellationToken);
+        Task<Incident> CloseIncident(long incidentId, CancellationToken cancellationToken = default(CancellationToken));
         /// <summary>
         /// Claims ownership for the calling user, unlike HandoverIncidentOwnership, which passes it
         /// to newOwnerId.
@@ -106,7 +114,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Service
         /// Uses the raw account name and password before login to list the tenants the account
         /// belongs to.
         /// </summary>
-        Task<TenantInfosAndToken> GetAccountTenantsInfo(string accountName, string password, CancellationToken cancellationToken);
+        Task<TenantInfosAndToken> GetAccountTenantsInfo(string accountName, string password, CancellationToken cancellationToken = default(CancellationToken));
 
         Task<User> RegisterUser(string accountName, string password, CreateUserParameters userParameters, CancellationToken cancellationToken);
         Task<User> RegisterUserByInvite(CreateUserParameters userParameters, CancellationToken cancellationToken);

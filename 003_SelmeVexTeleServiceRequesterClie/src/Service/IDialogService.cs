@@ -31,7 +31,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Service
         /// <summary>
         /// The chosen filter; null starts the dialog from no preset filter.
         /// </summary>
-        Task<Incident.IncidentListFilter> ShowIncidentFilterDialog(Incident.IncidentListFilter filter = null);
+        Task<Model.Incident.IncidentListFilter> ShowIncidentFilterDialog(Model.Incident.IncidentListFilter filter = null);
 
         void ShowPasswordGuidelinesDialog();
 

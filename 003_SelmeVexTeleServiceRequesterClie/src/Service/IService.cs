@@ -1,5 +1,3 @@
-using Remote.Sdk.Api;
-
 namespace SelmeVex.TeleService.RequesterClient.Core.Service
 {
     /// <summary>

@@ -15,7 +15,6 @@ using SelmeVex.TeleService.RequesterClient.Core.Manager;
 using SelmeVex.TeleService.RequesterClient.Core.Notifications;
 using SelmeVex.TeleService.RequesterClient.Core.Conference;
 using TeleService.Shared.ApiModel.Ice;
-using TeleService.Shared.Configuration;
 using TeleService.Shared.Hubs;
 using TeleService.Shared.Hubs.Models;
 using TeleService.Shared.Types;

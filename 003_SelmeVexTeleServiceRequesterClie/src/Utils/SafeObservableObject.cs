@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq.Expressions;
 using System.Runtime.CompilerServices;
 
 namespace SelmeVex.TeleService.RequesterClient.Core.Utils
@@ -47,6 +48,15 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Utils
         protected bool Set<T>(ref T field, T newValue, [CallerMemberName] string propertyName = null)
         {
             return Set(propertyName, ref field, newValue);
+        }
+
+        /// <summary>
+        /// MVVM Light style: the property name comes from the expression, as in Set(() => Name, ref
+        /// name, value).
+        /// </summary>
+        protected bool Set<T>(Expression<Func<T>> propertyExpression, ref T field, T newValue)
+        {
+            return Set(((MemberExpression)propertyExpression.Body).Member.Name, ref field, newValue);
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 
 namespace SelmeVex.TeleService.RequesterClient.Core.Utils
 {
@@ -32,6 +33,14 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Utils
         public void AddEventHandler(string eventName, EventHandler value)
         {
             BuildEventHandler(eventName, value.Target, value.GetMethodInfo());
+        }
+
+        /// <summary>
+        /// Called from an event's add accessor, CallerMemberName supplies the event name.
+        /// </summary>
+        public void AddEventHandler(EventHandler value, [CallerMemberName] string eventName = null)
+        {
+            AddEventHandler(eventName, value);
         }
 
         public void AddEventHandler(string eventName, PropertyChangedEventHandler value)
@@ -103,6 +112,11 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Utils
         public void RemoveEventHandler(string eventName, EventHandler value)
         {
             RemoveEventHandlerImpl(eventName, value.Target, value.GetMethodInfo());
+        }
+
+        public void RemoveEventHandler(EventHandler value, [CallerMemberName] string eventName = null)
+        {
+            RemoveEventHandler(eventName, value);
         }
 
         public void RemoveEventHandler(string eventName, PropertyChangedEventHandler value)

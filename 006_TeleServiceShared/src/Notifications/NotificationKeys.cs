@@ -11,6 +11,7 @@ namespace TeleService.Shared.Notifications
         public const string KeyPathUserName = "user";
         public const string KeyPathId = "id";
         public const string KeyPathMessageId = "messageId";
+        public const string KeyPathMessage = "message";
         public const string KeyPathIncidentId = "incidentId";
         public const string KeyPathIncidentTitle = "incidentTitle";
         public const string KeyPathAppGuid = "appGuid";

@@ -45,6 +45,46 @@ namespace TeleService.Shared.Notifications
 
         IncidentMessageRead = 300,
 
-        ArchiveIncident = 301
+        ArchiveIncident = 301,
+
+        // The names the client parses: each shares the wire number of the member it stands for.
+        BlankNotification = Unknown,
+        IncidentNewMessage = NewMessage,
+        IncidentNewFile = NewFile,
+        IncidentCreate = CreateIncident,
+        IncidentAccept = AcceptIncident,
+        IncidentClose = CloseIncident,
+        IncidentReOpened = ReOpenIncident,
+        IncidentAddedUser = ParticipantAdded,
+        IncidentRemovedUser = ParticipantRemoved,
+        IncidentHandover = HandoverIncident,
+        IncidentCallEnded = CallSummary,
+        UserStatus = UserStatusChanged,
+        CallRequest = InviteToCall,
+        CallDecline = DeclineCall,
+        CallAccept = AcceptCall,
+        CallHangUp = StopCall,
+        CallMissed = MissedCall,
+        CallLeave = LeaveCall,
+        CallAssignedModerator = ModeratorAssigned,
+        CallModeratorChanged = ModeratorAssigned,
+        CallFreezeImageRequest = FreezeImageRequest,
+        CallUnfreezeImageRequest = UnfreezeImageRequest,
+        CallStateRequest = RequestCallState,
+        CallStateUpdateRequest = RequestCallStateUpdate,
+        CallVideoPermissionRequest = RequestVideoPermission,
+        VideoPermissionRequest = RequestVideoPermission,
+        CallVideoPermissionNotification = AssignVideoPermission,
+        VideoPermissionAssign = AssignVideoPermission,
+        CallVideoDenyPermissionNotification = DenyVideoPermission,
+        VideoPermissionDeny = DenyVideoPermission,
+        CallVideoYieldPermissionRequest = YieldVideoPermission,
+        VideoPermissionYield = YieldVideoPermission,
+
+        // Client names with no counterpart above.
+        CallViewPermission = 214,
+        AssignCallViewPermission = 215,
+        PointData = 220,
+        IncidentMessageDeleted = 302
     }
 }

@@ -100,11 +100,23 @@ namespace TeleService.Shared.Permissions
         DeleteFile = 1 << 25, // Optional user permission to be able to delete files
         /// <summary>
         /// The letters a to z are all taken, so this member uses a digit; a new member needs a
-        /// fresh character and the next free bit, 1 &lt;&lt; 27.
+        /// fresh character and the next free bit.
         /// </summary>
         [PermissionDescription("Archive Incidents")]
         [PermissionValue('1')]
-        ArchiveIncident = 1 << 26, // Permission to archive or unarchive incidents
+        ArchiveIncidents = 1 << 26, // Permission to archive or unarchive incidents
+        [PermissionDescription("Delete own files in chat")]
+        [PermissionValue('2')]
+        DeleteOwnFilesInChat = 1 << 27,
+        [PermissionDescription("Contact details (list)")]
+        [PermissionValue('3')]
+        ContactDetailsList = 1 << 28,
+        [PermissionDescription("Contact details (create user)")]
+        [PermissionValue('4')]
+        ContactDetailsCreateUser = 1 << 29,
+        [PermissionDescription("Remove incident participants")]
+        [PermissionValue('5')]
+        RemoveIncidentParticipants = 1 << 30,
         //NOTE: The key reference sheet needs to be updated when you change anything in here
     }
 }

@@ -9,6 +9,9 @@ namespace TeleService.Shared.Types
         Away = 2,
         InCall = 3,
         ManualAway = 4,
-        InCallAway = 5
+        InCallAway = 5,
+        Offline = 6,
+        Inactive = 7,
+        InConference = 8
     }
 }

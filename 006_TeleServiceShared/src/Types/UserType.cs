@@ -9,6 +9,9 @@ namespace TeleService.Shared.Types
         Technician = 10,
         Expert = 20,
         Admin = 50,
-        SuperAdmin = 100
+        SuperAdmin = 100,
+        Mobile = Technician,
+        ExpertUser = Expert,
+        CompanyAdmin = Admin
     };
 }

@@ -12,17 +12,17 @@ namespace SelmeVex.TeleService.RequesterClient.Core.DevicePairing.Payloads
         /// These tag strings travel on the wire, so changing one breaks compatibility with the peer
         /// device.
         /// </summary>
-        public static readonly string TagPairDevice = "pairDevice";
-        public static readonly string TagPairedDeviceUnpair = "tagPairedDeviceUnpair";
-        public static readonly string TagPairedDeviceInviteCall = "tagPairedDeviceInviteCall";
-        public static readonly string TagPairedDeviceAcceptCall = "tagPairedDeviceAcceptCall";
-        public static readonly string TagPairedDeviceCallStarted = "tagPairedDeviceCallStarted";
-        public static readonly string TagPairedDeviceCallEnded = "tagPairedDeviceCallEnded";
-        public static readonly string TagHostAppSuspended = "tagHostAppSuspended";
-        public static readonly string TagHostAppResumed = "tagHostAppResumed";
-        public static readonly string TagPairedDevicePing = "tagPairedDevicePing";
-        public static readonly string TagPairedDeviceCallState = "tagPairedDeviceCallState";
-        public static readonly string TagPairedDeviceFile = "tagPairedDeviceFile";
+        public const string TagPairDevice = "pairDevice";
+        public const string TagPairedDeviceUnpair = "tagPairedDeviceUnpair";
+        public const string TagPairedDeviceInviteCall = "tagPairedDeviceInviteCall";
+        public const string TagPairedDeviceAcceptCall = "tagPairedDeviceAcceptCall";
+        public const string TagPairedDeviceCallStarted = "tagPairedDeviceCallStarted";
+        public const string TagPairedDeviceCallEnded = "tagPairedDeviceCallEnded";
+        public const string TagHostAppSuspended = "tagHostAppSuspended";
+        public const string TagHostAppResumed = "tagHostAppResumed";
+        public const string TagPairedDevicePing = "tagPairedDevicePing";
+        public const string TagPairedDeviceCallState = "tagPairedDeviceCallState";
+        public const string TagPairedDeviceFile = "tagPairedDeviceFile";
 
         public string SenderId { get; set; }
 

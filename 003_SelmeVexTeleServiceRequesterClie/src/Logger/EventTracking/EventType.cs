@@ -33,6 +33,9 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Logger.EventTracking
         ConnectionTimeOut = 22,
         ConferenceError,
         PushRegistrationFailed,
-        ScreenSharingConnectionError
+        ScreenSharingConnectionError,
+        AudioOnlyCall,
+        MicrophoneMuted,
+        MicrophoneUnmuted
     }
 }

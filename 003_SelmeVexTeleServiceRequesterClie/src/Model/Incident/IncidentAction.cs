@@ -8,5 +8,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Model.Incident
         Default,
         ReadMessage,
         UnreadMessage,
+        View = UnreadMessage,
+        Reply = ReadMessage,
     }
 }

@@ -38,6 +38,8 @@ using SelmeVex.TeleService.RequesterClient.Core.ViewModel.Incidents;
 using SelmeVex.TeleService.RequesterClient.Core.ViewModel.Interaction;
 using SkiaSharp;
 using TeleService.Shared.Notifications;
+using File = System.IO.File;
+using Timer = System.Threading.Timer;
 
 namespace SelmeVex.TeleService.RequesterClient.Core.ViewModel.Conference
 {

@@ -9,7 +9,6 @@ using SelmeVex.TeleService.RequesterClient.Core.Common;
 using SelmeVex.TeleService.RequesterClient.Core.Logger;
 using SelmeVex.TeleService.RequesterClient.Core.Manager;
 using SelmeVex.TeleService.RequesterClient.Core.Messages;
-using SelmeVex.TeleService.RequesterClient.Core.Model.Participants;
 using SelmeVex.TeleService.RequesterClient.Core.Notifications;
 using SelmeVex.TeleService.RequesterClient.Core.Model.Incident;
 using SelmeVex.TeleService.RequesterClient.Core.Service;

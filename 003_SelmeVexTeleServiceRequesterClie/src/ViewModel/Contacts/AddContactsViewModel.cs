@@ -16,6 +16,7 @@ using SelmeVex.TeleService.RequesterClient.Core.Resources;
 using SelmeVex.TeleService.RequesterClient.Core.Service;
 using SelmeVex.TeleService.RequesterClient.Core.Utils;
 using SelmeVex.TeleService.RequesterClient.Core.ViewModel.Profile;
+using TeleService.Shared.ApiModel;
 
 namespace SelmeVex.TeleService.RequesterClient.Core.ViewModel.Contacts
 {

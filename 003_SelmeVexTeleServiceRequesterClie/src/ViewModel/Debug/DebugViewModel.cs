@@ -306,9 +306,9 @@ namespace SelmeVex.TeleService.RequesterClient.Core.ViewModel.Debug
                 var incident = (await SimpleIoc.Default.GetInstance<IDataManager>().GetCachedIncidents()).FirstOrDefault();
                 var incidentId = incident?.Id;
                 Guid? participantId = incident?.ParticipantIds?.FirstOrDefault();
-                var message = $"{NotificationConstants.TypeKey}={(int)type}|{NotificationConstants.IncidentIdKey}={incidentId}|" +
-                              $"{NotificationConstants.Sender.UserKey}=Jon Snow|{NotificationConstants.MessageKey}={debugNotificationCounter}|" +
-                              $"{NotificationConstants.MessageIdKey}={debugNotificationCounter}|{NotificationConstants.Sender.UserIdKey}={participantId}";
+                var message = $"{NotificationKeys.KeyPathType}={(int)type}|{NotificationKeys.KeyPathIncidentId}={incidentId}|" +
+                              $"{NotificationKeys.KeyPathUserName}=Jon Snow|{NotificationKeys.KeyPathMessage}={debugNotificationCounter}|" +
+                              $"{NotificationKeys.KeyPathMessageId}={debugNotificationCounter}|{NotificationKeys.KeyPathUserId}={participantId}";
                 var notification =
                     RemoteNotification.Factory.FromJsonDataPayload(message);
 
@@ -870,7 +870,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core.ViewModel.Debug
             get
             {
                 return ((NotificationType[])Enum.GetValues(typeof(NotificationType)))
-                .Where(e => e != NotificationType.Unknown).ToList();
+                .Where(e => e != NotificationType.Unknown).Distinct().ToList();
             }
         }
 

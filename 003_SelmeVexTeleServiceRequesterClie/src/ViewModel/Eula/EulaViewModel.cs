@@ -10,7 +10,6 @@ using SelmeVex.TeleService.RequesterClient.Core.Resources;
 using SelmeVex.TeleService.RequesterClient.Core.Security; 
 using SelmeVex.TeleService.RequesterClient.Core.Service;
 using SelmeVex.TeleService.RequesterClient.Core.Utils;
-using SelmeVex.TeleService.RequesterClient.Core.ViewModel.Others;
 
 namespace SelmeVex.TeleService.RequesterClient.Core.ViewModel.Eula
 {
@@ -83,7 +82,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core.ViewModel.Eula
             
             await base.Initialize(parameter);
 
-            Content = await assetLoader.LoadEula();
+            Content = await assetLoader.LoadEula(false);
             RaisePropertyChanged(nameof(Content));
         }
         

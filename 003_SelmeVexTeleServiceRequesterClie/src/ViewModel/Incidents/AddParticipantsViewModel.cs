@@ -5,6 +5,7 @@ using GalaSoft.MvvmLight.Messaging;
 using Plugin.Connectivity.Abstractions;
 using SelmeVex.TeleService.RequesterClient.Core.Common;
 using SelmeVex.TeleService.RequesterClient.Core.FeatureToggle;
+using SelmeVex.TeleService.RequesterClient.Core.Logger;
 using SelmeVex.TeleService.RequesterClient.Core.Manager;
 using SelmeVex.TeleService.RequesterClient.Core.Model.Contacts;
 using SelmeVex.TeleService.RequesterClient.Core.Resources;
@@ -57,14 +58,14 @@ namespace SelmeVex.TeleService.RequesterClient.Core.ViewModel.Incidents
 
         protected override NavigationTarget NavigationTarget => NavigationTarget.AddParticipantsPage;
 
-        protected override Task<Remote.Sdk.Models.PagedModel<Remote.Sdk.Models.UserProfile>> SearchProfiles(string searchValue, int pageNumber, int pageCount, System.Threading.CancellationToken cancellationToken)
+        protected override Task<global::TeleService.Shared.ApiModel.PagedModel<Remote.Sdk.Models.UserProfile>> SearchProfiles(string searchValue, int pageNumber, int pageCount, System.Threading.CancellationToken cancellationToken)
         {
             // The search is scoped to the selected case's realm, so it assumes a case is selected
             // before searching starts.
             return apiService.SearchProfiles(searchValue, pageNumber, pageCount, cancellationToken, incidentManager.SelectedIncident.RealmId);
         }
 
-        protected override Task ProgressSearchResult(Remote.Sdk.Models.PagedModel<Remote.Sdk.Models.UserProfile> profiles)
+        protected override Task ProgressSearchResult(global::TeleService.Shared.ApiModel.PagedModel<Remote.Sdk.Models.UserProfile> profiles)
         {
             if (Incident == null)
             {

@@ -7,6 +7,7 @@ using GalaSoft.MvvmLight.Messaging;
 using Plugin.Connectivity.Abstractions;
 using SelmeVex.TeleService.RequesterClient.Core.Common;
 using SelmeVex.TeleService.RequesterClient.Core.Common.EventArgs;
+using SelmeVex.TeleService.RequesterClient.Core.Logger;
 using SelmeVex.TeleService.RequesterClient.Core.Manager;
 using SelmeVex.TeleService.RequesterClient.Core.Messages;
 using SelmeVex.TeleService.RequesterClient.Core.Model.Incident;

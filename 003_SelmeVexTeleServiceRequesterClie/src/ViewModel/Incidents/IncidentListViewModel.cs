@@ -18,6 +18,8 @@ using SelmeVex.TeleService.RequesterClient.Core.Utils;
 using Remote.Sdk.Models;
 using GalaSoft.MvvmLight.Messaging;
 using SelmeVex.TeleService.RequesterClient.Core.Model.Contacts;
+using Incident = SelmeVex.TeleService.RequesterClient.Core.Model.Incident.Incident;
+using Contact = SelmeVex.TeleService.RequesterClient.Core.Model.Contacts.Contact;
 
 namespace SelmeVex.TeleService.RequesterClient.Core.ViewModel.Incidents
 {

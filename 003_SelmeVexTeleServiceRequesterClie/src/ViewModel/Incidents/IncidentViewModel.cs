@@ -38,6 +38,7 @@ using SQLite;
 using TeleService.Shared.ApiModel.Call;
 using core = SelmeVex.TeleService.RequesterClient.Core;
 using IncidentModel = SelmeVex.TeleService.RequesterClient.Core.Model.Incident.Incident;
+using IncidentStatus = SelmeVex.TeleService.RequesterClient.Core.Model.Incident.IncidentStatus;
 using Notification = SelmeVex.TeleService.RequesterClient.Core.Notifications.Notification;
 using Exception = System.Exception;
 

@@ -6,6 +6,7 @@ using SelmeVex.TeleService.RequesterClient.Core.FeatureToggle;
 using SelmeVex.TeleService.RequesterClient.Core.Extensions;
 using SelmeVex.TeleService.RequesterClient.Core.Logger;
 using SelmeVex.TeleService.RequesterClient.Core.Manager;
+using SelmeVex.TeleService.RequesterClient.Core.Notifications;
 using SelmeVex.TeleService.RequesterClient.Core.Resources;
 using SelmeVex.TeleService.RequesterClient.Core.Security;
 using SelmeVex.TeleService.RequesterClient.Core.Service;

@@ -4,6 +4,7 @@ using SelmeVex.TeleService.RequesterClient.Core.Manager;
 using SelmeVex.TeleService.RequesterClient.Core.Logger;
 using Plugin.Connectivity.Abstractions;
 using SelmeVex.TeleService.RequesterClient.Core.Common;
+using SelmeVex.TeleService.RequesterClient.Core.Notifications;
 using GalaSoft.MvvmLight.Messaging;
 
 namespace SelmeVex.TeleService.RequesterClient.Core.ViewModel.Login

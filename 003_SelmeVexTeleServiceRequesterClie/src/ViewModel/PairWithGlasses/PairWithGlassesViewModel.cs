@@ -1,5 +1,6 @@
 using GalaSoft.MvvmLight.Messaging;
 using Plugin.Connectivity.Abstractions;
+using SelmeVex.TeleService.RequesterClient.Core.Common;
 using SelmeVex.TeleService.RequesterClient.Core.DevicePairing;
 using SelmeVex.TeleService.RequesterClient.Core.Enums;
 using SelmeVex.TeleService.RequesterClient.Core.Logger;

@@ -14,6 +14,7 @@ using SelmeVex.TeleService.RequesterClient.Core.Resources;
 using SelmeVex.TeleService.RequesterClient.Core.Service;
 using SelmeVex.TeleService.RequesterClient.Core.Utils;
 using Remote.Sdk.Models;
+using TeleService.Shared.ApiModel;
 using GalaSoft.MvvmLight.Messaging;
 
 namespace SelmeVex.TeleService.RequesterClient.Core.ViewModel.Profile

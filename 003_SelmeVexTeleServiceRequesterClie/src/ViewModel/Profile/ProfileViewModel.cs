@@ -178,7 +178,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core.ViewModel.Profile
 
             // These handlers call RaiseCanExecuteChanged on the commands, so they must be
             // registered only after every command above has been assigned.
-            RegisterEvent<CallState>(nameof(ICallManager.CallStateChanged), this.callManager, OnCallStateChanged);
+            RegisterEvent<CallState>(nameof(IGroupCallManager.CallStateChanged), this.callManager, OnCallStateChanged);
             RegisterEvent<DevicePairingState>(nameof(IPairingManager.PairStatusChanged), this.pairingManager, PairStatusChangedEventHandler);
             RegisterEvent<AccountModel>(nameof(IAccountManager.AccountModelUpdated), this.accountManager, OnUpdateAccountModel);
             RegisterConnectivityEvent(OnConnectivityChanged);
@@ -289,7 +289,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core.ViewModel.Profile
 
             // The values are nullable so that a dismissed sheet can be told apart from a chosen
             // option.
-            MediaOptions? mediaType = await DialogService.ShowActionSheet(options, dialogTitle: AppResources.PickNewProfilePicture);
+            MediaOptions? mediaType = await DialogService.ShowActionSheet(options, title: AppResources.PickNewProfilePicture);
             if (mediaType == null)
             {
                 return;
