@@ -1,6 +1,7 @@
 using System;
 
 using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
 
 using GalaSoft.MvvmLight.Ioc;
 
@@ -97,12 +98,12 @@ namespace SelmeVex.TeleService.RequesterClient.Forms
                 switch (appInitializationResult)
                 {
                     case AppInitializationResult.Success:
-                        await SimpleIoc.Default.GetInstance<INavigationServiceAsync>().NavigateTo(NavigationTarget.NetworkStatus);
+                        await SimpleIoc.Default.GetInstance<INavigationServiceAsync>().NavigateTo(NavigationTarget.MainPage);
                         break;
-                    case AppInitializationResult.Invalid:
-                        await SimpleIoc.Default.GetInstance<INavigationServiceAsync>().NavigateTo(NavigationTarget.Invalid);
+                    case AppInitializationResult.Unauthorized:
+                        await SimpleIoc.Default.GetInstance<INavigationServiceAsync>().NavigateTo(NavigationTarget.LoginPage);
                         break;
-                    case AppInitializationResult.Restart:
+                    case AppInitializationResult.Error:
                         await appSetup.DoCleanup();
                         break;
                 }
@@ -116,7 +117,7 @@ namespace SelmeVex.TeleService.RequesterClient.Forms
             }
 
             // MainPage is only a NavigationPage after navigation has replaced the LoadingPage.
-            // After Restart, or a result not handled above, no bar color is set. Android is never
+            // After Error, or a result not handled above, no bar color is set. Android is never
             // styled here.
             if (MainPage is Pages.Common.NavigationPage navigationPage)
             {

@@ -21,7 +21,8 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Common
 
         Video,
 
-        NoMedia
+        NoMedia,
+        Movie
 
     }
 

@@ -8,6 +8,9 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Media
         Stopped,
         Initializing,
         Tracking,
-        ReInitializing
+        ReInitializing,
+        Complete,
+        PoorConditions,
+        Unknown
     }
 }

@@ -12,6 +12,8 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Media
         Unknown = 0,
         Speaker = 0x01,
         Headset = 0x02,
-        Loudspeaker = 0x04
+        Loudspeaker = 0x04,
+        Headphones = 0x08,
+        HeadsetMic = 0x10
     }
 }

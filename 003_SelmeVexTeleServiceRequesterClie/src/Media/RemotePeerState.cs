@@ -11,6 +11,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Media
         Connecting,
         Connected,
         Declined,
-        Left
+        Left,
+        ShowingStoppedConferenceLayout
     }
 }

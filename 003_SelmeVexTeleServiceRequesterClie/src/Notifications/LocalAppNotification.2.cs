@@ -25,6 +25,10 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Notifications
         /// Sits apart at 100, outside the numbered notice range above.
         /// </summary>
         ActiveCall = 100, // activecall
+        LostInternetConnection,
+        BackendConnectionLost,
+        ServerLogout,
+        NotificationOpenSettings,
     }
 
     public enum NotificationAlertType

@@ -254,8 +254,8 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.ConferenceMedia {
             // NoCrop letterboxes the video inside the outer rectangle, and Zoom fills it and
             // overflows. Unknown modes behave as NoCrop.
             switch (VideoCropMode) {
-                case VideoCropMode.NoCrop: return outer.AspectFit(inner).ToFormsRect();
-                case VideoCropMode.Zoom: return outer.AspectFill(inner).ToFormsRect();
+                case VideoCropMode.AspectFit: return outer.AspectFit(inner).ToFormsRect();
+                case VideoCropMode.AspectFill: return outer.AspectFill(inner).ToFormsRect();
                 default: return outer.AspectFit(inner).ToFormsRect();
             }
         }

@@ -6,13 +6,13 @@ using SelmeVex.TeleService.RequesterClient.Core.ViewModel.Interaction;
 namespace SelmeVex.TeleService.RequesterClient.Forms.Converters
 {
     /// <summary>
-    /// In Draw mode the back button shows an arrow, and otherwise the chat icon.
+    /// In Line (drawing) mode the back button shows an arrow, and otherwise the chat icon.
     /// </summary>
     public class AnnotationsBackButtonImageConverter : GenericValueConverter<AnnotationMode, string>
     {
         public override string Convert(AnnotationMode value, object parameter, CultureInfo culture)
         {
-            return value == AnnotationMode.Draw ? ImageResources.ArrowWhite : ImageResources.IconChatWhite;
+            return value == AnnotationMode.Line ? ImageResources.ArrowWhite : ImageResources.IconChatWhite;
         }
     }
 }

@@ -6,13 +6,13 @@ using SelmeVex.TeleService.RequesterClient.Core.ViewModel.Interaction;
 namespace SelmeVex.TeleService.RequesterClient.Forms.Converters
 {
     /// <summary>
-    /// In Draw mode the back button becomes a cross, and otherwise an arrow.
+    /// In Line (drawing) mode the back button becomes a cross, and otherwise an arrow.
     /// </summary>
     public class ImagePreviewBackButtonImageConverter : GenericValueConverter<AnnotationMode, string>
     {
         public override string Convert(AnnotationMode value, object parameter, CultureInfo culture)
         {
-            return value == AnnotationMode.Draw ? ImageResources.IconCrossWhite : ImageResources.ArrowWhite;
+            return value == AnnotationMode.Line ? ImageResources.IconCrossWhite : ImageResources.ArrowWhite;
         }
     }
 }

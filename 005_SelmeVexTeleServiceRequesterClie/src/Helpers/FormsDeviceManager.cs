@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using Xamarin.Forms;
 using SelmeVex.TeleService.RequesterClient.Core.Manager;
 
@@ -44,6 +45,33 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Helpers
             {
                 action?.Invoke();
             }
+        }
+
+        /// <summary>
+        /// Until Xamarin.Forms can be reached, the action runs on the calling thread.
+        /// </summary>
+        public Task InvokeOnMainThreadAsync(Action action)
+        {
+            if (CheckIfXamarinFormsIsInitialized())
+            {
+                return Device.InvokeOnMainThreadAsync(action);
+            }
+
+            action?.Invoke();
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// Until Xamarin.Forms can be reached, the function runs on the calling thread.
+        /// </summary>
+        public Task InvokeOnMainThreadAsync(Func<Task> function)
+        {
+            if (CheckIfXamarinFormsIsInitialized())
+            {
+                return Device.InvokeOnMainThreadAsync(function);
+            }
+
+            return function?.Invoke() ?? Task.CompletedTask;
         }
 
         public void OpenUrl(string url) => Device.OpenUri(new Uri(url));

@@ -63,64 +63,64 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Navigation
         /// </summary>
         protected Dictionary<NavigationTarget, Type> NavigationTargetDictionary { get; } = new Dictionary<NavigationTarget, Type>
         {
-            { NavigationTarget.AccountData, typeof(AccountDataPageView) },
-            { NavigationTarget.ChangePassword, typeof(ChangePasswordPageView) },
-            { NavigationTarget.AddContacts, typeof(AddContactsPageView) },
-            { NavigationTarget.AddParticipant, typeof(AddParticipantPageView) },
-            { NavigationTarget.ImagePreview, typeof(ImagePreviewPageView) },
-            { NavigationTarget.VideoPreview, typeof(VideoPreviewPageView) },
-            { NavigationTarget.Incident, typeof(IncidentPageView) },
-            { NavigationTarget.ContactDetails, typeof(ContactDetailsPageView) },
-            { NavigationTarget.ContactProfile, typeof(ContactProfilePageView) },
-            { NavigationTarget.IncomingCall, typeof(IncomingCallPage) },
-            { NavigationTarget.OutgoingCall, typeof(OutgoingCallPage) },
-            { NavigationTarget.CallEnded, typeof(EndedCallPage) },
-            { NavigationTarget.Conference, typeof(ConferencePage) },
-            { NavigationTarget.RegistrationPersonalData, typeof(RegistrationPersonalDataPage) },
-            { NavigationTarget.RegistrationAccountData, typeof(RegistrationAccountDataPage) },
-            { NavigationTarget.Login, typeof(LoginPage) },
-            { NavigationTarget.FileList, typeof(FileListPageView) },
-            { NavigationTarget.SafetyInstructions, typeof(SafetyInstructionPage) },
-            { NavigationTarget.Debug, typeof(DebugPageView) },
-            { NavigationTarget.Licenses, typeof(LicenseListPageView) },
-            { NavigationTarget.WebViewer, typeof(WebViewerPageView) },
-            { NavigationTarget.Imprint, typeof(ImprintPage) },
-            { NavigationTarget.ResetPassword, typeof(ResetPasswordPage) },
+            { NavigationTarget.AccountDataPage, typeof(AccountDataPageView) },
+            { NavigationTarget.ChangePasswordPage, typeof(ChangePasswordPageView) },
+            { NavigationTarget.AddContactsPage, typeof(AddContactsPageView) },
+            { NavigationTarget.AddParticipantsPage, typeof(AddParticipantPageView) },
+            { NavigationTarget.ImagePreviewPage, typeof(ImagePreviewPageView) },
+            { NavigationTarget.VideoPreviewPage, typeof(VideoPreviewPageView) },
+            { NavigationTarget.IncidentPage, typeof(IncidentPageView) },
+            { NavigationTarget.ContactDetailsPage, typeof(ContactDetailsPageView) },
+            { NavigationTarget.ContactProfilePage, typeof(ContactProfilePageView) },
+            { NavigationTarget.IncomingCallPage, typeof(IncomingCallPage) },
+            { NavigationTarget.OutgoingCallPage, typeof(OutgoingCallPage) },
+            { NavigationTarget.EndedCallPage, typeof(EndedCallPage) },
+            { NavigationTarget.ConferencePage, typeof(ConferencePage) },
+            { NavigationTarget.RegistrationPersonalDataPage, typeof(RegistrationPersonalDataPage) },
+            { NavigationTarget.RegistrationAccountDataPage, typeof(RegistrationAccountDataPage) },
+            { NavigationTarget.LoginPage, typeof(LoginPage) },
+            { NavigationTarget.FileViewerPage, typeof(FileListPageView) },
+            { NavigationTarget.SafetyInstructionPage, typeof(SafetyInstructionPage) },
+            { NavigationTarget.DebugPage, typeof(DebugPageView) },
+            { NavigationTarget.LicenseListPage, typeof(LicenseListPageView) },
+            { NavigationTarget.WebViewerPage, typeof(WebViewerPageView) },
+            { NavigationTarget.ImprintPage, typeof(ImprintPage) },
+            { NavigationTarget.ResetPasswordPage, typeof(ResetPasswordPage) },
             { NavigationTarget.IncidentDetailPage, typeof(IncidentDetailPageView) },
             { NavigationTarget.IncidentParticipantsPage, typeof(IncidentParticipantsPageView) },
             { NavigationTarget.PairWithGlassesPage, typeof(PairWithGlassesPageView) },
-            { NavigationTarget.EULA, typeof(EulaPage) },
-            { NavigationTarget.ForceUpdateScreen, typeof(ForceAppUpdatePage) },
-            { NavigationTarget.Settings, typeof(SettingsPage) },
-            { NavigationTarget.Profile, typeof(ProfilePageView) },
-            { NavigationTarget.NewIncident, typeof(IncidentCreationPageView) },
-            { NavigationTarget.RegistrationByInvitePersonalData, typeof(RegistrationByInvitePersonalDataPage) },
-            { NavigationTarget.RegistrationByInviteAccountData, typeof(RegistrationByInviteAccountDataPage) },
-            { NavigationTarget.PasswordGuidelines, typeof(PasswordGuidelinesPage) },
-            { NavigationTarget.PasswordGuidelinesByInvite, typeof(PasswordGuidelinesByInvitePage) },
-            { NavigationTarget.NetworkStatus, typeof(NetworkStatusPage) }
+            { NavigationTarget.EulaPage, typeof(EulaPage) },
+            { NavigationTarget.ForceAppUpdatePage, typeof(ForceAppUpdatePage) },
+            { NavigationTarget.SettingsPage, typeof(SettingsPage) },
+            { NavigationTarget.ProfilePage, typeof(ProfilePageView) },
+            { NavigationTarget.IncidentCreationPage, typeof(IncidentCreationPageView) },
+            { NavigationTarget.RegistrationByInvitePersonalDataPage, typeof(RegistrationByInvitePersonalDataPage) },
+            { NavigationTarget.RegistrationByInviteAccountDataPage, typeof(RegistrationByInviteAccountDataPage) },
+            { NavigationTarget.PasswordGuidelinesPage, typeof(PasswordGuidelinesPage) },
+            { NavigationTarget.PasswordGuidelinesByInvitePage, typeof(PasswordGuidelinesByInvitePage) },
+            { NavigationTarget.NetworkStatusPage, typeof(NetworkStatusPage) }
         };
 
         protected static readonly Dictionary<MainPageNavigationBarItemIndexes, Type> MainPageTabViewModelMapping = new Dictionary<MainPageNavigationBarItemIndexes, Type>
         {
-            { MainPageNavigationBarItemIndexes.IncidentTab, typeof(IncidentListViewModel) },
-            { MainPageNavigationBarItemIndexes.ContactTab, typeof(ContactListViewModel) },
-            { MainPageNavigationBarItemIndexes.LibraryTab, typeof(Core.ViewModel.FileViewer.LibraryListViewModel) }
+            { MainPageNavigationBarItemIndexes.Incidents, typeof(IncidentListViewModel) },
+            { MainPageNavigationBarItemIndexes.Contacts, typeof(ContactListViewModel) },
+            { MainPageNavigationBarItemIndexes.Documents, typeof(Core.ViewModel.FileViewer.LibraryListViewModel) }
         };
 
         protected static readonly Dictionary<NavigationTarget, MainPageNavigationBarItemIndexes> MainPageTabMapping = new Dictionary<NavigationTarget, MainPageNavigationBarItemIndexes>
         {
-            { NavigationTarget.Incidents, MainPageNavigationBarItemIndexes.IncidentTab },
-            { NavigationTarget.Contacts, MainPageNavigationBarItemIndexes.ContactTab },
-            { NavigationTarget.Library, MainPageNavigationBarItemIndexes.LibraryTab }
+            { NavigationTarget.MainPageIncidentsPage, MainPageNavigationBarItemIndexes.Incidents },
+            { NavigationTarget.MainPageContactsPage, MainPageNavigationBarItemIndexes.Contacts },
+            { NavigationTarget.MainPageLibraryPage, MainPageNavigationBarItemIndexes.Documents }
         };
 
         protected List<NavigationTarget> CallPagesList { get; } = new List<NavigationTarget>
         {
-            NavigationTarget.IncomingCall,
-            NavigationTarget.OutgoingCall,
-            NavigationTarget.Conference,
-            NavigationTarget.CallEnded
+            NavigationTarget.IncomingCallPage,
+            NavigationTarget.OutgoingCallPage,
+            NavigationTarget.ConferencePage,
+            NavigationTarget.EndedCallPage
         };
 
         protected AbstractNavigationService(ILogger logger, IMessenger messenger)
@@ -289,8 +289,8 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Navigation
         #region Protected
 
         /// <summary>
-        /// Pops pages without animation until pageKey is current or a root target (MainPageMobile
-        /// or Incidents) is reached. Only the view models returned by the last pop are resumed. A
+        /// Pops pages without animation until pageKey is current or a root target (MainPage or
+        /// MainPageIncidentsPage) is reached. Only the view models returned by the last pop are resumed. A
         /// null pop result stops the walk at once and skips the resume.
         /// </summary>
         protected virtual async Task<bool> GoBackUntilAsync(NavigationTarget pageKey, object resumeParameter = null)
@@ -301,7 +301,7 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Navigation
             // end.
             while (CurrentPage != pageKey)
             {
-                if (CurrentPage == NavigationTarget.MainPageMobile || CurrentPage == NavigationTarget.Incidents)
+                if (CurrentPage == NavigationTarget.MainPage || CurrentPage == NavigationTarget.MainPageIncidentsPage)
                 {
                     Logger.Verbose($"GoBackUntil already reached root: {CurrentPage}");
                     break;
@@ -342,15 +342,15 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Navigation
 
             switch (target)
             {
-                case NavigationTarget.Login:
+                case NavigationTarget.LoginPage:
                     // Login becomes the root page, or is pushed when a NavigationPage already
                     // exists. Its CurrentPage is set only after that finishes.
                     await CreateRootPageIfRequired<LoginPage>(parameter);
                     CurrentPage = target;
 
                     break;
-                case NavigationTarget.SafetyInstructions:
-                case NavigationTarget.EULA:
+                case NavigationTarget.SafetyInstructionPage:
+                case NavigationTarget.EulaPage:
                     CurrentPage = target;
                     await rootNavigationPage.Navigation.PushAsync(CreateAndInitializePage(target, parameter), IsAnimationEnabled);
 
@@ -359,23 +359,23 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Navigation
                     RemoveFromStack(page => true);
 
                     break;
-                case NavigationTarget.RegistrationPersonalData:
-                case NavigationTarget.Debug:
-                case NavigationTarget.ResetPassword:
-                case NavigationTarget.RegistrationAccountData:
-                case NavigationTarget.PasswordGuidelines:
+                case NavigationTarget.RegistrationPersonalDataPage:
+                case NavigationTarget.DebugPage:
+                case NavigationTarget.ResetPasswordPage:
+                case NavigationTarget.RegistrationAccountDataPage:
+                case NavigationTarget.PasswordGuidelinesPage:
                     CurrentPage = target;
                     await rootNavigationPage.Navigation.PushAsync(CreateAndInitializePage(target, parameter), IsAnimationEnabled);
                     break;
-                case NavigationTarget.ForceUpdateScreen:
+                case NavigationTarget.ForceAppUpdatePage:
                     // The update screen replaces MainPage outright, so CurrentPage is left
                     // unchanged and later root lookups find no NavigationPage.
                     Application.Current.MainPage = CreateAndInitializePage(target, parameter);
                     break;
-                case NavigationTarget.Conference:
-                case NavigationTarget.IncomingCall:
-                case NavigationTarget.OutgoingCall:
-                case NavigationTarget.CallEnded:
+                case NavigationTarget.ConferencePage:
+                case NavigationTarget.IncomingCallPage:
+                case NavigationTarget.OutgoingCallPage:
+                case NavigationTarget.EndedCallPage:
                     CurrentPage = target;
                     await rootNavigationPage.Navigation.PushAsync(CreateAndInitializePage(target, parameter), IsAnimationEnabled);
 
@@ -393,7 +393,14 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Navigation
 
         protected virtual ContentPage CreateAndInitializePage(NavigationTarget target, object parameter)
         {
-            return CreateAndInitializeView(NavigationTargetDictionary[target], parameter) as ContentPage;
+            // Views (PageView) are wrapped in a SinglePage so that they can be pushed as pages.
+            var type = NavigationTargetDictionary[target];
+            if (typeof(ContentView).IsAssignableFrom(type))
+            {
+                type = typeof(SinglePage<>).MakeGenericType(type);
+            }
+
+            return CreateAndInitializeView(type, parameter) as ContentPage;
         }
 
         protected virtual Element CreateAndInitializeView(Type type, object parameter)
@@ -522,12 +529,12 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Navigation
         }
 
         /// <summary>
-        /// MainPageMobile and the tab targets count as main-flow destinations, and that includes
+        /// MainPage and the tab targets count as main-flow destinations, and that includes
         /// pending navigation handling.
         /// </summary>
         protected bool IsMainOrTab(NavigationTarget nextPage)
         {
-            return nextPage == NavigationTarget.MainPageMobile || MainPageTabMapping.ContainsKey(nextPage);
+            return nextPage == NavigationTarget.MainPage || MainPageTabMapping.ContainsKey(nextPage);
         }
 
         protected async Task ResolveAnyPendingNavigation()
@@ -605,16 +612,16 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Navigation
         }
 
         /// <summary>
-        /// Before a root NavigationPage exists, only main or tab targets, Login and
-        /// ForceUpdateScreen can go ahead. Any other target is stored and replaces an earlier
+        /// Before a root NavigationPage exists, only main or tab targets, LoginPage and
+        /// ForceAppUpdatePage can go ahead. Any other target is stored and replaces an earlier
         /// pending request, so at most one is kept.
         /// </summary>
         protected bool ShouldStorePendingNavigation(NavigationPage rootNavigationPage, NavigationTarget target, object parameter)
         {
             if (rootNavigationPage == null
                 && !IsMainOrTab(target)
-                && target != NavigationTarget.Login
-                && target != NavigationTarget.ForceUpdateScreen)
+                && target != NavigationTarget.LoginPage
+                && target != NavigationTarget.ForceAppUpdatePage)
             {
                 PendingNavigation = new Tuple<NavigationTarget, object>(target, parameter);
                 Logger.Verbose($"Not root navigation page. Stored a pending navigation request for {target}.");
@@ -692,7 +699,7 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Navigation
                 // A Login or update request may wait here only while an enforce source exists and
                 // is still pending. After it waits, it continues without holding the busy flag, so
                 // its own finally block clears the flag that the other navigation owns.
-                if ((navigationTarget == NavigationTarget.Login || navigationTarget == NavigationTarget.ForceUpdateScreen)
+                if ((navigationTarget == NavigationTarget.LoginPage || navigationTarget == NavigationTarget.ForceAppUpdatePage)
                     && enforceNavigationTaskCompletionSource != null
                     && !enforceNavigationTaskCompletionSource.Task.IsCompleted)
                 {

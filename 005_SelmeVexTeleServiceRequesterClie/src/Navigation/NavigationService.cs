@@ -1,57 +1,12 @@
 using SelmeVex.TeleService.RequesterClient.Core;
 using SelmeVex.TeleService.RequesterClient.Core.Logger;
-using SelmeVex.TeleService.RequesterClient.Core.Model.BaseModel;
-using SelmeVex.TeleService.RequesterClient.Core.Model.DetailModel;
-using SelmeVex.TeleService.RequesterClient.Core.Model.MeetingModel;
-using SelmeVex.TeleService.RequesterClient.Core.Model.TextTemplateModel;
-using SelmeVex.TeleService.RequesterClient.Core.Network.RestService;
-using SelmeVex.TeleService.RequesterClient.Core.Util;
 using SelmeVex.TeleService.RequesterClient.Core.ViewModel;
-using SelmeVex.TeleService.RequesterClient.Core.ViewModel.AttachmentModification;
-using SelmeVex.TeleService.RequesterClient.Core.ViewModel.AttachmentStorage;
-using SelmeVex.TeleService.RequesterClient.Core.ViewModel.BookmarkPage;
-using SelmeVex.TeleService.RequesterClient.Core.ViewModel.Connect;
-using SelmeVex.TeleService.RequesterClient.Core.ViewModel.Contact;
-using SelmeVex.TeleService.RequesterClient.Core.ViewModel.Discovery;
-using SelmeVex.TeleService.RequesterClient.Core.ViewModel.ImageViewer;
-using SelmeVex.TeleService.RequesterClient.Core.ViewModel.Incident;
-using SelmeVex.TeleService.RequesterClient.Core.ViewModel.Info;
-using SelmeVex.TeleService.RequesterClient.Core.ViewModel.InitialSetup;
-using SelmeVex.TeleService.RequesterClient.Core.ViewModel.Library;
 using SelmeVex.TeleService.RequesterClient.Core.ViewModel.MainPage;
-using SelmeVex.TeleService.RequesterClient.Core.ViewModel.MarkupEditor;
-using SelmeVex.TeleService.RequesterClient.Core.ViewModel.MediaResource;
-using SelmeVex.TeleService.RequesterClient.Core.ViewModel.MeetingCreationPage;
-using SelmeVex.TeleService.RequesterClient.Core.ViewModel.QrCodeScanner;
 using SelmeVex.TeleService.RequesterClient.Core.ViewModel.Settings;
-using SelmeVex.TeleService.RequesterClient.Core.ViewModel.StartSession;
-using SelmeVex.TeleService.RequesterClient.Core.ViewModel.TeamMeeting;
-using SelmeVex.TeleService.RequesterClient.Core.ViewModel.TextTemplateSelection;
-using SelmeVex.TeleService.RequesterClient.Core.ViewModel.WaitingForApproval;
-using SelmeVex.TeleService.RequesterClient.Forms.Pages.AttachmentModification;
-using SelmeVex.TeleService.RequesterClient.Forms.Pages.AttachmentStorage;
-using SelmeVex.TeleService.RequesterClient.Forms.Pages.BookmarkPage;
 using SelmeVex.TeleService.RequesterClient.Forms.Pages.Common;
-using SelmeVex.TeleService.RequesterClient.Forms.Pages.Connect;
-using SelmeVex.TeleService.RequesterClient.Forms.Pages.Contact;
-using SelmeVex.TeleService.RequesterClient.Forms.Pages.Discovery;
-using SelmeVex.TeleService.RequesterClient.Forms.Pages.Discovery.Popups;
-using SelmeVex.TeleService.RequesterClient.Forms.Pages.ImageViewer;
 using SelmeVex.TeleService.RequesterClient.Forms.Pages.Incident;
-using SelmeVex.TeleService.RequesterClient.Forms.Pages.Info;
-using SelmeVex.TeleService.RequesterClient.Forms.Pages.InitialSetup;
-using SelmeVex.TeleService.RequesterClient.Forms.Pages.Library;
 using SelmeVex.TeleService.RequesterClient.Forms.Pages.MainPage;
-using SelmeVex.TeleService.RequesterClient.Forms.Pages.MarkupEditor;
-using SelmeVex.TeleService.RequesterClient.Forms.Pages.MarkupEditor.Dialogs;
-using SelmeVex.TeleService.RequesterClient.Forms.Pages.MediaResource;
-using SelmeVex.TeleService.RequesterClient.Forms.Pages.MeetingCreationPage;
-using SelmeVex.TeleService.RequesterClient.Forms.Pages.QrCodeScanner;
 using SelmeVex.TeleService.RequesterClient.Forms.Pages.Settings;
-using SelmeVex.TeleService.RequesterClient.Forms.Pages.StartSession;
-using SelmeVex.TeleService.RequesterClient.Forms.Pages.TeamMeeting;
-using SelmeVex.TeleService.RequesterClient.Forms.Pages.TextTemplateSelection;
-using SelmeVex.TeleService.RequesterClient.Forms.Pages.WaitingForApproval;
 using GalaSoft.MvvmLight.Ioc;
 using GalaSoft.MvvmLight.Messaging;
 using Remote.Sdk;
@@ -81,9 +36,9 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Navigation
         /// </summary>
         private static readonly Dictionary<Type, NavigationTarget> MainPageTabToNavigationTarget = new Dictionary<Type, NavigationTarget>
         {
-            { typeof(IncidentListPageView), NavigationTarget.IncidentsPage },
-            { typeof(ContactListPageView), NavigationTarget.ContactsPage },
-            { typeof(LibraryListPageView), NavigationTarget.LibraryMediaPage }
+            { typeof(IncidentListPageView), NavigationTarget.MainPageIncidentsPage },
+            { typeof(ContactListPageView), NavigationTarget.MainPageContactsPage },
+            { typeof(LibraryListPageView), NavigationTarget.MainPageLibraryPage }
         };
 
         public NavigationService(ILogger logger, IMessenger messenger) : base(logger, messenger)
@@ -130,7 +85,7 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Navigation
             }
             // With shouldPop false nothing is popped, but CurrentPage and the view models are
             // still refreshed from the page on top.
-            if (shouldPop && await rootPage.Navigation.PopAsync(shouldAnimate) is object closedPage)
+            if (shouldPop && await rootPage.Navigation.PopAsync(shouldAnimate) is Page closedPage)
             {
                 // Clean up buttons
                 CleanView(closedPage);
@@ -153,12 +108,6 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Navigation
                 // Ignore, we are already at the location that is supposed to be navigated to
                 Logger.Verbose($"{target} already on top.");
 
-                // But this can be used to resume a page. Currently only MeetingMarker is resumable.
-                if (CurrentPage == NavigationTarget.MeetingMarker)
-                {
-                    GetTopmostViewModels()?.ForEach(vm => vm.Resume(parameter));
-                }
-
                 return false;
             }
 
@@ -174,15 +123,15 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Navigation
 
             switch (target)
             {
-                case NavigationTarget.IncidentsPage:
-                case NavigationTarget.LibraryMediaPage:
-                case NavigationTarget.ContactsPage:
+                case NavigationTarget.MainPageIncidentsPage:
+                case NavigationTarget.MainPageLibraryPage:
+                case NavigationTarget.MainPageContactsPage:
                 case NavigationTarget.MainPage:
                     // Move to the MainPage with a specific selection
                     if (target == NavigationTarget.MainPage)
                     {
                         // The MainPage itself opens with the incidents tab
-                        target = NavigationTarget.IncidentsPage;
+                        target = NavigationTarget.MainPageIncidentsPage;
                     }
                     // On a fresh MainPage the tab handlers are attached exactly once; CleanView
                     // detaches them again when the page is removed.
@@ -212,37 +161,29 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Navigation
                     await ResolveAnyPendingNavigation();
 
                     break;
-                case NavigationTarget.MeetingMarker:
                 case NavigationTarget.IncidentCreationPage:
                 case NavigationTarget.IncidentDetailPage:
-                case NavigationTarget.IncidentAttachmentPage:
-                case NavigationTarget.ContactDetailPage:
-                case NavigationTarget.ContactSearchPage:
-                case NavigationTarget.LibraryBookmarkPage:
-                case NavigationTarget.LibraryFolderPage:
-                case NavigationTarget.ImageViewerPage:
-                case NavigationTarget.MarkupEditorPage:
-                case NavigationTarget.AttachmentModificationPage:
-                case NavigationTarget.AttachmentStoragePage:
-                case NavigationTarget.MediaResourcePage:
-                case NavigationTarget.MeetingCreationPage:
-                case NavigationTarget.QrCodeScannerPage:
+                case NavigationTarget.IncidentPage:
+                case NavigationTarget.IncidentParticipantsPage:
+                case NavigationTarget.AddParticipantsPage:
+                case NavigationTarget.ContactProfilePage:
+                case NavigationTarget.ContactDetailsPage:
+                case NavigationTarget.AddContactsPage:
+                case NavigationTarget.ProfilePage:
+                case NavigationTarget.AccountDataPage:
+                case NavigationTarget.ChangePasswordPage:
+                case NavigationTarget.PairWithGlassesPage:
+                case NavigationTarget.FileViewerPage:
+                case NavigationTarget.ImagePreviewPage:
+                case NavigationTarget.VideoPreviewPage:
                 case NavigationTarget.SettingsPage:
-                case NavigationTarget.InfoPage:
-                case NavigationTarget.ConnectPage:
-                case NavigationTarget.StartSessionPage:
-                case NavigationTarget.TeamMeetingPage:
-                case NavigationTarget.TextTemplateSelectionPage:
-                case NavigationTarget.WaitingForApprovalPage:
-                case NavigationTarget.DiscoveryPage:
-                case NavigationTarget.InitialSetupPage:
-                    // Returning to MeetingMarker from the participant summary goes back in the
-                    // stack instead of pushing another marker page.
-                    if (target == NavigationTarget.MeetingMarker && CurrentPage == NavigationTarget.ParticipantTeamMeetingSummaryPage && await GoBackUntilAsync(target, parameter))
-                    {
-                        // MeetingMarker first closes the summary page
-                        break;
-                    }
+                case NavigationTarget.LicenseListPage:
+                case NavigationTarget.WebViewerPage:
+                case NavigationTarget.ImprintPage:
+                case NavigationTarget.NetworkStatusPage:
+                case NavigationTarget.RegistrationByInvitePersonalDataPage:
+                case NavigationTarget.RegistrationByInviteAccountDataPage:
+                case NavigationTarget.PasswordGuidelinesByInvitePage:
                     // An existing page of this type is reused by going back to it, keeping a
                     // single instance in the stack.
                     if (rootPage.Navigation.NavigationStack.Any(p => GetPageType(p) == NavigationTargetDictionary[target]) && await GoBackUntilAsync(target, parameter))
@@ -260,13 +201,6 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Navigation
                     var newPage = (Page)CreateAndInitializeView(typeof(SinglePage<>).MakeGenericType(NavigationTargetDictionary[target]), parameter);
                     await rootPage.Navigation.PushAsync(newPage, IsAnimationEnabled);
                     CurrentPage = target;
-
-                    // Once the meeting marker is shown, the incident creation page beneath it is
-                    // dropped so going back skips it.
-                    if (CurrentPage == NavigationTarget.MeetingMarker)
-                    {
-                        RemoveFromStack(page => page is SinglePage<IncidentCreationPageView>);
-                    }
                     break;
                 default:
                     GetTopmostViewModels().ForEach(vm => vm?.Suspend());

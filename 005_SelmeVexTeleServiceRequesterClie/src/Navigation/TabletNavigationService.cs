@@ -31,28 +31,26 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Navigation
 		{
 			{ MainPageNavigationBarItemIndexes.Incidents, typeof(IncidentsInitialPageView) },
 			{ MainPageNavigationBarItemIndexes.Contacts, typeof(ContactsInitialPageView) },
-			{ MainPageNavigationBarItemIndexes.Library, typeof(LibraryInitialPageView) },
-			{ MainPageNavigationBarItemIndexes.Profile, typeof(ProfileInitialPageView) }
+			{ MainPageNavigationBarItemIndexes.Documents, typeof(LibraryInitialPageView) },
+			{ MainPageNavigationBarItemIndexes.Avatar, typeof(ProfileInitialPageView) }
 		};
 
 		readonly Stack<ContentView> detailNavigation = new Stack<ContentView>();
 		/// <summary>
-		/// Always holds at least one entry. Construction and Reset seed it with SplashScreenView,
+		/// Always holds at least one entry. Construction and Reset seed it with the incidents tab,
 		/// and GoBackMain never pops the last entry.
 		/// </summary>
-		readonly Stack<NavigationTarget> mainNavigation = new Stack<NavigationTarget>(new[] { NavigationTarget.SplashScreenView });
+		readonly Stack<NavigationTarget> mainNavigation = new Stack<NavigationTarget>(new[] { NavigationTarget.MainPageIncidentsPage });
 
 
 		public TabletNavigationService(ILogger logger, IMessenger messenger) : base(logger, messenger)
 		{
 			// These targets all live inside the main page, so navigating to them switches a tab
 			// rather than pushing a page.
-			NavigationTargetDictionary.Add(NavigationTarget.DashboardView, typeof(TabletMainPage));
-			NavigationTargetDictionary.Add(NavigationTarget.SplashScreenView, typeof(TabletMainPage));
-			NavigationTargetDictionary.Add(NavigationTarget.InstallationInstructionsView, typeof(TabletMainPage));
-			NavigationTargetDictionary.Add(NavigationTarget.WebLinkView, typeof(TabletMainPage));
-			MainPageTabMapping.Add(NavigationTarget.ProfileTabView, MainPageNavigationBarItemIndexes.Profile);
-			MainPageTabViewModelMapping.Add(MainPageNavigationBarItemIndexes.Profile, typeof(ProfileViewModel));
+			// On tablets the profile is the fourth tab of the main page instead of a pushed page.
+			NavigationTargetDictionary.Add(NavigationTarget.MainPage, typeof(TabletMainPage));
+			MainPageTabMapping.Add(NavigationTarget.ProfilePage, MainPageNavigationBarItemIndexes.Avatar);
+			MainPageTabViewModelMapping.Add(MainPageNavigationBarItemIndexes.Avatar, typeof(ProfileViewModel));
 		}
 
 
@@ -82,13 +80,13 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Navigation
 
 
 		/// <summary>
-		/// Returns both histories to their start state, with only the splash entry kept as the
+		/// Returns both histories to their start state, with only the incidents tab kept as the
 		/// base.
 		/// </summary>
 		void Reset()
 		{
 			mainNavigation.Clear();
-			mainNavigation.Push(NavigationTarget.SplashScreenView);
+			mainNavigation.Push(NavigationTarget.MainPageIncidentsPage);
 			detailNavigation.Clear();
 		}
 
@@ -139,64 +137,51 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Navigation
 
 			switch (target)
 			{
-				case NavigationTarget.DashboardView:
-				case NavigationTarget.WebLinkView:
-				case NavigationTarget.SplashScreenView:
-				case NavigationTarget.ProfileTabView:
-				case NavigationTarget.InstallationInstructionsView:
-					// The dashboard is recorded in the tab history and the tab mapping as the
-					// splash screen target.
-					if (target == NavigationTarget.DashboardView) target = NavigationTarget.SplashScreenView;
+				case NavigationTarget.MainPage:
+				case NavigationTarget.MainPageIncidentsPage:
+				case NavigationTarget.MainPageContactsPage:
+				case NavigationTarget.MainPageLibraryPage:
+				case NavigationTarget.ProfilePage:
+					// The main page itself opens with the incidents tab, which is also the base of
+					// the tab history.
+					if (target == NavigationTarget.MainPage) target = NavigationTarget.MainPageIncidentsPage;
 					await CreateRootPageIfRequired<TabletMainPage>(parameter);
 					SwitchMainTab(target, true);
 					await ResolveAnyPendingNavigation();
 					break;
 
-				case NavigationTarget.RequestDetailView:
-					// From the slide show, first try to return to an existing request detail. A
-					// new detail is opened only if that fails.
-					if (CurrentPage != NavigationTarget.RequestDetailDocumentSlidesShow || !await GoBackUntilAsync(target, parameter))
-					{
-						NavigateDetailView(target, navigationPage?.CurrentPage as SplitPage, parameter);
-					}
-					break;
-
-				case NavigationTarget.SettingsView:
+				case NavigationTarget.SettingsPage:
 					// The login page has no split page, so settings is pushed as a full page
 					// there.
-					if (CurrentPage != NavigationTarget.LoginView) NavigateDetailView(target, navigationPage?.CurrentPage as SplitPage, parameter);
+					if (CurrentPage != NavigationTarget.LoginPage) NavigateDetailView(target, navigationPage?.CurrentPage as SplitPage, parameter);
 					else await PushSinglePage(navigationPage, target, parameter);
 					break;
 
-				case NavigationTarget.SupportView:
-					if (navigationPage.CurrentPage is TabletMainPage) NavigateDetailView(target, navigationPage?.CurrentPage as SplitPage, parameter);
-					else await PushSinglePage(navigationPage, target, parameter);
-					break;
-
-				case NavigationTarget.OnlineRequestView:
-				case NavigationTarget.OnlineRequestSearchView:
-				case NavigationTarget.ResolutionView:
-				case NavigationTarget.RequestSettingsView:
-				case NavigationTarget.InformationRequestReportView:
-				case NavigationTarget.AdvisorSearchTabView:
-				case NavigationTarget.AdvisorFilterTabView:
-				case NavigationTarget.FAQView:
-				case NavigationTarget.InformationDetailView:
-				case NavigationTarget.InformationFailureView:
-				case NavigationTarget.InformationCreateView:
-				case NavigationTarget.InformationTileDetailView:
-				case NavigationTarget.InformationWorkflowView:
-				case NavigationTarget.InformationAdvisorSearchTabView:
-				case NavigationTarget.InformationAdvisorFilterTabView:
-				case NavigationTarget.ContactsAdvisorTabView:
-				case NavigationTarget.ContactsEmergencyDetailView:
-				case NavigationTarget.ContactsTechDetailView:
-				case NavigationTarget.AdvisorContactTabView:
-				case NavigationTarget.MessengerDetailView:
+				case NavigationTarget.IncidentPage:
+				case NavigationTarget.IncidentCreationPage:
+				case NavigationTarget.IncidentDetailPage:
+				case NavigationTarget.IncidentParticipantsPage:
+				case NavigationTarget.AddParticipantsPage:
+				case NavigationTarget.ContactProfilePage:
+				case NavigationTarget.ContactDetailsPage:
+				case NavigationTarget.AddContactsPage:
+				case NavigationTarget.AccountDataPage:
+				case NavigationTarget.ChangePasswordPage:
+				case NavigationTarget.PairWithGlassesPage:
+				case NavigationTarget.FileViewerPage:
+				case NavigationTarget.ImagePreviewPage:
+				case NavigationTarget.VideoPreviewPage:
+				case NavigationTarget.LicenseListPage:
+				case NavigationTarget.WebViewerPage:
+				case NavigationTarget.ImprintPage:
+				case NavigationTarget.NetworkStatusPage:
+				case NavigationTarget.RegistrationByInvitePersonalDataPage:
+				case NavigationTarget.RegistrationByInviteAccountDataPage:
+				case NavigationTarget.PasswordGuidelinesByInvitePage:
 					NavigateDetailView(target, navigationPage?.CurrentPage as SplitPage, parameter);
 					break;
 
-				case NavigationTarget.LoginView:
+				case NavigationTarget.LoginPage:
 					// Clears both histories so that going back after login cannot reach earlier
 					// tabs or details.
 					Reset();
@@ -332,7 +317,7 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Navigation
 
 			if (!(detail is SplitPage))
 			{
-				CurrentPage = TypeToNavigationTarget(detail.GetType());
+				CurrentPage = TypeToNavigationTarget((detail as BaseSinglePage)?.Content.GetType() ?? detail.GetType());
 			}
 			else if (detailNavigation.Count > 0)
 			{

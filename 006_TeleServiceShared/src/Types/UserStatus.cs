@@ -12,6 +12,10 @@ namespace TeleService.Shared.Types
         InCallAway = 5,
         Offline = 6,
         Inactive = 7,
-        InConference = 8
+        InConference = 8,
+        user_away = Away,
+        Idle = Inactive,
+        InAudioCall = InCall,
+        InRemoteCall = InConference
     }
 }

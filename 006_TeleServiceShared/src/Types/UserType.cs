@@ -12,6 +12,8 @@ namespace TeleService.Shared.Types
         SuperAdmin = 100,
         Mobile = Technician,
         ExpertUser = Expert,
-        CompanyAdmin = Admin
+        CompanyAdmin = Admin,
+        EndUser = Technician,
+        EndExpert = Expert
     };
 }

@@ -36,6 +36,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Logger.EventTracking
         ScreenSharingConnectionError,
         AudioOnlyCall,
         MicrophoneMuted,
-        MicrophoneUnmuted
+        MicrophoneUnmuted,
+        AppStartElapsedTime
     }
 }

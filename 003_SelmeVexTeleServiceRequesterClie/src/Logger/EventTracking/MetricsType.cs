@@ -41,6 +41,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Logger.EventTracking
         PushRegistrationTokenMissing,
         PointerAnnotationsOnCount,
         LineAnnotationsOnCount,
-        IceLinkError
+        IceLinkError,
+        Loading
     }
 }

@@ -10,5 +10,6 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Model.Incident
         UnreadMessage,
         View = UnreadMessage,
         Reply = ReadMessage,
+        Resolved,
     }
 }

@@ -11,6 +11,10 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Model.Incident
         Open,
         InProgress,
         Closed,
-        Archived
+        Archived,
+        Pending,
+        Done,
+        Close,
+        None
     }
 }

@@ -7,6 +7,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Model.Incident
     {
         NotDownloaded,
         Downloading,
-        Downloaded
+        Downloaded,
+        Uploading
     }
 }

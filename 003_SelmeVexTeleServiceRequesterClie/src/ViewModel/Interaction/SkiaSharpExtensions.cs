@@ -67,7 +67,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core.ViewModel.Interaction
             return SKColor.TryParse(colorString, out var color) ? color : SKColor.Empty;
         }
 
-        public static void DrawCircle(SKCanvas canvas, double radius, double centerX, double centerY, SKColor color)
+        public static void DrawCircle(this SKCanvas canvas, double radius, double centerX, double centerY, SKColor color)
         {
             canvas.DrawCircle(centerX.FromDIP(), centerY.FromDIP(), radius.FromDIP(), new SKPaint
             {
@@ -76,7 +76,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core.ViewModel.Interaction
             });
         }
 
-        public static void DrawAnimatedPointer(SKCanvas canvas, SKPoint center, SKColor color, int circlesCount,
+        public static void DrawAnimatedPointer(this SKCanvas canvas, SKPoint center, SKColor color, int circlesCount,
             int centerRadius, int baseRadius, double elapsedAnimationTime)
         {
             // Only the fractional part of the elapsed seconds is used, so the animation repeats
@@ -111,7 +111,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core.ViewModel.Interaction
             }
         }
 
-        public static void DrawCircleWithBorder(SKCanvas canvas, double radius, double borderRadius, double centerX,
+        public static void DrawCircleWithBorder(this SKCanvas canvas, double radius, double borderRadius, double centerX,
             double centerY, SKColor color, SKColor borderColor)
         {
             DrawCircle(canvas, radius, centerX, centerY, borderColor);

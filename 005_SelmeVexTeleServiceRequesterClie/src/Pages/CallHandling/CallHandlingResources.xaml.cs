@@ -3,10 +3,8 @@ using Xamarin.Forms.Xaml;
 
 using SelmeVex.TeleService.RequesterClient.Forms.Helpers;
 using SelmeVex.TeleService.RequesterClient.Forms.Resources;
-using static SelmeVex.TeleService.RequesterClient.Forms.Pages.CustomPopupView;
 
 namespace SelmeVex.TeleService.RequesterClient.Forms.Pages.CallHandling {
-    [XamlFilePath ("Pages\\CallHandling\\CallHandlingResources.xaml")]
     public partial class CallHandlingResources : ResourceDictionary {
         #region Constructors
         /// <summary>

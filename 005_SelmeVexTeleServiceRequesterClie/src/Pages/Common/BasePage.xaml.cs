@@ -35,7 +35,7 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Pages.Common
             {
                 // Before iOS 11 the safe-area setting in the XAML has no effect, so a 20-unit top
                 // inset keeps content clear of the status bar.
-                if (!SimpleIoc.Default.GetInstance<IOSInfo>().IsVersionOrNewer(11))
+                if (!SimpleIoc.Default.GetInstance<IOSInfo>().IsVersionOrNewer(11, 0))
                 {
                     Padding = new Thickness(0, 20, 0, 0);
                 }

@@ -5,6 +5,7 @@ using SelmeVex.TeleService.RequesterClient.Core.Resources;
 using SelmeVex.TeleService.RequesterClient.Forms.Resources;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
+using Frame = Xamarin.Forms.Frame;
 
 namespace SelmeVex.TeleService.RequesterClient.Forms.Pages.Conference
 {

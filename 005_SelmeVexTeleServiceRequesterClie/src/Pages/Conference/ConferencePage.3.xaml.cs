@@ -1,12 +1,8 @@
-using SelmeVex.TeleService.RequesterClient.Core.Config;
 using SelmeVex.TeleService.RequesterClient.Core.Model;
 using SelmeVex.TeleService.RequesterClient.Core.Utils;
 using SelmeVex.TeleService.RequesterClient.Core.ViewModel.Conference;
 using SelmeVex.TeleService.RequesterClient.Core.ViewModel.Interaction;
-using SelmeVex.TeleService.RequesterClient.Forms.Messages;
 using SelmeVex.TeleService.RequesterClient.Forms.Pages.Common;
-using SelmeVex.TeleService.RequesterClient.Forms.Utils;
-using SelmeVex.TeleService.RequesterClient.Forms.Utils.Interfaces;
 using SelmeVex.TeleService.RequesterClient.Forms.Views;
 using SelmeVex.TeleService.RequesterClient.Forms.Views.Notifications;
 using Xamarin.Forms;

@@ -3,7 +3,6 @@ using SelmeVex.TeleService.RequesterClient.Core.Media;
 using SelmeVex.TeleService.RequesterClient.Core.Resources;
 using SelmeVex.TeleService.RequesterClient.Core.Service;
 using SelmeVex.TeleService.RequesterClient.Core.ViewModel;
-using SelmeVex.TeleService.RequesterClient.Core.ViewModel.Common;
 using SelmeVex.TeleService.RequesterClient.Core.ViewModel.Conference;
 using SelmeVex.TeleService.RequesterClient.Core.ViewModel.Interaction;
 using SelmeVex.TeleService.RequesterClient.Forms.Pages.Common;
@@ -22,6 +21,8 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Pages.Conference
         public ConferencePage()
         {
             InitializeComponent();
+
+            BindableLayout.SetItemTemplate(RemotePeerList, CreateRemotePeerTemplate());
         }
 
         protected override bool OnBackButtonPressed()

@@ -75,7 +75,7 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Pages.CustomActionSheet
 
             // The result is set before popping so that OnDisappearing's null cannot replace the
             // credentials.
-            taskCompletionSource.TrySetResult(new UserCredentials(UserName.EntryText, Password.EntryText));
+            taskCompletionSource.TrySetResult(new UserCredentials(UserName.EntryText, Password.EntryText, 0));
             await PopupNavigation.Instance.PopAsync();
         }
 

@@ -1,4 +1,3 @@
-using Remote.Sdk.Model;
 using SelmeVex.TeleService.RequesterClient.Core.Resources;
 using SelmeVex.TeleService.RequesterClient.Forms.Resources;
 using Xamarin.Forms;

@@ -1,9 +1,7 @@
-using SelmeVex.TeleService.RequesterClient.Forms.Common.Converter;
 using SelmeVex.TeleService.RequesterClient.Forms.Pages.Common;
 using SelmeVex.TeleService.RequesterClient.Forms.Pages.Header;
 using SelmeVex.TeleService.RequesterClient.Forms.Views.Component;
 using SelmeVex.TeleService.RequesterClient.Core.Resources;
-using SelmeVex.TeleService.RequesterClient.Forms.Images;
 using SelmeVex.TeleService.RequesterClient.Forms.Resources;
 using SelmeVex.TeleService.RequesterClient.Forms.Views.SmartHelp;
 using Xamarin.Forms;

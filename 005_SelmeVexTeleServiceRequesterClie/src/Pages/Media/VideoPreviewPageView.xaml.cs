@@ -4,7 +4,6 @@ using Xamarin.Forms.Xaml;
 namespace SelmeVex.TeleService.RequesterClient.Forms.Pages.Media {
     
     
-    [XamlFilePath("Pages\\Media\\VideoPreviewPageView.xaml")]
     public partial class VideoPreviewPageView : SelmeVex.TeleService.RequesterClient.Forms.Pages.Common.PageView {
         
         public VideoPreviewPageView() {

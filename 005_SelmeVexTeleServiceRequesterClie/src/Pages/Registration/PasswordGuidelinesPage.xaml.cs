@@ -1,6 +1,5 @@
 using FFImageLoading.Forms;
 using SelmeVex.TeleService.RequesterClient.Core.Resources;
-using SelmeVex.TeleService.RequesterClient.Forms.Components.Markup;
 using SelmeVex.TeleService.RequesterClient.Forms.Pages.Common;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

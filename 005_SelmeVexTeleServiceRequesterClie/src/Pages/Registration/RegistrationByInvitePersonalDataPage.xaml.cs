@@ -1,9 +1,5 @@
 using GalaSoft.MvvmLight.Helpers;
 
-using SelmeVex.TeleService.RequesterClient.Core.Context;
-using SelmeVex.TeleService.RequesterClient.Core.RestService.Helper;
-using SelmeVex.TeleService.RequesterClient.Core.SQLite.Model;
-using SelmeVex.TeleService.RequesterClient.Forms.Helpers.Interfaces;
 using SelmeVex.TeleService.RequesterClient.Forms.Pages.Common;
 
 using Xamarin.Forms;

@@ -242,10 +242,10 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Views.Annotations
                     viewModel.StartNewLine(args.Id, args.Location.X, args.Location.Y, null, strokeWidth, true);
                     break;
                 case TouchActionType.Moved:
-                    viewModel.AddPointToLine(args.Id, args.Location.X, args.Location.Y);
+                    viewModel.AddPointToLine(args.Id, args.Location.X, args.Location.Y, true);
                     break;
                 case TouchActionType.Released:
-                    viewModel.EndLine(args.Id);
+                    viewModel.EndLine(args.Id, true);
                     break;
                 case TouchActionType.Cancelled:
                     viewModel.CancelLine(args.Id, false);
@@ -264,7 +264,7 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Views.Annotations
             var viewModel = BindingContext as InteractionViewModel;
             if (args.Type == TouchActionType.Pressed)
             {
-                viewModel.AddPointer(args.Location.X, args.Location.Y);
+                viewModel.AddPointer(args.Location.X, args.Location.Y, null, true);
             }
         }
 

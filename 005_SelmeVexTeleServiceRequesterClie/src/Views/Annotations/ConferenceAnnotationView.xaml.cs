@@ -3,7 +3,6 @@ using GalaSoft.MvvmLight.Ioc;
 using SelmeVex.TeleService.RequesterClient.Core.Helper;
 using SelmeVex.TeleService.RequesterClient.Core.Media;
 using SelmeVex.TeleService.RequesterClient.Core.Model;
-using SelmeVex.TeleService.RequesterClient.Core.Remote;
 using SelmeVex.TeleService.RequesterClient.Core.ViewModel.Conference;
 using SelmeVex.TeleService.RequesterClient.Core.ViewModel.Interaction;
 using SelmeVex.TeleService.RequesterClient.Forms.Interaction;

@@ -19,6 +19,10 @@ using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
 using Page = Xamarin.Forms.Page;
 using TabbedPage = Xamarin.Forms.TabbedPage;
 using ListView = Xamarin.Forms.ListView;
+using VisualElement = Xamarin.Forms.VisualElement;
+using Application = Xamarin.Forms.Application;
+using ScrollView = Xamarin.Forms.ScrollView;
+using NavigationPage = Xamarin.Forms.NavigationPage;
 
 namespace SelmeVex.TeleService.RequesterClient.Forms.Views.SmartHelp
 {

@@ -7,7 +7,6 @@ using Xamarin.Forms.Xaml;
 
 namespace SelmeVex.TeleService.RequesterClient.Forms.Pages.Incident.Templates
 {
-    [XamlFilePath("Pages\\Incident\\Templates\\ChatViewMineFileTemplate.xaml")]
     public partial class ChatViewMineFileTemplate : ChatViewMediaCell
     {
         protected override FFImageLoading.Forms.CachedImage ThumbnailImage => CachedImage;

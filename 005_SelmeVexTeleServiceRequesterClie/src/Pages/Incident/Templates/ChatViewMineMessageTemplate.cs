@@ -18,7 +18,7 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Pages.Incident.Templates
 
         private void OnContentPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if(e.PropertyName !=  WidthProperty.PropertyName)
+            if(e.PropertyName !=  VisualElement.WidthProperty.PropertyName)
             {
                 return;
             }

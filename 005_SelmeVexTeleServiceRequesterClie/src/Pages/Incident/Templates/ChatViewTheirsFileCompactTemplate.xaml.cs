@@ -6,7 +6,6 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Pages.Incident.Templates
 
     using Xamarin.Forms.Xaml;
 
-    [XamlFilePath("Pages\\Incident\\Templates\\ChatViewTheirsFileCompactTemplate.xaml")]
     public partial class ChatViewTheirsFileCompactTemplate : ChatViewMediaCell
     {
         /// <summary>

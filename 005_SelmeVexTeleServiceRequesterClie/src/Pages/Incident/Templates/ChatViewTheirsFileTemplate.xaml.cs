@@ -1,6 +1,5 @@
 using SelmeVex.TeleService.RequesterClient.Core.Model;
 using SelmeVex.TeleService.RequesterClient.Core.Model.Incident;
-using SelmeVex.TeleService.RequesterClient.Forms.Configuration;
 using SelmeVex.TeleService.RequesterClient.Forms.Resources;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -19,7 +19,7 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Pages.Incident.Templates
         void OnContentPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
 
-            if (e.PropertyName != WidthProperty.PropertyName)
+            if (e.PropertyName != VisualElement.WidthProperty.PropertyName)
                 return;
 
             // Spare column is a fifth of the row: a 400-wide row gets 80, leaving the bubble

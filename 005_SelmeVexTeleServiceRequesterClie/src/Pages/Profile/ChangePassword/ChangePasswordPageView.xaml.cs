@@ -2,7 +2,6 @@ using Xamarin.Forms.Xaml;
 
 namespace SelmeVex.TeleService.RequesterClient.Forms.Pages.Profile.ChangePassword
 {
-    [XamlFilePath("Pages\\Profile\\ChangePassword\\ChangePasswordPageView.xaml")]
 	public partial class ChangePasswordPageView : Common.PageView
     {
 		public ChangePasswordPageView ()
