@@ -8,6 +8,7 @@ using Android.Webkit;
 using Java.IO;
 using Plugin.CurrentActivity;
 using SelmeVex.TeleService.RequesterClient.Core.FileAccess;
+using SelmeVex.TeleService.RequesterClient.Core.Logger;
 using SelmeVex.TeleService.RequesterClient.Core.Resources;
 using ActivityFlags = Android.Content.ActivityFlags;
 using Application = Android.App.Application;

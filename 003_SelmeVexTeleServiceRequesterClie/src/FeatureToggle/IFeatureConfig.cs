@@ -31,7 +31,8 @@ namespace SelmeVex.TeleService.RequesterClient.Core.FeatureToggle
         UseAec,
         ArAnnotations,
         LightPreLoginPages,
-        TrustCustomCertificates
+        TrustCustomCertificates,
+        AndroidLogging = LoggingEnabled
     }
 
     /// <summary>

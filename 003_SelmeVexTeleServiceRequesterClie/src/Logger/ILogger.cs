@@ -13,7 +13,9 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Logger
         Debug,
         Info,
         Warning,
-        Error
+        Error,
+        Trace = Verbose,
+        Warn = Warning
     }
 
     public interface ILogger

@@ -8,7 +8,6 @@ using SelmeVex.TeleService.RequesterClient.Core.Logger;
 using SelmeVex.TeleService.RequesterClient.Core.Certificates;
 using SelmeVex.TeleService.RequesterClient.Core.Security;
 using SelmeVex.TeleService.RequesterClient.Core.Service;
-using SelmeVex.TeleService.RequesterClient.Models;
 
 namespace RequesterClient.IceLink
 {

@@ -8,7 +8,6 @@ using SelmeVex.TeleService.RequesterClient.Core.CallHandling;
 using SelmeVex.TeleService.RequesterClient.Core.Conference;
 using SelmeVex.TeleService.RequesterClient.Core.Logger;
 using SelmeVex.TeleService.RequesterClient.Core.Manager;
-using SelmeVex.TeleService.RequesterClient.Core.Models;
 
 namespace RequesterClient.IceLink.Signalling
 {

@@ -2,7 +2,6 @@ using Android.Content;
 using Android.Widget;
 using FM.IceLink.Android;
 using Google.AR.Sceneform;
-using RequesterClient.Droid.Helpers;
 
 namespace SelmeVex.TeleService.RequesterClient.Droid.Ar
 {

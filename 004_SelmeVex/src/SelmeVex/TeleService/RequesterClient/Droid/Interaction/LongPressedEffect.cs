@@ -7,7 +7,7 @@ using Xamarin.Forms.Platform.Android;
 using View = Android.Views.View;
 
 [assembly: Xamarin.Forms.ResolutionGroupName("TeleService.RequesterClient")]
-[assembly: Xamarin.Forms.ExportEffect(typeof(LongPressedEffect), nameof(LongPressedEffect))]
+[assembly: Xamarin.Forms.ExportEffect(typeof(SelmeVex.TeleService.RequesterClient.Droid.Interaction.LongPressedEffect), nameof(SelmeVex.TeleService.RequesterClient.Droid.Interaction.LongPressedEffect))]
 namespace SelmeVex.TeleService.RequesterClient.Droid.Interaction
 {
     /// <summary>
@@ -51,7 +51,7 @@ namespace SelmeVex.TeleService.RequesterClient.Droid.Interaction
             attached = false;
         }
 
-        private void Control_LongClick(object sender, View.LongClickEventArgs e)
+        private void Control_LongClick(object sender, Android.Views.View.LongClickEventArgs e)
         {
             // A missing command is ignored. Both commands receive the same command parameter.
             var command = Forms.Interaction.LongPressedEffect.GetLongPressCommand(Element);

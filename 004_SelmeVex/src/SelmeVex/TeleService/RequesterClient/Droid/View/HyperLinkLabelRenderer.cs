@@ -5,7 +5,6 @@ using Android.Text.Method;
 using Java.Lang;
 using Markdig;
 using Xamarin.Forms.Platform.Android;
-using XFLabel = SelmeVex.TeleService.RequesterClient.Forms.Views.Label;
 using SelmeVex.TeleService.RequesterClient.Core.Utils;
 
 namespace SelmeVex.TeleService.RequesterClient.Droid.View
