@@ -54,7 +54,9 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Common
 
         // The ar state of a remote user has changed.
 
-        ArStateChanged
+        ArStateChanged,
+
+        ArPointData = ArPointers
 
     }
 

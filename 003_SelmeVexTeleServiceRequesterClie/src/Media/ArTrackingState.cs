@@ -11,6 +11,10 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Media
         ReInitializing,
         Complete,
         PoorConditions,
-        Unknown
+        Unknown,
+        Scanning = Initializing,
+        Ready = Tracking,
+        Occluded = ReInitializing,
+        NotTracking = Stopped
     }
 }

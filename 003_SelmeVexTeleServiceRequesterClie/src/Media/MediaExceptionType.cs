@@ -8,6 +8,9 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Media
         Other,
         MicrophonePermission,
         CameraPermission,
-        Undefined
+        Undefined,
+        None = Other,
+        Initialization = MicrophonePermission,
+        CameraInitialization = CameraPermission
     }
 }

@@ -29,6 +29,9 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Notifications
         BackendConnectionLost,
         ServerLogout,
         NotificationOpenSettings,
+        IncomingCallInBackground,
+        JoinedConferenceInBackground,
+        RejectIncident,
     }
 
     public enum NotificationAlertType

@@ -85,6 +85,20 @@ namespace TeleService.Shared.Notifications
         CallViewPermission = 214,
         AssignCallViewPermission = 215,
         PointData = 220,
-        IncidentMessageDeleted = 302
+        IncidentMessageDeleted = 302,
+
+        // The names the Android head uses for its system notifications.
+        CallInvitation = InviteToCall,
+        IncomingGroupCall = InviteToCall,
+        MissedCallInvitations = MissedCall,
+        CallCanceled = StopCall,
+        CallClosed = CallAlreadyHandled,
+        ChatClosed = CloseIncident,
+        ChatMessage = NewMessage,
+        ChatFileMessage = NewFile,
+        IncidentCreated = CreateIncident,
+        IncidentUpdated = AcceptIncident,
+        IncidentReopened = ReOpenIncident,
+        IncidentClosed = CloseIncident
     }
 }

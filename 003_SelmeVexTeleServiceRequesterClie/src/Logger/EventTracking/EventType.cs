@@ -37,6 +37,8 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Logger.EventTracking
         AudioOnlyCall,
         MicrophoneMuted,
         MicrophoneUnmuted,
-        AppStartElapsedTime
+        AppStartElapsedTime,
+        ApiError,
+        StartControllerOrInput
     }
 }

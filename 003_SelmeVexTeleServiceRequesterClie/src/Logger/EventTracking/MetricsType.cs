@@ -42,6 +42,8 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Logger.EventTracking
         PointerAnnotationsOnCount,
         LineAnnotationsOnCount,
         IceLinkError,
-        Loading
+        Loading,
+        MissedCall,
+        VideoError
     }
 }

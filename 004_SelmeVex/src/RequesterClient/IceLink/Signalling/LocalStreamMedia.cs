@@ -15,7 +15,6 @@ using SelmeVex.TeleService.RequesterClient.Core.Logger.EventTracking;
 using SelmeVex.TeleService.RequesterClient.Core.Media;
 using SelmeVex.TeleService.RequesterClient.Core.Resources;
 using SelmeVex.TeleService.RequesterClient.Core.Service;
-using SelmeVex.TeleService.RequesterClient.Core.Session;
 using SelmeVex.TeleService.RequesterClient.IceLink;
 using Xamarin.Forms;
 using MediaDevice = SelmeVex.TeleService.RequesterClient.Core.Media.MediaDevice;
@@ -24,6 +23,7 @@ using Camera = Android.Hardware.Camera;
 using Size = SelmeVex.TeleService.RequesterClient.Core.Common.Size;
 using VideoConfig = SelmeVex.TeleService.RequesterClient.Core.Common.VideoConfig;
 using GalaSoft.MvvmLight.Ioc;
+using AecContext = SelmeVex.TeleService.RequesterClient.IceLink.AecContext;
 
 #endregion
 

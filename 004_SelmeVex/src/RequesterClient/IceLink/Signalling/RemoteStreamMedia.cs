@@ -3,11 +3,12 @@ using Android.Content;
 using SelmeVex.TeleService.RequesterClient.Core.Common;
 using SelmeVex.TeleService.RequesterClient.Core.Media;
 using SelmeVex.TeleService.RequesterClient.IceLink;
-using SelmeVex.TeleService.RequesterClient.IceLink.Signalling;
 using System.Threading;
 using System.Threading.Tasks;
 using FM.IceLink;
 using Size = SelmeVex.TeleService.RequesterClient.Core.Common.Size;
+using AecContext = SelmeVex.TeleService.RequesterClient.IceLink.AecContext;
+using Timer = System.Threading.Timer;
 
 namespace RequesterClient.IceLink.Signalling
 {

@@ -147,9 +147,9 @@ namespace SelmeVex.TeleService.RequesterClient.Droid.Services
                 var navigationService = SimpleIoc.Default.GetInstance<INavigationServiceAsync>();
                 // Navigation happens only when the accept left a call active, and is skipped when
                 // the collaboration page is already showing.
-                if(callManager.IsCallActive && navigationService.CurrentPage != NavigationTarget.Collaboration)
+                if(callManager.IsCallActive && navigationService.CurrentPage != NavigationTarget.ConferencePage)
                 {
-                    await navigationService.NavigateTo(NavigationTarget.Collaboration, null);
+                    await navigationService.NavigateTo(NavigationTarget.ConferencePage, null);
                 }
             }
             catch (Exception ex)
