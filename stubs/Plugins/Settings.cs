@@ -47,7 +47,7 @@ namespace Plugin.Settings
         /// Folder of the settings file; the Android device stand-in sets the app's data folder.
         /// Read when an instance is created.
         /// </summary>
-        public static string Folder { get; set; } = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        public static string Folder { get; set; } = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
 
         private readonly string path;
 

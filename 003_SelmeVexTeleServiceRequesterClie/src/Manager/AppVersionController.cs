@@ -40,13 +40,19 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Manager
                 return false;
             }
 
-            var isUpdateRequired = currentVersion < minimumVersion;
+            // Missing parts count as 0, so "1.0" equals "1.0.0".
+            var isUpdateRequired = Normalize(currentVersion) < Normalize(minimumVersion);
             if (isUpdateRequired)
             {
                 logger.Info($"App version '{appVersion}' is below the minimum app version '{minimumAppVersion}'");
             }
 
             return isUpdateRequired;
+        }
+
+        private static Version Normalize(Version version)
+        {
+            return new Version(version.Major, version.Minor, Math.Max(version.Build, 0), Math.Max(version.Revision, 0));
         }
 
         public Task HandleAppUpdateRequired()

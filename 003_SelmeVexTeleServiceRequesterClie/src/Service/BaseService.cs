@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Net.Http;
 using System.Runtime.CompilerServices;
+using System.Runtime.ExceptionServices;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.SignalR.Client;
 using Plugin.Connectivity.Abstractions;
@@ -122,6 +123,14 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Service
             {
                 ExceptionEventHandler?.Invoke(this, noInternet);
 
+                throw;
+            }
+            catch (ApiRequestException requestException) when (requestException.InnerException is HttpRequestException transportError)
+            {
+                // Refit wraps transport failures; they are broadcast and thrown as the
+                // HttpRequestException itself, which the callers handle.
+                ExceptionEventHandler?.Invoke(this, transportError);
+                ExceptionDispatchInfo.Capture(transportError).Throw();
                 throw;
             }
             catch (Exception ex)
