@@ -1,0 +1,224 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace RequesterClient.Tests.Jobs
+{
+    /// <summary>
+    /// The server stand-in on localhost:5000/5001 with a fresh copy of the seed, as the README starts it.
+    /// </summary>
+    public sealed class ServerFixture : IDisposable
+    {
+        private readonly Process process;
+
+        public ServerFixture()
+        {
+            var folder = Paths.NewFolder("server");
+            Run("sh", $"{Paths.Repo}/stubs/Server/make-cert.sh {folder}");
+            process = Paths.Start(Paths.Output("Server", "TeleService.Server.dll"),
+                $"--seed {Paths.Repo}/stubs/Server/seed.json --cert {folder}/localhost.pfx --data {folder}/data.json", Path.Combine(Paths.Repo, "stubs", "Server"));
+            process.OutputDataReceived += (s, e) => { };
+            process.ErrorDataReceived += (s, e) => { };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            var deadline = DateTime.UtcNow.AddSeconds(60);
+            while (!Listening(5000) || !Listening(5001))
+            {
+                Assert.False(process.HasExited || DateTime.UtcNow > deadline, "the server stand-in did not start");
+                Thread.Sleep(250);
+            }
+        }
+
+        public void Dispose()
+        {
+            process.Kill(true);
+            process.WaitForExit();
+        }
+
+        private static bool Listening(int port)
+        {
+            try
+            {
+                using var client = new TcpClient("127.0.0.1", port);
+                return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+
+        private static void Run(string file, string arguments)
+        {
+            using var process = Process.Start(new ProcessStartInfo(file, arguments) { RedirectStandardOutput = true });
+            process.WaitForExit();
+            Assert.Equal(0, process.ExitCode);
+        }
+    }
+
+    [CollectionDefinition("device")]
+    public class DeviceCollection
+    {
+    }
+
+    /// <summary>
+    /// The app on the device stand-in, driven through its typed commands as a user would.
+    /// </summary>
+    public sealed class Device : IDisposable
+    {
+        private readonly Process process;
+        private readonly BlockingCollection<string> lines = new BlockingCollection<string>();
+
+        public Device(string dataFolder = null, string idiom = "phone")
+        {
+            DataFolder = dataFolder ?? Paths.NewFolder("device");
+            process = Paths.Start(Paths.Output("Device", "device.dll"), $"--idiom {idiom} --data {DataFolder}", Paths.Repo);
+            process.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Add(e.Data); };
+            process.BeginOutputReadLine();
+            process.ErrorDataReceived += (s, e) => { if (e.Data != null) Log.Append(e.Data).Append('\n'); };
+            process.BeginErrorReadLine();
+        }
+
+        public string DataFolder { get; }
+
+        public StringBuilder Log { get; } = new StringBuilder();
+
+        /// <summary>Runs one command and returns the screen printed after it.</summary>
+        public string Do(string command)
+        {
+            process.StandardInput.WriteLine(command);
+            var echo = "> " + command;
+            var screen = new StringBuilder();
+            var seenEcho = false;
+            while (lines.TryTake(out var line, TimeSpan.FromSeconds(60)))
+            {
+                if (!seenEcho)
+                {
+                    seenEcho = line == echo;
+                    continue;
+                }
+
+                screen.AppendLine(line);
+                if (line == "== end ==")
+                {
+                    return screen.ToString();
+                }
+            }
+
+            throw new TimeoutException($"no screen after '{command}'");
+        }
+
+        /// <summary>Waits up to the given seconds until the screen holds the text.</summary>
+        public string WaitFor(string text, int seconds = 20)
+        {
+            var screen = Do("show");
+            for (var i = 0; i < seconds && !screen.Contains(text); i++)
+            {
+                screen = Do("wait 1");
+            }
+
+            Assert.Contains(text, screen);
+            return screen;
+        }
+
+        /// <summary>The number of the first element whose line holds the text.</summary>
+        public static string Number(string screen, string text)
+        {
+            var line = screen.Split('\n').First(l => l.Contains(text));
+            return line.Substring(line.IndexOf('[') + 1, line.IndexOf(']') - line.IndexOf('[') - 1);
+        }
+
+        public string Tap(string screen, string text) => Do("tap " + Number(screen, text));
+
+        public string Type(string screen, string text, string value) => Do($"type {Number(screen, text)} {value}");
+
+        /// <summary>Trusts the server's certificate when the app asks, then waits for Login.</summary>
+        public string StartToLogin()
+        {
+            var screen = WaitFor("==", 30);
+            for (var i = 0; i < 30 && !screen.Contains("LoginPage"); i++)
+            {
+                screen = screen.Contains("Untrusted certificate") ? Tap(screen, "\"Trust\"") : Do("wait 1");
+            }
+
+            Assert.Contains("LoginPage", screen);
+            return screen;
+        }
+
+        public string LogIn(string screen, string email, string password)
+        {
+            screen = Type(screen, "#loginScreen_email_entry", email);
+            screen = Type(screen, "#loginScreen_password_entry", password);
+            return Tap(screen, "#loginScreen_logIn_button");
+        }
+
+        public void Dispose()
+        {
+            if (!process.HasExited)
+            {
+                process.StandardInput.WriteLine("quit");
+                if (!process.WaitForExit(10000))
+                {
+                    process.Kill(true);
+                }
+            }
+        }
+    }
+
+    internal static class Paths
+    {
+        public static readonly string Repo = FindRepo();
+
+        public static string NewFolder(string name)
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "requester-tests", name + "-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        /// <summary>Where the solution build put a project's output (BUILD_SLOT moves it, see Directory.Build.props).</summary>
+        public static string Output(string project, string file)
+        {
+            var slot = Environment.GetEnvironmentVariable("BUILD_SLOT");
+            var folder = string.IsNullOrEmpty(slot)
+                ? Path.Combine(Repo, project == "Server" ? "stubs/Server" : "stubs/Android/Device", "bin")
+                : Path.Combine("/tmp/build-slots", slot, project, "bin");
+            return Path.Combine(folder, "Debug", "net10.0", file);
+        }
+
+        public static Process Start(string dll, string arguments, string workingDirectory)
+        {
+            var info = new ProcessStartInfo("dotnet", $"{dll} {arguments}")
+            {
+                WorkingDirectory = workingDirectory,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false
+            };
+            return Process.Start(info);
+        }
+
+        private static string FindRepo()
+        {
+            foreach (var start in new[] { AppContext.BaseDirectory, Directory.GetCurrentDirectory() })
+            {
+                for (var folder = start; folder != null; folder = Path.GetDirectoryName(folder))
+                {
+                    if (File.Exists(Path.Combine(folder, "RequesterClient.sln")))
+                    {
+                        return folder;
+                    }
+                }
+            }
+
+            throw new DirectoryNotFoundException("RequesterClient.sln");
+        }
+    }
+}
