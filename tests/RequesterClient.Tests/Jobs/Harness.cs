@@ -138,16 +138,19 @@ namespace RequesterClient.Tests.Jobs
 
         public string Type(string screen, string text, string value) => Do($"type {Number(screen, text)} {value}");
 
-        /// <summary>Trusts the server's certificate when the app asks, then waits for Login.</summary>
+        /// <summary>
+        /// Trusts the server's certificate when the app asks, then waits for Login with the realms
+        /// loaded from the server (its register link shows).
+        /// </summary>
         public string StartToLogin()
         {
             var screen = WaitFor("==", 30);
-            for (var i = 0; i < 30 && !screen.Contains("LoginPage"); i++)
+            for (var i = 0; i < 30 && !(screen.Contains("#loginScreen_createAnAccount_button") && !screen.Contains("dialog:")); i++)
             {
                 screen = screen.Contains("Untrusted certificate") ? Tap(screen, "\"Trust\"") : Do("wait 1");
             }
 
-            Assert.Contains("LoginPage", screen);
+            Assert.Contains("#loginScreen_createAnAccount_button", screen);
             return screen;
         }
 
