@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -208,20 +209,10 @@ namespace RequesterClient.Tests.Jobs
             return Process.Start(info);
         }
 
-        private static string FindRepo()
+        /// <summary>The repository is where this file was compiled from.</summary>
+        private static string FindRepo([CallerFilePath] string harnessFile = null)
         {
-            foreach (var start in new[] { AppContext.BaseDirectory, Directory.GetCurrentDirectory() })
-            {
-                for (var folder = start; folder != null; folder = Path.GetDirectoryName(folder))
-                {
-                    if (File.Exists(Path.Combine(folder, "RequesterClient.sln")))
-                    {
-                        return folder;
-                    }
-                }
-            }
-
-            throw new DirectoryNotFoundException("RequesterClient.sln");
+            return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(harnessFile), "..", "..", ".."));
         }
     }
 }
