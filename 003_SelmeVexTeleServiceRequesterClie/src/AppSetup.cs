@@ -93,7 +93,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core
         }
 
         public async Task<Enums.AppInitializationResult> BackgroundInitializeAndConnect(
-            bool shouldWaitForConnect = true, bool checkForNewVersion = true)
+            bool shouldWaitForConnect = true)
         {
             if (this.backgroundTaskCompletionSource != null)
             {
@@ -108,10 +108,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core
 
             await SimpleIoc.Default.GetInstance<ICertificatePinManager>().InitializeCertificatePinning();
 
-            if (checkForNewVersion)
-            {
-                await this.CheckIfAppUpdateIsRequired();
-            }
+            await this.CheckIfAppUpdateIsRequired();
 
             var accountManager = SimpleIoc.Default.GetInstance<IAccountManager>();
 
@@ -347,6 +344,11 @@ namespace SelmeVex.TeleService.RequesterClient.Core
             SimpleIoc.Default.Register<ICertificatePinManager, CertificatePinManager>(true);
             SimpleIoc.Default.Register<IImageManager, ImageManager>(true);
             SimpleIoc.Default.Register<IDiagnosticsHelper, DiagnosticsHelper>();
+
+            // The pairing managers subscribe to their channels when the hub connects, so they are
+            // made before any connection (this also makes the pairing manager of a stored pairing
+            // ping at once).
+            SimpleIoc.Default.GetInstance<IPairedDeviceCallManager>();
         }
 
         private bool CheckEulaAccepted(string userId)

@@ -93,7 +93,7 @@ namespace SelmeVex.TeleService.RequesterClient.Forms
         {
             try
             {
-                AppInitializationResult appInitializationResult = await appSetup.BackgroundInitializeAndConnect(checkForNewVersion: false);
+                AppInitializationResult appInitializationResult = await appSetup.BackgroundInitializeAndConnect();
 
                 switch (appInitializationResult)
                 {

@@ -1,4 +1,5 @@
 using System.Collections;
+using SelmeVex.TeleService.RequesterClient.Core.Model.Contacts;
 using SelmeVex.TeleService.RequesterClient.Core.Model.Incident;
 using SelmeVex.TeleService.RequesterClient.Forms.Pages.Incident.Templates;
 using SelmeVex.TeleService.RequesterClient.Forms.Pages.MainPage;
@@ -10,7 +11,8 @@ namespace SelmeVex.TeleService.RequesterClient.Forms
     /// <summary>
     /// Picks the cell for the shared list views: chat rows (date header, status line, own and
     /// other messages and files, compact when the previous row has the same author), incident
-    /// rows and group headers. The templates are created once and reused.
+    /// rows, contact rows, incident participant rows and group headers. The templates are created
+    /// once and reused.
     /// </summary>
     public class ListViewDataTemplateSelector : DataTemplateSelector
     {
@@ -25,6 +27,8 @@ namespace SelmeVex.TeleService.RequesterClient.Forms
         private readonly DataTemplate theirsFileTemplate = new DataTemplate(typeof(ChatViewTheirsFileTemplate));
         private readonly DataTemplate theirsFileCompactTemplate = new DataTemplate(typeof(ChatViewTheirsFileCompactTemplate));
         private readonly DataTemplate incidentTemplate = new DataTemplate(typeof(IncidentListviewItemTemplate));
+        private readonly DataTemplate contactTemplate = new DataTemplate(typeof(ContactListviewItemTemplate));
+        private readonly DataTemplate participantTemplate = new DataTemplate(typeof(IncidentParticipantTemplate));
         private readonly DataTemplate groupHeaderTemplate = new DataTemplate(typeof(DefaultListViewHeaderItemTemplate));
 
         protected override DataTemplate OnSelectTemplate(object item, BindableObject container)
@@ -53,6 +57,10 @@ namespace SelmeVex.TeleService.RequesterClient.Forms
                     return isCompact ? theirsMessageCompactTemplate : theirsMessageTemplate;
                 case IncidentListViewItem _:
                     return incidentTemplate;
+                case ContactListViewItem _:
+                    return contactTemplate;
+                case ProfileModelListViewItem _:
+                    return participantTemplate;
                 default:
                     return groupHeaderTemplate;
             }

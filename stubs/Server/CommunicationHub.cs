@@ -9,6 +9,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.SignalR;
 using Newtonsoft.Json;
 using Remote.Sdk.Models;
+using TeleService.Shared.ApiModel.Call;
 using TeleService.Shared.ApiModel.Ice;
 using TeleService.Shared.Hubs;
 using TeleService.Shared.Hubs.Models;
@@ -30,6 +31,7 @@ namespace TeleService.Server
     public class CallRoom
     {
         public bool Active { get; set; }
+        public Guid Caller { get; set; }
         public Guid Moderator { get; set; }
         public DateTime Started { get; set; }
         public HashSet<Guid> Joined { get; } = new HashSet<Guid>();
@@ -383,7 +385,7 @@ namespace TeleService.Server
                     return Task.FromResult(new StartCallResult { IsCallStarted = false });
                 }
 
-                var call = new CallRoom { Active = true, Moderator = me.UserId, Started = DateTime.UtcNow };
+                var call = new CallRoom { Active = true, Caller = me.UserId, Moderator = me.UserId, Started = DateTime.UtcNow };
                 call.Joined.Add(me.UserId);
                 state.Calls[key] = call;
                 var participants = invited.Take(Math.Max(0, maxPerCall - 1)).ToArray();
@@ -419,7 +421,7 @@ namespace TeleService.Server
         {
             List<string> others;
             Dictionary<string, string> records;
-            var callEnded = false;
+            CallRoom endedCall = null;
             lock (state.Lock)
             {
                 var key = HubState.Key(me.TenantId, channelName);
@@ -434,13 +436,13 @@ namespace TeleService.Server
                 if (members.Count == 0)
                 {
                     state.Channels.Remove(key);
-                    callEnded = state.Calls.Remove(key, out var call) && call.Active;
+                    endedCall = state.Calls.Remove(key, out var call) && call.Active ? call : null;
                 }
             }
 
             await Clients.Clients(others).SendAsync(nameof(IHubClient.OnRemoteClientUnsubscribed), me.Id, channelName, records);
 
-            var endedCallIncident = callEnded ? IncidentOf(me.TenantId, channelName) : null;
+            var endedCallIncident = endedCall != null ? IncidentOf(me.TenantId, channelName) : null;
             if (endedCallIncident != null)
             {
                 UserRecord actor;
@@ -452,7 +454,13 @@ namespace TeleService.Server
                         IncidentId = endedCallIncident.Id,
                         Author = me.UserId,
                         Type = MessageType.CallEnded,
-                        Content = string.Empty,
+                        // The client shows the call's summary (caller, the others who joined, duration).
+                        Content = JsonConvert.SerializeObject(new CallSummary
+                        {
+                            DurationInSeconds = (int)(DateTime.UtcNow - endedCall.Started).TotalSeconds,
+                            Caller = endedCall.Caller,
+                            Participants = endedCall.Joined.Where(id => id != endedCall.Caller).ToArray(),
+                        }),
                         Created = DateTime.UtcNow,
                     });
                     endedCallIncident.LastUpdated = DateTime.UtcNow;

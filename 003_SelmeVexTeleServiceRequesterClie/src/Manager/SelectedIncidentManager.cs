@@ -104,7 +104,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Manager
             // When Set reports no change (an equal but different instance), only the field and a
             // property change are updated. Participants, the subtitle and SelectedIncidentChanged
             // are left alone.
-            if (!Set(ref selectedIncident, incident)) {
+            if (!Set(nameof(SelectedIncident), ref selectedIncident, incident)) {
                 selectedIncident = incident;
                 RaisePropertyChanged(nameof(SelectedIncident));
             }

@@ -127,8 +127,12 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Service
             }
             catch (ApiRequestException requestException) when (requestException.InnerException is HttpRequestException transportError)
             {
-                // Refit wraps transport failures; they are broadcast and thrown as the
-                // HttpRequestException itself, which the callers handle.
+                // Refit wraps transport failures; a proxy's refused https tunnel gets the status
+                // handling, the others are broadcast and thrown as the HttpRequestException
+                // itself, which the callers handle.
+                if (await TryHandleApiException(transportError, retryOnFail))
+                    return await ExecuteSafeAsync(action, false);
+
                 ExceptionEventHandler?.Invoke(this, transportError);
                 ExceptionDispatchInfo.Capture(transportError).Throw();
                 throw;
@@ -221,6 +225,9 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Service
                     // .NETStandard-implementation returns a WebException
                     if (httpRequestException.InnerException is WebException innerException && innerException.Response is HttpWebResponse _)
                         statusCode = ((HttpWebResponse)innerException.Response).StatusCode;
+                    // .NET reports the proxy's 407 to an https tunnel on the exception, without a response
+                    else if (httpRequestException.StatusCode == HttpStatusCode.ProxyAuthenticationRequired)
+                        statusCode = HttpStatusCode.ProxyAuthenticationRequired;
                     break;
                 }
             }

@@ -129,6 +129,12 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Service
 
         public string TenantIdChannelPrefix => httpManager.TenantId?.ToString();
 
+        /// <summary>
+        /// The hub connection's state, as the debug page shows it; without a connection it is
+        /// Disconnected (no connection is built for this).
+        /// </summary>
+        public override string ToString() => (connection?.State ?? HubConnectionState.Disconnected).ToString();
+
         public event EventHandler<ConnectionState> ConnectionChanged;
 
         // every access to the connection object has to be synchronized via this flag

@@ -93,7 +93,11 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Navigation
 
             // Adjust CurrentPage property
             var viewType = GetPageType(rootPage.CurrentPage);
-            CurrentPage = TypeToNavigationTarget(viewType);
+            // Back on the MainPage, its selected tab is the current page, as after NavigateTo and
+            // a tab change.
+            CurrentPage = rootPage.CurrentPage is Pages.MainPage.MainPage mainPage
+                ? MainPageTabToNavigationTarget[GetPageType(mainPage.CurrentPage)]
+                : TypeToNavigationTarget(viewType);
 
             InvokeNavigated();
 
@@ -201,6 +205,13 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Navigation
                     var newPage = (Page)CreateAndInitializeView(typeof(SinglePage<>).MakeGenericType(NavigationTargetDictionary[target]), parameter);
                     await rootPage.Navigation.PushAsync(newPage, IsAnimationEnabled);
                     CurrentPage = target;
+
+                    // Once the incident is shown, the incident creation page beneath it is
+                    // dropped so going back skips it.
+                    if (CurrentPage == NavigationTarget.IncidentPage)
+                    {
+                        RemoveFromStack(page => page is SinglePage<IncidentCreationPageView>);
+                    }
                     break;
                 default:
                     GetTopmostViewModels().ForEach(vm => vm?.Suspend());

@@ -151,9 +151,10 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Navigation
 					break;
 
 				case NavigationTarget.SettingsPage:
-					// The login page has no split page, so settings is pushed as a full page
-					// there.
-					if (CurrentPage != NavigationTarget.LoginPage) NavigateDetailView(target, navigationPage?.CurrentPage as SplitPage, parameter);
+				case NavigationTarget.NetworkStatusPage:
+					// The login page and the other pre-login pages have no split page, so settings
+					// and the network status are pushed as full pages there.
+					if (navigationPage?.CurrentPage is SplitPage splitPage) NavigateDetailView(target, splitPage, parameter);
 					else await PushSinglePage(navigationPage, target, parameter);
 					break;
 
@@ -174,7 +175,6 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Navigation
 				case NavigationTarget.LicenseListPage:
 				case NavigationTarget.WebViewerPage:
 				case NavigationTarget.ImprintPage:
-				case NavigationTarget.NetworkStatusPage:
 				case NavigationTarget.RegistrationByInvitePersonalDataPage:
 				case NavigationTarget.RegistrationByInviteAccountDataPage:
 				case NavigationTarget.PasswordGuidelinesByInvitePage:

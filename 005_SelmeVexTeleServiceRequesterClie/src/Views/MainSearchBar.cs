@@ -6,8 +6,8 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Views
 {
     /// <summary>
     /// A search field (icon, entry, clear button) that runs SearchCommand with the entered text on
-    /// every change. IsExpanded shows or hides it; with ExpandedWidth set it grows to that width,
-    /// animated when IsAnimated.
+    /// every change. IsExpanded shows or hides it; with ExpandedWidth set it folds to its icon
+    /// instead, a tap on which expands it to that width, animated when IsAnimated.
     /// </summary>
     public class MainSearchBar : ContentView
     {
@@ -18,7 +18,7 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Views
             BindableProperty.Create(nameof(IsAnimated), typeof(bool), typeof(MainSearchBar), false);
 
         public static readonly BindableProperty IsExpandedProperty =
-            BindableProperty.Create(nameof(IsExpanded), typeof(bool), typeof(MainSearchBar), true,
+            BindableProperty.Create(nameof(IsExpanded), typeof(bool), typeof(MainSearchBar), true, BindingMode.TwoWay,
                 propertyChanged: (bindable, oldValue, newValue) => ((MainSearchBar)bindable).UpdateExpanded());
 
         public static readonly BindableProperty PlaceholderProperty =
@@ -31,6 +31,8 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Views
 
         public static readonly BindableProperty SearchCommandProperty =
             BindableProperty.Create(nameof(SearchCommand), typeof(ICommand), typeof(MainSearchBar));
+
+        private const double CollapsedWidth = 36;
 
         private readonly ImageButton clearButton;
 
@@ -62,6 +64,9 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Views
                 Command = new Command(() => TextEntry.Text = string.Empty)
             };
 
+            var searchIcon = new Image { Source = ImageResources.IconSearchBlack, WidthRequest = 20, HeightRequest = 20, VerticalOptions = LayoutOptions.Center };
+            searchIcon.GestureRecognizers.Add(new TapGestureRecognizer { Command = new Command(() => IsExpanded = true) });
+
             Content = new Frame
             {
                 Padding = new Thickness(8, 0),
@@ -75,7 +80,7 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Views
                     Spacing = 8,
                     Children =
                     {
-                        new Image { Source = ImageResources.IconSearchBlack, WidthRequest = 20, HeightRequest = 20, VerticalOptions = LayoutOptions.Center },
+                        searchIcon,
                         TextEntry,
                         clearButton
                     }
@@ -147,18 +152,16 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Views
                 return;
             }
 
-            var targetWidth = IsExpanded ? ExpandedWidth : 0;
+            TextEntry.IsVisible = IsExpanded;
+            var targetWidth = IsExpanded ? ExpandedWidth : CollapsedWidth;
             if (!IsAnimated)
             {
                 WidthRequest = targetWidth;
-                IsVisible = IsExpanded;
                 return;
             }
 
-            IsVisible = true;
-            var startWidth = Width > 0 ? Width : 0;
-            this.Animate(nameof(IsExpanded), value => WidthRequest = value, startWidth, targetWidth, length: 250,
-                finished: (value, cancelled) => IsVisible = IsExpanded);
+            var startWidth = Width > 0 ? Width : CollapsedWidth;
+            this.Animate(nameof(IsExpanded), value => WidthRequest = value, startWidth, targetWidth, length: 250);
         }
     }
 }

@@ -16,6 +16,8 @@ using Android.App;
 using Android.OS;
 using Android.Runtime;
 using Firebase.Messaging;
+using Plugin.Media;
+using Plugin.Media.Abstractions;
 using Plugin.Permissions;
 using Plugin.Permissions.Abstractions;
 using Xamarin.Forms.Platform.Android;
@@ -25,13 +27,14 @@ namespace Device
     public static class Program
     {
         private const string Help =
-            "commands: show | tap N|#id | long N | type N text | clear N | done N | back | wait SECONDS | background | foreground\n" +
-            "          push key=value ... | link URL | shade | notify N [action] | help | quit";
+            "commands: show | tap N|#id | long N | type N text | clear N | done N | scroll N top | pull N | back | wait SECONDS | background | foreground\n" +
+            "          font N | pick PATH | draw N x1,y1 x2,y2 ... | push key=value ... | link URL | shade | notify N [action] | help | quit";
 
         private static readonly BlockingCollection<string> Input = new BlockingCollection<string>();
         private static readonly object OutputLock = new object();
         private static readonly Stopwatch Clock = Stopwatch.StartNew();
         private static string lastScreen;
+        private static string pickedMedia;
         private static bool quit;
         private static Screen current;
 
@@ -74,6 +77,8 @@ namespace Device
             Environment.SetEnvironmentVariable("HOME", DeviceHost.FilesDirectory);
             Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", DeviceHost.FilesDirectory);
             Environment.SetEnvironmentVariable("TMPDIR", cache + Path.DirectorySeparatorChar);
+            // Shared preferences live beside the files folder, so wiping the app's files keeps the settings.
+            Plugin.Settings.SettingsImplementation.Folder = Path.Combine(DeviceHost.DataDirectory, "shared_prefs");
 
             Looper.PrepareMainLooper();
             SynchronizationContext.SetSynchronizationContext(new LooperContext());
@@ -98,6 +103,7 @@ namespace Device
             NotificationManager.Changed += (sender, e) => Looper.MainLooper.Post(Shade.Announce);
             PermissionsImplementation.CheckStatusHook = PermissionStatusOf;
             PermissionsImplementation.RequestHook = permission => Task.FromResult(PermissionStatusOf(permission));
+            MediaImplementation.DeviceHook = (action, options) => Task.FromResult(AnswerMedia(action));
             Dialogs.Install();
 
             Say($"* device: {DeviceHost.GetSetting("idiom", "phone")}, data {DeviceHost.DataDirectory}");
@@ -160,6 +166,25 @@ namespace Device
         {
             var value = DeviceHost.GetSetting("permission." + permission.ToString().ToLowerInvariant(), "granted");
             return Enum.TryParse<PermissionStatus>(value, true, out var status) ? status : PermissionStatus.Granted;
+        }
+
+        /// <summary>
+        /// The gallery or camera answers with a copy of the file last given by pick (once); without one the user cancels.
+        /// </summary>
+        private static MediaFile AnswerMedia(MediaAction action)
+        {
+            var path = Interlocked.Exchange(ref pickedMedia, null);
+            Say($"* media: {action}" + (path == null ? " (cancelled: nothing picked)" : " -> " + Path.GetFileName(path)));
+            if (path == null)
+            {
+                return null;
+            }
+
+            var folder = Path.Combine(DeviceHost.DataDirectory, "media");
+            Directory.CreateDirectory(folder);
+            var copy = Path.Combine(folder, Path.GetFileName(path));
+            File.Copy(path, copy, true);
+            return new MediaFile(copy);
         }
 
         private static void ReadInput()
@@ -325,6 +350,21 @@ namespace Device
                 case "shade":
                     Shade.Print();
                     return false;
+                case "font":
+                    var shown = (current ?? Screen.Capture()).Find(argument);
+                    var size = shown?.Element?.GetType().GetProperty("FontSize")?.GetValue(shown.Element);
+                    Say(size == null ? "! no text element " + argument + " on the screen (see show)" : $"* [{shown.Number}] font size {size}");
+                    return true;
+                case "pick":
+                    if (!File.Exists(argument))
+                    {
+                        Say("! no such file: " + argument);
+                        return false;
+                    }
+
+                    pickedMedia = Path.GetFullPath(argument);
+                    Say("* the next photo, video or camera request gets " + pickedMedia);
+                    return true;
                 case "notify":
                     var n = argument.Split(' ', 2);
                     if (!Shade.Tap(n[0], n.Length > 1 ? n[1] : null))
@@ -339,6 +379,9 @@ namespace Device
                 case "type":
                 case "clear":
                 case "done":
+                case "scroll":
+                case "pull":
+                case "draw":
                     var target = words.Length > 1 ? words[1] : string.Empty;
                     var item = (current ?? Screen.Capture()).Find(target);
                     if (item == null)
@@ -349,7 +392,8 @@ namespace Device
 
                     Activities.Top?.PerformUserInteraction();
                     var text = words.Length > 2 ? words[2] : string.Empty;
-                    var done = command == "tap" ? item.Tap() : command == "long" ? item.LongTap() : command == "done" ? item.Done() : item.Type(command == "clear" ? string.Empty : text);
+                    var done = command == "tap" ? item.Tap() : command == "long" ? item.LongTap() : command == "done" ? item.Done() :
+                        command == "scroll" ? text == "top" && item.ScrollTop() : command == "pull" ? item.Pull() : command == "draw" ? item.Draw(text) : item.Type(command == "clear" ? string.Empty : text);
                     if (!done)
                     {
                         Say($"! [{item.Number}] {item.Kind} does not take '{command}'");

@@ -7,6 +7,11 @@ using System.Text;
 using Android.App;
 using Rg.Plugins.Popup.Pages;
 using Rg.Plugins.Popup.Services;
+using SplitPage = SelmeVex.TeleService.RequesterClient.Forms.Pages.Common.SplitPage;
+using AnnotationView = SelmeVex.TeleService.RequesterClient.Forms.Views.Annotations.AnnotationView;
+using InteractionViewModel = SelmeVex.TeleService.RequesterClient.Core.ViewModel.Interaction.InteractionViewModel;
+using ConferenceViewModel = SelmeVex.TeleService.RequesterClient.Core.ViewModel.Conference.ConferenceViewModel;
+using SelmeVex.TeleService.RequesterClient.Forms.Interaction;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
@@ -37,16 +42,34 @@ namespace Device
 
         public Action OnDone { get; set; }
 
+        public Action OnScrollTop { get; set; }
+
+        public Action OnPull { get; set; }
+
+        public Action<string> OnDraw { get; set; }
+
         public bool Tap() => Run(OnTap);
 
         public bool LongTap() => Run(OnLongTap);
 
         public bool Done() => Run(OnDone);
 
+        public bool ScrollTop() => Run(OnScrollTop);
+
+        public bool Pull() => Run(OnPull);
+
         public bool Type(string text) => OnType != null && Run(() => OnType(text));
 
+        public bool Draw(string points) => OnDraw != null && Run(() => OnDraw(points));
+
+        /// <summary>The element shown, for the font command.</summary>
+        public Element Element { get; set; }
+
+        /// <summary>
+        /// A number of 0 is a line to look at only (a picture), not to touch; it leaves the other elements' numbers as they were.
+        /// </summary>
         public override string ToString() =>
-            new string(' ', Indent * 2) + $"[{Number}] {Kind}" + (Text != null ? " \"" + Text.Replace("\n", "\\n") + "\"" : string.Empty) +
+            new string(' ', Indent * 2) + (Number > 0 ? $"[{Number}] " : string.Empty) + Kind + (Text != null ? " \"" + Text.Replace("\n", "\\n") + "\"" : string.Empty) +
             (string.IsNullOrEmpty(AutomationId) ? string.Empty : " #" + AutomationId) + (string.IsNullOrEmpty(Note) ? string.Empty : " (" + Note + ")");
 
         private static bool Run(Action action)
@@ -59,8 +82,14 @@ namespace Device
     internal sealed class Screen
     {
         private static readonly FieldInfo TappedField = typeof(TapGestureRecognizer).GetField("Tapped", BindingFlags.Instance | BindingFlags.NonPublic);
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<ListView, IVisualElementRenderer> Renderers =
+            new System.Runtime.CompilerServices.ConditionalWeakTable<ListView, IVisualElementRenderer>();
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Layout, global::Android.Views.View> Natives =
+            new System.Runtime.CompilerServices.ConditionalWeakTable<Layout, global::Android.Views.View>();
+        private static List<Page> shown = new List<Page>();
         private readonly List<string> header = new List<string>();
         private readonly List<Item> items = new List<Item>();
+        private SplitPage split;
 
         public static Screen Capture()
         {
@@ -81,6 +110,9 @@ namespace Device
                 // What rendering a page does; a page's alerts wait for it.
                 page.IsPlatformEnabled = true;
             }
+
+            // What the platform's page renderers do as pages come into view and leave it.
+            UpdateShown(mainPage == null ? new List<Page>() : Pages(modal ?? mainPage).ToList());
 
             var dialog = Dialogs.Current;
             if (dialog != null)
@@ -183,12 +215,13 @@ namespace Device
         {
             var item = new Item
             {
-                Number = items.Count + 1,
+                Number = items.Count(i => i.Number > 0) + 1,
                 Indent = indent,
                 Kind = kind,
                 Text = text,
                 AutomationId = element?.AutomationId,
-                OnTap = tap
+                OnTap = tap,
+                Element = element
             };
             if (element is VisualElement visual && !visual.IsEnabled)
             {
@@ -198,6 +231,18 @@ namespace Device
 
             items.Add(item);
             return item;
+        }
+
+        /// <summary>
+        /// Pages no longer shown get Disappearing (innermost first), newly shown ones Appearing.
+        /// </summary>
+        private static void UpdateShown(List<Page> pages)
+        {
+            var gone = shown.Where(p => !pages.Contains(p)).Reverse().ToList();
+            var come = pages.Where(p => !shown.Contains(p)).ToList();
+            shown = pages;
+            gone.ForEach(p => p.SendDisappearing());
+            come.ForEach(p => p.SendAppearing());
         }
 
         private static List<string> Chain(Page page) =>
@@ -253,6 +298,8 @@ namespace Device
                     AddPage(flyout.IsPresented ? flyout.Flyout : flyout.Detail, chain);
                     break;
                 default:
+                    // The tablet's split page shows its master and detail panes side by side; Walk marks where each starts.
+                    split = page as SplitPage ?? split;
                     foreach (var child in page.LogicalChildren.ToList())
                     {
                         Walk(child, 0, null);
@@ -291,6 +338,11 @@ namespace Device
                 }
 
                 visual.IsPlatformEnabled = true;
+            }
+
+            if (split != null && (element == split.Master || element == split.Detail))
+            {
+                Add(indent, "Pane", element == split.Master ? "master" : "detail " + element.GetType().Name, element);
             }
 
             var taps = element is View view ? view.GestureRecognizers.OfType<TapGestureRecognizer>().ToList() : new List<TapGestureRecognizer>();
@@ -338,9 +390,41 @@ namespace Device
                 case ListView list:
                     AddList(list, indent);
                     return;
+                case ZXing.Net.Mobile.Forms.ZXingBarcodeImageView barcode:
+                    // What a scanner reads off the code.
+                    Add(indent, "QR", barcode.BarcodeValue, barcode);
+                    return;
                 case Image image when taps.Count > 0:
                     Add(indent, "Image", SourceName(image.Source), image, () => Fire(taps, image));
                     return;
+                case Image image when image.Source != null && (folded == null || !string.IsNullOrEmpty(image.AutomationId)):
+                    // A picture (a tick, a cross, a status dot, a logo), as labels are: inside a list item or tappable
+                    // container only with an AutomationId. Seen, not touched.
+                    Add(indent, "Image", SourceName(image.Source), image).Number = 0;
+                    return;
+                case WebView web:
+                    // The page's text as the web view shows it (markup left out): read, not touched.
+                    Add(indent, "WebView", WebText(web.Source), web).Number = 0;
+                    return;
+                case AnnotationView canvas:
+                    // The lines and pointers its canvases show (its view model's paths, pointers and AR anchors); draw N sends a
+                    // finger's touches to it.
+                    var annotations = canvas.BindingContext as InteractionViewModel;
+                    var pointers = (annotations?.Pointers.Count() ?? 0) + ((annotations as ConferenceViewModel)?.ArTrackables?.Count ?? 0);
+                    Add(indent, "Canvas", $"lines: {annotations?.AnnotationPaths.Count() ?? 0}, pointers: {pointers}", canvas).OnDraw =
+                        points => Touch(canvas, points);
+                    return;
+            }
+
+            var native = EffectsView(element);
+            if (native != null && (native.Clickable || native.LongClickable))
+            {
+                var inner = new List<string>();
+                var item = Add(indent, "Tap", null, element, native.Clickable ? () => native.PerformClick() : null);
+                item.OnLongTap = native.LongClickable ? () => native.PerformLongClick() : null;
+                Children(element, indent + 1, inner);
+                item.Text = inner.Count > 0 ? string.Join(" | ", inner) : null;
+                return;
             }
 
             if (taps.Count > 0)
@@ -353,6 +437,25 @@ namespace Device
             }
 
             Children(element, indent, folded);
+        }
+
+        /// <summary>
+        /// A layout with platform effects (a long-press effect, say) gets a native view once, with the effects attached
+        /// to it as its renderer would; a tap or long tap is then a click or long click on that view.
+        /// </summary>
+        private static global::Android.Views.View EffectsView(Element element)
+        {
+            if (!(element is Layout layout) || !layout.Effects.Any())
+            {
+                return null;
+            }
+
+            return Natives.GetValue(layout, key =>
+            {
+                var view = new global::Android.Widget.FrameLayout(Program.Activities.Top);
+                Platform.AttachEffects(key, view, null);
+                return view;
+            });
         }
 
         private void Children(Element element, int indent, List<string> folded)
@@ -426,6 +529,7 @@ namespace Device
         /// </summary>
         private void AddList(ListView list, int indent)
         {
+            var first = items.Count;
             if (list.Header is View header)
             {
                 Walk(header, indent, null);
@@ -462,6 +566,34 @@ namespace Device
             {
                 Walk(footer, indent, null);
             }
+
+            foreach (var item in items.Skip(first))
+            {
+                item.OnScrollTop ??= () => ScrollToTop(list);
+                if (list.IsPullToRefreshEnabled)
+                {
+                    // A swipe down on the list: its renderer's refresh layout sends the refresh.
+                    item.OnPull ??= ((IListViewController)list).SendRefreshing;
+                }
+            }
+        }
+
+        /// <summary>
+        /// A swipe that scrolls the list from its last row up to its first: the list's renderer (the registered one,
+        /// made once per list) sees its native list's Scroll events, as on Android.
+        /// </summary>
+        private static void ScrollToTop(ListView list)
+        {
+            if (!Renderers.TryGetValue(list, out var renderer))
+            {
+                renderer = Platform.CreateRendererWithContext(list, Program.Activities.Top);
+                Renderers.Add(list, renderer);
+            }
+
+            var native = renderer?.View is global::Android.Views.ViewGroup group ? Enumerable.Range(0, group.ChildCount).Select(group.GetChildAt).OfType<global::Android.Widget.AbsListView>().FirstOrDefault() : null;
+            var count = list.TemplatedItems.Count;
+            native?.RaiseScroll(Math.Max(count - 1, 1), 1, count);
+            native?.RaiseScroll(0, 1, count);
         }
 
         private void AddCell(Cell cell, string kind, int indent, Action tap)
@@ -494,6 +626,23 @@ namespace Device
             }
         }
 
+        /// <summary>
+        /// One finger along "x1,y1 x2,y2 ..." (in the view's units): Pressed at the first point, Moved through the
+        /// others, Released where it ends (one point is a tap), as the app's Android touch effect reports them to the
+        /// element's TouchEffect.
+        /// </summary>
+        private static void Touch(Element element, string points)
+        {
+            var effect = element.Effects.OfType<TouchEffect>().FirstOrDefault();
+            var path = points.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(p => p.Split(','))
+                .Select(p => new Point(double.Parse(p[0], System.Globalization.CultureInfo.InvariantCulture), double.Parse(p[1], System.Globalization.CultureInfo.InvariantCulture))).ToList();
+            for (var i = 0; effect != null && i <= path.Count && path.Count > 0; i++)
+            {
+                var type = i == 0 ? TouchActionType.Pressed : i == path.Count ? TouchActionType.Released : TouchActionType.Moved;
+                effect.OnTouchAction(element, new TouchActionEventArgs(0, type, path[Math.Min(i, path.Count - 1)], type != TouchActionType.Released, MouseButtonType.Left));
+            }
+        }
+
         private static void Click(IButtonController button)
         {
             button.SendPressed();
@@ -515,6 +664,22 @@ namespace Device
                 }
 
                 (TappedField?.GetValue(recognizer) as EventHandler)?.Invoke(sender, new TappedEventArgs(recognizer.CommandParameter));
+            }
+        }
+
+        private static string WebText(WebViewSource source)
+        {
+            switch (source)
+            {
+                case HtmlWebViewSource html:
+                    var body = System.Text.RegularExpressions.Regex.Replace(html.Html ?? string.Empty, "<(head|style|script)\\b.*?</\\1>", " ",
+                        System.Text.RegularExpressions.RegexOptions.Singleline | System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    var text = System.Text.RegularExpressions.Regex.Replace(body, "<[^>]*>", " ");
+                    return System.Text.RegularExpressions.Regex.Replace(System.Net.WebUtility.HtmlDecode(text), "\\s+", " ").Trim();
+                case UrlWebViewSource url:
+                    return url.Url;
+                default:
+                    return null;
             }
         }
 

@@ -65,7 +65,7 @@ namespace Xamarin.Forms.Platform.Android
         /// <summary>
         /// Attaches the element's platform effects to the renderer's views (through Element.EffectControlProvider).
         /// </summary>
-        internal static void AttachEffects(Element element, ViewGroup container, AView control)
+        public static void AttachEffects(Element element, ViewGroup container, AView control)
         {
             element.EffectControlProvider = new EffectControlProvider(element, container, control);
         }

@@ -21,6 +21,7 @@ namespace RequesterClient.Tests.Jobs
         public ServerFixture()
         {
             var folder = Paths.NewFolder("server");
+            Certificate = Path.Combine(folder, "localhost.crt");
             Run("sh", $"{Paths.Repo}/stubs/Server/make-cert.sh {folder}");
             process = Paths.Start(Paths.Output("Server", "TeleService.Server.dll"),
                 $"--seed {Paths.Repo}/stubs/Server/seed.json --cert {folder}/localhost.pfx --data {folder}/data.json", Path.Combine(Paths.Repo, "stubs", "Server"));
@@ -35,6 +36,9 @@ namespace RequesterClient.Tests.Jobs
                 Thread.Sleep(250);
             }
         }
+
+        /// <summary>The server's certificate, for stand-ins of other devices that trust it.</summary>
+        public string Certificate { get; }
 
         public void Dispose()
         {

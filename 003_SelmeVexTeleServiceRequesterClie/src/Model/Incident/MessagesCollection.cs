@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Threading.Tasks;
 using SelmeVex.TeleService.RequesterClient.Core.Manager;
 
 namespace SelmeVex.TeleService.RequesterClient.Core.Model.Incident
@@ -22,17 +23,18 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Model.Incident
 
         /// <summary>
         /// Sorts each message into place, so older pages end up above the shown messages and new
-        /// ones below. Items already in the list are not skipped.
+        /// ones below. Items already in the list are not skipped. The task completes once they are
+        /// in the list.
         /// </summary>
-        public void AddRange(IEnumerable<MessageViewModel> messages)
+        public Task AddRange(IEnumerable<MessageViewModel> messages)
         {
             var newMessages = messages?.ToList();
             if (newMessages == null || newMessages.Count == 0)
             {
-                return;
+                return Task.CompletedTask;
             }
 
-            deviceManager.InvokeOnMainThread(() =>
+            return deviceManager.InvokeOnMainThreadAsync(() =>
             {
                 foreach (var message in newMessages)
                 {

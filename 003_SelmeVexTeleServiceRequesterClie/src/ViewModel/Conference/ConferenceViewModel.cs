@@ -1102,7 +1102,13 @@ namespace SelmeVex.TeleService.RequesterClient.Core.ViewModel.Conference
             this.callPeerManager.CallVersionChanged += CallVersionChanged;
 
             // The current state is applied now, in case the call reached it before these handlers
-            // were subscribed.
+            // were subscribed. A call already Active passed Initializing unseen, so its data
+            // subscription is made first.
+            if (callManager.CallState == CallState.Active)
+            {
+                UpdateConferenceStatesBasedOnCallState(CallState.Initializing);
+            }
+
             UpdateConferenceStatesBasedOnCallState(callManager.CallState);
 
             IsArTrackingInitializing = false;

@@ -296,19 +296,26 @@ namespace SelmeVex.TeleService.RequesterClient.Core.ViewModel.Debug
                 await fileAccess.OpenFolder(fileAccess.AppFolder);
             });
 
-            // Builds a pipe-separated key=value payload and parses it with
+            // Builds a JSON key/value payload, as a push carries it, and parses it with
             // RemoteNotification.Factory. It uses the first cached incident and its first
             // participant; with no cached incident both values render as empty. The counter serves
-            // as both message text and message id, so each test message differs.
+            // as notification id, message text and message id, so each test message differs.
             ShowRemoteNotificationCommand = new SafeCommandAsync<NotificationType>(async (type) =>
             {
                 debugNotificationCounter++;
                 var incident = (await SimpleIoc.Default.GetInstance<IDataManager>().GetCachedIncidents()).FirstOrDefault();
                 var incidentId = incident?.Id;
                 Guid? participantId = incident?.ParticipantIds?.FirstOrDefault();
-                var message = $"{NotificationKeys.KeyPathType}={(int)type}|{NotificationKeys.KeyPathIncidentId}={incidentId}|" +
-                              $"{NotificationKeys.KeyPathUserName}=Jon Snow|{NotificationKeys.KeyPathMessage}={debugNotificationCounter}|" +
-                              $"{NotificationKeys.KeyPathMessageId}={debugNotificationCounter}|{NotificationKeys.KeyPathUserId}={participantId}";
+                var message = JsonConvert.SerializeObject(new Dictionary<string, string>
+                {
+                    { NotificationKeys.KeyPathType, $"{(int)type}" },
+                    { NotificationKeys.KeyPathId, $"{debugNotificationCounter}" },
+                    { NotificationKeys.KeyPathIncidentId, $"{incidentId}" },
+                    { NotificationKeys.KeyPathUserName, "Jon Snow" },
+                    { NotificationKeys.KeyPathMessage, $"{debugNotificationCounter}" },
+                    { NotificationKeys.KeyPathMessageId, $"{debugNotificationCounter}" },
+                    { NotificationKeys.KeyPathUserId, $"{participantId}" }
+                });
                 var notification =
                     RemoteNotification.Factory.FromJsonDataPayload(message);
 

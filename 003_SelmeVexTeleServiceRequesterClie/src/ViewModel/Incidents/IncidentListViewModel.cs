@@ -187,6 +187,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core.ViewModel.Incidents
             // already filtered.
             currentFilter = IncidentListFilter.Deserialize(settings.GetValueOrDefault("IncidentListFilter",
                                                                                       string.Empty));
+            RaisePropertyChanged(nameof(IsFilterActive));
             await InitializeFromCache();
 
             await Refresh();

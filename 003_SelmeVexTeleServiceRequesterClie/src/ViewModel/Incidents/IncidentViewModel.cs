@@ -1337,7 +1337,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core.ViewModel.Incidents
 
                 // Every item is appended to the visible list, including ones already cached, so a
                 // duplicate that arrives twice is shown twice.
-                messageManager.Messages.AddRange(messageViewModels);
+                await messageManager.Messages.AddRange(messageViewModels);
 
                 if (newMessages)
                 {

@@ -6,5 +6,9 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Pages.Debug
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class DebugPageView : PageView
     {
+        public DebugPageView()
+        {
+            InitializeComponent();
+        }
     }
 }

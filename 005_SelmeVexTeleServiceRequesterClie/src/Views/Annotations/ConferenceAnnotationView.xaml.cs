@@ -23,6 +23,10 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Views.Annotations
             // Resolved once; its main view rectangle drives both the frozen-frame placement and
             // the clip of the overlay canvases.
             conferenceLayout = SimpleIoc.Default.GetInstance<IConferenceLayout>();
+
+            var touchEffect = new TouchEffect { Capture = true };
+            touchEffect.TouchAction += OnTouchEffectAction;
+            Effects.Add(touchEffect);
         }
 
         /// <summary>

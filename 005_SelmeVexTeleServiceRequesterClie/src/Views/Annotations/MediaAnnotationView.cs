@@ -47,9 +47,15 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Views.Annotations
             set => SetValue(ZoomLevelProperty, value);
         }
 
+        /// <summary>
+        /// The part of the image the view shows, in image pixels: what sending crops the image to.
+        /// </summary>
+        public SKRectI CroppedRect { get; private set; }
+
         public void ImageChanged(object sender, BitmapChangedEventArgs args)
         {
             bitmap = args?.Bitmap;
+            UpdateCroppedRect(bitmap?.Info.Rect ?? SKRectI.Empty);
             backgroundCanvas.InvalidateSurface();
         }
 
@@ -98,6 +104,20 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Views.Annotations
             var target = SKRect.Create((info.Width - width) / 2, (info.Height - height) / 2, width, height);
 
             canvas.DrawBitmap(bitmap, target);
+
+            // The canvas seen in image pixels, cut to the image.
+            var visibleWidth = Math.Min(bitmap.Width, info.Width / scale);
+            var visibleHeight = Math.Min(bitmap.Height, info.Height / scale);
+            UpdateCroppedRect(SKRectI.Round(SKRect.Create((bitmap.Width - visibleWidth) / 2, (bitmap.Height - visibleHeight) / 2, visibleWidth, visibleHeight)));
+        }
+
+        private void UpdateCroppedRect(SKRectI rect)
+        {
+            if (CroppedRect != rect)
+            {
+                CroppedRect = rect;
+                OnPropertyChanged(nameof(CroppedRect));
+            }
         }
 
         protected override void DrawAnnotations(object sender, SKPaintSurfaceEventArgs args)

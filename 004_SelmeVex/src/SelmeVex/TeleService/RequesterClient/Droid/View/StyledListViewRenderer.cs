@@ -5,6 +5,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using XFListView = SelmeVex.TeleService.RequesterClient.Forms.Views.StyledListView;
 
+[assembly: ExportRenderer(typeof(XFListView), typeof(SelmeVex.TeleService.RequesterClient.Droid.View.StyledListViewRenderer))]
 namespace SelmeVex.TeleService.RequesterClient.Droid.View
 {
     /// <inheritdoc cref="ListViewRenderer" />

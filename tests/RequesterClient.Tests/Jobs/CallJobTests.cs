@@ -1,0 +1,304 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using SelmeVex.TeleService.RequesterClient.Core;
+using SelmeVex.TeleService.RequesterClient.Core.CallHandling;
+using SelmeVex.TeleService.RequesterClient.Core.Common;
+using SelmeVex.TeleService.RequesterClient.Core.Logger;
+using SelmeVex.TeleService.RequesterClient.Core.Logger.EventTracking;
+using SelmeVex.TeleService.RequesterClient.Core.Manager;
+using SelmeVex.TeleService.RequesterClient.Core.Media;
+using SelmeVex.TeleService.RequesterClient.Core.Messages.Serialization;
+using SelmeVex.TeleService.RequesterClient.Core.Model;
+using SelmeVex.TeleService.RequesterClient.Core.Model.Incident;
+using SelmeVex.TeleService.RequesterClient.Core.Notifications;
+using SkiaSharp;
+using Xunit;
+
+namespace RequesterClient.Tests.Jobs
+{
+    /// <summary>
+    /// J18–J21: the expert calls tech1 from incident #1, both on a device stand-in, through the
+    /// server's hub and the IceLink stand-in.
+    /// </summary>
+    [Collection("device")]
+    public class CallJobTests : IClassFixture<ServerFixture>
+    {
+        [Fact]
+        public void PlacingACallRingsTheOtherDeviceAndCancelStopsIt()
+        {
+            using var caller = LoggedIn("expert@acme.test", "Expert123!");
+            using var callee = LoggedIn("tech1@acme.test", "Tech123!");
+
+            var screen = Call(caller);
+            Assert.Contains("Calling...", screen);
+            Assert.Contains("Tom Technician", screen);
+            Assert.Contains("Erika Expert", callee.WaitFor("#incomingCallScreen_answer_button"));
+
+            caller.Do("tap #outgoingCallScreen_cancel_button");
+
+            caller.WaitFor("#chatScreen_call_button");
+            WaitUntilGone(callee, "IncomingCallPage");
+        }
+
+        [Fact]
+        public void DeclineShowsTheCallerNobodyAndTheShadeAnswersACallInTheBackground()
+        {
+            using var caller = LoggedIn("expert@acme.test", "Expert123!");
+            using var callee = LoggedIn("tech1@acme.test", "Tech123!");
+
+            Call(caller);
+            callee.WaitFor("#incomingCallScreen_deny_button");
+            callee.Do("tap #incomingCallScreen_deny_button");
+            caller.WaitFor("Nobody is available to take the call.");
+            caller.Do("tap #endedCallScreen_cancel_button");
+            caller.WaitFor("#chatScreen_call_button");
+
+            callee.Do("background");
+            caller.Do("tap #chatScreen_call_button");
+            var shade = WaitForShade(callee, "is calling...");
+            Assert.Contains("[Decline | Answer]", shade);
+            callee.Do($"notify {NotificationId(shade, "is calling...")} Answer");
+
+            caller.WaitFor("#conferenceScreen_hangUp_button");
+            callee.WaitFor("#conferenceScreen_hangUp_button");
+            WaitForLog(caller, "is Connected");
+            caller.Do("tap #conferenceScreen_hangUp_button");
+            callee.WaitFor("EndedCallPage");
+        }
+
+        [Fact]
+        public void InACallTheControlsToggleTheModeratorMovesAndHangingUpLeavesTheSummaryInTheChat()
+        {
+            using var caller = LoggedIn("expert@acme.test", "Expert123!");
+            using var callee = LoggedIn("tech1@acme.test", "Tech123!");
+            Connect(caller, callee);
+
+            Assert.Contains("IconCallMicOff", caller.Do("tap #conferenceScreen_microphone_button"));
+            Assert.Contains("IconCallSpeakerOff", caller.Do("tap #conferenceScreen_loudspeaker_button"));
+            caller.Do("tap #conferenceScreen_camera_button");
+            caller.WaitFor("IconCallVideoOn");
+
+            // The remote peer's tile (its initials) offers the hand-over.
+            var screen = caller.Tap(caller.Do("show"), "Tap \"TT\"");
+            // The sheet's item is the element right before its label.
+            caller.Do("tap " + (int.Parse(Device.Number(screen, "Make moderator")) - 1));
+            callee.WaitFor("You are now the moderator.");
+
+            callee.Do("tap #conferenceScreen_hangUp_button");
+            Assert.Contains("The call has ended.", caller.WaitFor("EndedCallPage"));
+            callee.WaitFor("The call has ended.");
+            caller.Do("tap #endedCallScreen_cancel_button");
+            caller.WaitFor("Call started by Erika Expert with Tom Technician ended after");
+        }
+
+        [Fact]
+        public void TheSharerFreezesItsCameraAndPostsASnapshotIntoTheChat()
+        {
+            using var caller = LoggedIn("expert@acme.test", "Expert123!");
+            using var callee = LoggedIn("tech1@acme.test", "Tech123!");
+            Connect(caller, callee);
+            caller.Do("tap #conferenceScreen_camera_button");
+            caller.WaitFor("IconCallVideoOn");
+
+            caller.Do("tap #conferenceScreen_freeze_button");
+            WaitForLog(caller, "Camera stream stopped");
+            var screen = caller.Do("tap #conferenceScreen_snapshot_button");
+            screen = caller.WaitFor("Tap here to send the screenshot to the incident.");
+            // The banner is the element right before its label.
+            caller.Do("tap " + (int.Parse(Device.Number(screen, "Tap here to send the screenshot")) - 1));
+
+            WaitForLog(caller, "Invoking 'SendIncidentMessage'");
+            caller.Do("tap #conferenceScreen_hangUp_button");
+            callee.WaitFor("EndedCallPage");
+        }
+
+        [Fact]
+        public void AnOlderPeerLowersTheCallVersionAndDisablesTheNewerFeatures()
+        {
+            var expert = new ProfileModel { Id = Guid.NewGuid(), FirstName = "Erika" };
+            var older = new ProfileModel { Id = Guid.NewGuid(), FirstName = "Olaf" };
+            var peers = new GroupCallPeerManager(Stub<ILogger>(), Stub<IAccountManager>(("GetUserId", Task.FromResult(expert.Id))),
+                Stub<IDataManager>(("GetParticipant", (Func<object[], object>)(a => Task.FromResult((Guid)a[0] == expert.Id ? expert : older)))));
+            CallVersionChangedEventArgs change = null;
+            peers.CallVersionChanged += (s, e) => change = e;
+
+            var incident = new Incident { Creator = expert.Id, Owner = expert.Id };
+            incident.AddParticipantId(expert.Id);
+            incident.AddParticipantId(older.Id);
+
+            peers.Initialize(incident).Wait();
+            peers.UpdatePeer(new RemotePeerDetails(older.Id, null, 1, null, null, false), RemotePeerState.Connected).Wait();
+
+            Assert.Equal(1, peers.CallVersion);
+            Assert.Equal(CallProtocolVersion.Current, change.PreviousVersion);
+            Assert.False(CallFeature.FreezeStream.IsEnabledForVersion(peers.CallVersion));
+            Assert.True(CallFeature.FreezeStream.IsEnabledForVersion(CallProtocolVersion.Current));
+        }
+
+        [Fact]
+        public void OnlyAnIncomingInvitationInTheBackgroundIsShownInTheShadeAndEveryEndDismissesIt()
+        {
+            var shown = 0;
+            var dismissed = 0;
+            var navigated = 0;
+            var inForeground = false;
+            var extension = new DefaultNativeCallManagerExtension(
+                Stub<INavigationServiceAsync>(("get_CurrentPage", NavigationTarget.MainPageIncidentsPage),
+                    ("NavigateTo", (Func<object[], object>)(a => { navigated++; return Task.CompletedTask; }))),
+                Stub<ILocalNotificationHelper>(("ShowLocalInviteToCallNotification", (Func<object[], object>)(a => { shown++; return null; })),
+                    ("DismissLocalCallNotification", (Func<object[], object>)(a => { dismissed++; return null; }))),
+                Stub<IDeviceManager>(("get_IsInForeground", (Func<object[], object>)(a => inForeground))));
+            var invitation = RemoteNotification.Factory.GetInviteToCallNotification(1, "Erika Expert", Guid.NewGuid());
+
+            extension.ReportIncomingCall(invitation, CallInvitationState.InvitationReceived).Wait();
+            inForeground = true;
+            extension.ReportIncomingCall(invitation, CallInvitationState.InvitationReceived).Wait();
+            extension.ReportIncomingCall(invitation, CallInvitationState.ConnectionEstablishing).Wait();
+            foreach (var end in new[] { CallInvitationState.InvitationAccepted, CallInvitationState.Connected, CallInvitationState.InvitationCanceled,
+                         CallInvitationState.InvitationDeclined, CallInvitationState.CallEnded })
+            {
+                extension.ReportIncomingCall(invitation, end).Wait();
+            }
+
+            Assert.Equal(1, shown);
+            Assert.Equal(1, navigated);
+            Assert.Equal(5, dismissed);
+        }
+
+        [Fact]
+        public void AnnotationMessagesSurviveTheWireFormat()
+        {
+            var line = PointData.Point(42, 0.25f, 0.75f);
+            line.SetColor(new SKColor(1, 2, 3, 4));
+            var back = PointData.FromPayload(line.Serialize());
+            Assert.Equal((PointDataType.Point, 42L, 0.25f, 0.75f), (back.Type, back.LineId, back.PointX, back.PointY));
+            Assert.Equal(new SKColor(1, 2, 3, 4), back.GetColor());
+            Assert.Equal(line.TimeStampUtc, back.TimeStampUtc);
+
+            Assert.Equal(PointData.CurrentProtocolVersion, PointData.FromPayload(PointData.ProtocolVersionMessage().Serialize()).ProtocolVersion);
+            Assert.Equal(PointDataType.ClearAllLines, PointData.FromPayload(PointData.ClearAllLines().Serialize()).Type);
+            // Undo removes the sender's last line; only its type and time cross the wire.
+            var undo = PointData.UndoLine(9);
+            Assert.Equal((PointDataType.UndoLine, undo.TimeStampUtc), (PointData.FromPayload(undo.Serialize()).Type, PointData.FromPayload(undo.Serialize()).TimeStampUtc));
+        }
+
+        private static Device LoggedIn(string email, string password)
+        {
+            var device = new Device();
+            device.LogIn(device.StartToLogin(), email, password);
+            var screen = device.WaitFor("#EulaScreen_accept_switch");
+            device.Tap(screen, "#EulaScreen_accept_switch");
+            device.Do("tap #EulaScreen_continue_button");
+            device.WaitFor("#safetyInstructionScreen_accept_button");
+            device.Do("tap #safetyInstructionScreen_accept_button");
+            device.WaitFor("Pump P-12 makes noise");
+            return device;
+        }
+
+        /// <summary>Opens incident #1 and taps its camera icon; returns the outgoing-call page.</summary>
+        private static string Call(Device caller)
+        {
+            caller.Do("tap #incidents_incident");
+            caller.WaitFor("#chatScreen_call_button");
+            caller.Do("tap #chatScreen_call_button");
+            return caller.WaitFor("OutgoingCallPage");
+        }
+
+        private static void Connect(Device caller, Device callee)
+        {
+            Call(caller);
+            callee.WaitFor("#incomingCallScreen_answer_button");
+            callee.Do("tap #incomingCallScreen_answer_button");
+            caller.WaitFor("#conferenceScreen_hangUp_button");
+            callee.WaitFor("#conferenceScreen_hangUp_button");
+            WaitForLog(caller, "is Connected");
+        }
+
+        private static void WaitUntilGone(Device device, string text)
+        {
+            var screen = device.Do("show");
+            for (var i = 0; i < 20 && screen.Contains(text); i++)
+            {
+                screen = device.Do("wait 1");
+            }
+
+            Assert.DoesNotContain(text, screen);
+        }
+
+        private static string WaitForShade(Device device, string text)
+        {
+            var shade = device.Do("shade");
+            for (var i = 0; i < 20 && !shade.Contains(text); i++)
+            {
+                device.Do("wait 1");
+                shade = device.Do("shade");
+            }
+
+            Assert.Contains(text, shade);
+            return shade;
+        }
+
+        /// <summary>The number of the shade's line "(N) id ...: text".</summary>
+        private static string NotificationId(string shade, string text)
+        {
+            var line = shade.Split('\n').First(l => l.Contains(text));
+            return line.Substring(1, line.IndexOf(')') - 1);
+        }
+
+        private static void WaitForLog(Device device, string text)
+        {
+            for (var i = 0; i < 20 && !device.Log.ToString().Contains(text); i++)
+            {
+                device.Do("wait 1");
+            }
+
+            Assert.Contains(text, device.Log.ToString());
+        }
+
+        /// <summary>
+        /// An interface whose named members answer the given values (a Func gets the arguments);
+        /// every other member returns a completed task or the default.
+        /// </summary>
+        private static T Stub<T>(params (string Member, object Value)[] answers)
+        {
+            var stub = DispatchProxy.Create<T, StubProxy>();
+            ((StubProxy)(object)stub).Answers = answers.ToDictionary(a => a.Member, a => a.Value);
+            return stub;
+        }
+
+        public class StubProxy : DispatchProxy
+        {
+            public System.Collections.Generic.Dictionary<string, object> Answers { get; set; }
+
+            protected override object Invoke(MethodInfo method, object[] args)
+            {
+                if (Answers.TryGetValue(method.Name, out var answer))
+                {
+                    return answer is Func<object[], object> func ? func(args) : answer;
+                }
+
+                if (method.ReturnType == typeof(Task))
+                {
+                    return Task.CompletedTask;
+                }
+
+                if (method.ReturnType.IsGenericType && method.ReturnType.GetGenericTypeDefinition() == typeof(Task<>))
+                {
+                    var result = method.ReturnType.GetGenericArguments()[0];
+                    return typeof(Task).GetMethod(nameof(Task.FromResult)).MakeGenericMethod(result)
+                        .Invoke(null, new[] { result.IsValueType ? Activator.CreateInstance(result) : null });
+                }
+
+                if (method.ReturnType == typeof(ILogger))
+                {
+                    return Stub<ILogger>();
+                }
+
+                return method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null;
+            }
+        }
+    }
+}

@@ -1,0 +1,359 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using SelmeVex.TeleService.RequesterClient.Core.Enums;
+using SelmeVex.TeleService.RequesterClient.Core.Logger;
+using SelmeVex.TeleService.RequesterClient.Core.Logger.EventTracking;
+using SelmeVex.TeleService.RequesterClient.Core.Manager;
+using Xunit;
+
+namespace RequesterClient.Tests.Jobs
+{
+    /// <summary>
+    /// The server stand-in as <see cref="ServerFixture"/> starts it, but one a test may stop and start again
+    /// (same data file), and whose stored data a test may read.
+    /// </summary>
+    public sealed class StoppableServerFixture : IDisposable
+    {
+        private readonly string folder = Paths.NewFolder("server");
+        private Process process;
+
+        public StoppableServerFixture()
+        {
+            using (var cert = Process.Start(new ProcessStartInfo("sh", $"{Paths.Repo}/stubs/Server/make-cert.sh {folder}") { RedirectStandardOutput = true }))
+            {
+                cert.WaitForExit();
+            }
+
+            Start();
+        }
+
+        public void Start()
+        {
+            process = Paths.Start(Paths.Output("Server", "TeleService.Server.dll"),
+                $"--seed {Paths.Repo}/stubs/Server/seed.json --cert {folder}/localhost.pfx --data {folder}/data.json", Path.Combine(Paths.Repo, "stubs", "Server"));
+            process.OutputDataReceived += (s, e) => { };
+            process.ErrorDataReceived += (s, e) => { };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            var deadline = DateTime.UtcNow.AddSeconds(60);
+            while (!Listening(5000) || !Listening(5001))
+            {
+                Assert.False(process.HasExited || DateTime.UtcNow > deadline, "the server stand-in did not start");
+                Thread.Sleep(250);
+            }
+        }
+
+        public void Stop()
+        {
+            process.Kill(true);
+            process.WaitForExit();
+        }
+
+        /// <summary>The push registrations the server keeps (registration id, device token).</summary>
+        public (string RegistrationId, string Token)[] Registrations()
+        {
+            var data = JObject.Parse(File.ReadAllText(Path.Combine(folder, "data.json")));
+            return data["devices"].Select(d => ((string)d["registrationId"], (string)d["device"]["pnsChannelHandle"])).ToArray();
+        }
+
+        public void Dispose()
+        {
+            if (!process.HasExited)
+            {
+                Stop();
+            }
+        }
+
+        private static bool Listening(int port)
+        {
+            try
+            {
+                using var client = new TcpClient("127.0.0.1", port);
+                return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+    }
+
+    /// <summary>
+    /// J31–J33, J36–J38, J40, J41 against the server stand-in, each as a new user of a fresh install.
+    /// </summary>
+    [Collection("device")]
+    public class SettingsJobTests : IClassFixture<StoppableServerFixture>
+    {
+        private readonly StoppableServerFixture server;
+
+        public SettingsJobTests(StoppableServerFixture server)
+        {
+            this.server = server;
+        }
+
+        [Fact]
+        public void LargeChatFontHoldsAfterARestartAndARemovedCertificateIsAskedForAgain()
+        {
+            string dataFolder;
+            using (var device = new Device())
+            {
+                dataFolder = device.DataFolder;
+                var screen = OpenProfileItem(device, ToMainPage(device), "#profileScreen_settings_button");
+                screen = device.Do("tap " + (int.Parse(Device.Number(screen, "#settingsScreen_fontSize_button")) + 1));
+                device.Tap(screen, "#Large");
+                screen = device.WaitFor("Label \"Large\" #settingsScreen_fontSize_button");
+
+                screen = device.Tap(screen, "Custom certificates");
+                Assert.Contains("Subject: CN=localhost", screen);
+                screen = device.Tap(screen, "IconTrashDark");
+                device.Tap(screen, "\"OK\"");
+                Assert.DoesNotContain("Subject: CN=localhost", device.Do("wait 1"));
+            }
+
+            using var restarted = new Device(dataFolder);
+            var again = restarted.WaitFor("Untrusted certificate", 30);
+            restarted.Tap(again, "\"Trust\"");
+            again = restarted.Tap(restarted.WaitFor("#incidents_incident", 30), "#incidents_incident");
+            again = restarted.WaitFor("#chats_chats_text");
+            Assert.Contains("font size 24", restarted.Do("font " + Device.Number(again, "#chats_chats_text")));
+        }
+
+        [Fact]
+        public void ImprintEulaAndEachLicenceTextAreShown()
+        {
+            using var device = new Device();
+            var screen = OpenProfileItem(device, ToMainPage(device), "#profileScreen_imprint_button");
+            Assert.Contains("Label \"1.0 (1)[Custom]\" #imprintScreen_version_text", screen);
+            Assert.Contains("Data protection", screen);
+
+            device.Do("back");
+            screen = device.Tap(device.WaitFor("#profileScreen_eula_button"), "#profileScreen_eula_button");
+            Assert.Contains("WebView \"End-User License Agreement", device.WaitFor("WebView"));
+
+            device.Do("back");
+            screen = device.Tap(device.WaitFor("#profileScreen_licenses_button"), "#profileScreen_licenses_button");
+            screen = device.WaitFor("\"IdentityModel\"");
+            device.Do("tap " + (int.Parse(Device.Number(screen, "\"IdentityModel\"")) - 1));
+            screen = device.WaitFor("WebView");
+            Assert.Contains("Label \"IdentityModel\" #header_title", screen);
+            Assert.Contains("WebView \"Apache License", screen);
+        }
+
+        [Fact]
+        public void AStoppedServerShowsTheBannerAndTheFailingChecksAndTheServiceChecksPassOnceItIsBack()
+        {
+            using var device = new Device();
+            ToMainPage(device);
+
+            server.Stop();
+            try
+            {
+                var screen = device.WaitFor("No connection to the server.", 30);
+                device.Do("tap " + (int.Parse(Device.Number(screen, "No connection to the server.")) - 1));
+                screen = device.Tap(device.WaitFor("#networkstatus_refresh_button"), "Tap \"Services");
+                Assert.Contains("Image \"IconCross", screen);
+                Assert.Contains("Label \"No connection to the server.\"", screen);
+            }
+            finally
+            {
+                server.Start();
+            }
+
+            var passing = false;
+            for (var i = 0; i < 30 && !passing; i++)
+            {
+                var screen = device.Tap(device.Do("wait 2"), "#networkstatus_refresh_button");
+                screen = device.Do("wait 1");
+                // The hub stays down here: the server stand-in refuses the tokens of its earlier run.
+                passing = screen.Contains("IconTick.xml\"\n[" + (int.Parse(Device.Number(screen, "\"Identity service\"")) + "]"))
+                    && screen.Contains("IconTick.xml\"\n[" + (int.Parse(Device.Number(screen, "\"Business service\"")) + "]"));
+            }
+
+            Assert.True(passing, "the service checks still fail after the server is back");
+        }
+
+        [Fact]
+        public void ThePushTokenIsRegisteredAtLoginShownOnTheDebugPageAndUnregisteredAtLogout()
+        {
+            using var device = new Device();
+            var screen = ToMainPage(device);
+            var token = File.ReadAllText(Path.Combine(device.DataFolder, "fcm.token")).Trim();
+            var registration = server.Registrations().Single(r => r.Token == token);
+
+            screen = OpenProfileItem(device, screen, "#profileScreen_imprint_button");
+            screen = device.Tap(screen, "#imprintScreen_selmevex_image");
+            screen = device.Tap(device.WaitFor("Debug Page"), "Tap \"Push Notifications\"");
+            Assert.Contains(token, screen);
+            Assert.Contains(registration.RegistrationId, screen);
+
+            device.Do("back");
+            device.Do("back");
+            device.Tap(device.WaitFor("#profileScreen_logOut_button"), "#profileScreen_logOut_button");
+            device.WaitFor("#loginScreen_logIn_button");
+            Assert.DoesNotContain(server.Registrations(), r => r.Token == token);
+        }
+
+        [Fact]
+        public void AnIdleUserIsSeenInactiveByAContactAndAvailableAgainAfterATouch()
+        {
+            using var technician = new Device();
+            ToMainPage(technician);
+            var idleSince = DateTime.UtcNow;
+            using var expert = new Device();
+            var screen = expert.Tap(ToMainPage(expert, "expert@acme.test", "Expert123!"), "Tab \"Contacts\"");
+            Assert.Contains("#Available\n  [", expert.WaitFor("Tom Technician").Replace("\r", string.Empty));
+
+            // The tracker's idle time is one minute.
+            Thread.Sleep(TimeSpan.FromSeconds(60) - (DateTime.UtcNow - idleSince));
+            Assert.True(ReselectContacts(expert, "#Inactive"), "the technician is not shown inactive");
+
+            technician.Do("tap 1");
+            Assert.True(ReselectContacts(expert, "Image \"IconStatusOnline.xml\" #Available\n  [", notContaining: "#Inactive"),
+                "the technician is not shown available after a touch");
+        }
+
+        [Fact]
+        public void DeepLinksTurnOnDiagnosticsAndDeleteTheCredentials()
+        {
+            string dataFolder;
+            using (var device = new Device())
+            {
+                dataFolder = device.DataFolder;
+                ToMainPage(device);
+                Assert.Contains("Diagnostics mode is active.", device.Do("link rfremote://x/toggleFeature?feature=DiagnosticsMode"));
+                device.Do("link rfremote://x/deleteCredentials");
+            }
+
+            using var restarted = new Device(dataFolder);
+            var screen = restarted.WaitFor("#loginScreen_logIn_button", 30);
+            Assert.DoesNotContain("Tab \"Incidents\"", screen);
+        }
+
+        [Fact]
+        public void TheHelpButtonOpensTheOverlayAndATapClosesIt()
+        {
+            using var device = new Device();
+            var screen = ToMainPage(device);
+            screen = device.Do("tap " + (int.Parse(Device.Number(screen, "#mainScreen_filter_button")) + 1));
+            Assert.Contains("popup: HelpOverlay", screen);
+
+            screen = device.Do("tap " + Device.Number(screen, "] Tap"));
+            screen = device.Do("wait 1");
+            Assert.DoesNotContain("popup:", screen);
+        }
+
+        [Fact]
+        public void TheDebugPageShowsTestNotificationsHubStateAndClearsAndRestoresPins()
+        {
+            using var device = new Device();
+            var screen = OpenProfileItem(device, ToMainPage(device), "#profileScreen_imprint_button");
+            screen = device.Tap(screen, "#imprintScreen_selmevex_image");
+
+            screen = device.Tap(device.WaitFor("Debug Page"), "Tap \"Notifications\"");
+            screen = device.Do("tap " + (int.Parse(Device.Number(screen, "Remote Notification type:")) + 1));
+            screen = device.Tap(screen, "\"ChatMessage\"");
+            device.Tap(screen, "Show remote notification");
+            screen = device.WaitFor("#allPages_notificationItemMessage_text", 5);
+            Assert.Contains("Jon Snow", screen);
+
+            screen = device.Do("tap " + (int.Parse(Device.Number(screen, "Local Notification type:")) + 1));
+            screen = device.Tap(screen, "\"ReadOnlyIncident\"");
+            device.Tap(screen, "Show local notification");
+            device.WaitFor("This incident has not been accepted yet.", 5);
+
+            screen = device.Tap(device.Tap(device.Do("show"), "Tap \"Notifications\""), "Tap \"Signalling Controls\"");
+            Assert.Contains("Label \"Connected\"", screen);
+            device.Tap(screen, "\"Disconnect\"");
+            screen = device.WaitFor("Label \"Disconnected\"", 10);
+            device.Tap(screen, "\"Connect\"");
+            device.WaitFor("Label \"Connected\"", 10);
+
+            screen = device.Tap(device.Tap(device.Do("show"), "Tap \"Signalling Controls\""), "Tap \"Environment\"");
+            Assert.Contains("CN=localhost", screen.Substring(screen.IndexOf("Certificate pins:")));
+            screen = device.Tap(screen, "\"Clear pins\"");
+            screen = device.WaitFor("Untrusted certificate", 20);
+            screen = device.Tap(screen, "\"Trust\"");
+            screen = device.Tap(device.WaitFor("Restore pins"), "\"Restore pins\"");
+            Assert.Contains("CN=localhost", screen.Substring(screen.IndexOf("Certificate pins:")));
+        }
+
+        [Fact]
+        public void TheIdleTimerReportsActivityOnceAndOnlyWhileStarted()
+        {
+            var tracker = new UserActivityTrackerManager(new NoLogger());
+            var changes = 0;
+            tracker.UserActivityChanged += (s, state) => changes++;
+
+            tracker.TrackUserActive();
+            Assert.Equal(0, changes);
+
+            tracker.Start();
+            tracker.TrackUserActive();
+            tracker.TrackUserActive();
+            Assert.Equal(1, changes);
+            Assert.Equal(UsersActivityState.Active, tracker.LastTrackedUserState);
+
+            tracker.Stop();
+            Assert.Equal(UsersActivityState.Undefined, tracker.LastTrackedUserState);
+        }
+
+        /// <summary>Logs a new user in on a fresh install, through the EULA and the safety instructions.</summary>
+        private static string ToMainPage(Device device, string email = "tech1@acme.test", string password = "Tech123!")
+        {
+            device.LogIn(device.StartToLogin(), email, password);
+            var screen = device.WaitFor("#EulaScreen_continue_button");
+            screen = device.Tap(screen, "#EulaScreen_accept_switch");
+            device.Tap(screen, "#EulaScreen_continue_button");
+            screen = device.WaitFor("#safetyInstructionScreen_accept_button");
+            device.Tap(screen, "#safetyInstructionScreen_accept_button");
+            return device.WaitFor("Pump P-12 makes noise", 30);
+        }
+
+        private static string OpenProfileItem(Device device, string mainScreen, string item)
+        {
+            device.Tap(mainScreen, "#mainScreen_profile_button");
+            device.Tap(device.WaitFor(item), item);
+            return device.Do("wait 1");
+        }
+
+        /// <summary>Switches tabs away and back (the list reloads the statuses) until the screen shows the text.</summary>
+        private static bool ReselectContacts(Device device, string text, string notContaining = null)
+        {
+            for (var i = 0; i < 30; i++)
+            {
+                device.Tap(device.Do("show"), "Tab \"Incidents\"");
+                var screen = device.Tap(device.Do("wait 1"), "Tab \"Contacts\"").Replace("\r", string.Empty);
+                if (screen.Contains(text) && (notContaining == null || !screen.Contains(notContaining)))
+                {
+                    return true;
+                }
+            }
+
+            return false;
+        }
+
+        private sealed class NoLogger : ILogger
+        {
+            public void Log(LogLevel level, string tag, string message, Exception exception = null)
+            {
+            }
+
+            public void LogEvent(EventType eventType, System.Collections.Generic.Dictionary<string, string> properties = null)
+            {
+            }
+
+            public void LogEvent(EventType eventType, MetricsType metricsType, double metricsValue)
+            {
+            }
+
+            public void LogEvent(EventType eventType, MetricsType metricsType, string metricsValue)
+            {
+            }
+        }
+    }
+}
