@@ -82,7 +82,7 @@ namespace TeleService.Server
             });
             builder.Services.Configure<FormOptions>(form => form.MultipartBodyLengthLimit = maxUpload);
 
-            var tokens = new Tokens();
+            var tokens = new Tokens(dataFile == null ? null : dataFile + ".key");
             builder.Services.AddSingleton(store);
             builder.Services.AddSingleton(tokens);
             builder.Services.AddSingleton<HubState>();
@@ -175,13 +175,24 @@ namespace TeleService.Server
 
     /// <summary>
     /// Issues and checks the server's own access tokens: JWTs signed with HS256 and a key made at
-    /// start, so tokens of an earlier run are refused (the client then asks for a new one).
+    /// the first start; with --data the key is kept beside the data, so tokens outlive a restart.
     /// </summary>
     public class Tokens
     {
         public static readonly TimeSpan Lifetime = TimeSpan.FromHours(1);
 
-        public SymmetricSecurityKey Key { get; } = new SymmetricSecurityKey(RandomNumberGenerator.GetBytes(32));
+        public Tokens(string keyFile)
+        {
+            var key = keyFile != null && File.Exists(keyFile) ? File.ReadAllBytes(keyFile) : RandomNumberGenerator.GetBytes(32);
+            if (keyFile != null)
+            {
+                File.WriteAllBytes(keyFile, key);
+            }
+
+            Key = new SymmetricSecurityKey(key);
+        }
+
+        public SymmetricSecurityKey Key { get; }
 
         public string Create(UserRecord user, int? tenantId, string role)
         {

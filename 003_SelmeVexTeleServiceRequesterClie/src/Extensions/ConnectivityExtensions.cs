@@ -1,5 +1,6 @@
 using System;
 using System.Net;
+using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using GalaSoft.MvvmLight.Ioc;
@@ -27,7 +28,16 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Extensions
                 // Starts the timeout just before the request, so creating the client does not eat
                 // into it.
                 cancellationTokenSource.CancelAfter(msTimeout);
-                var response = await httpClient.GetAsync(uri, cancellationTokenSource.Token);
+                HttpResponseMessage response;
+                try
+                {
+                    response = await httpClient.GetAsync(uri, cancellationTokenSource.Token);
+                }
+                catch (HttpRequestException e) when (e.StatusCode == HttpStatusCode.ProxyAuthenticationRequired)
+                {
+                    // .NET reports the proxy's 407 to an https tunnel on the exception, without a response
+                    response = new HttpResponseMessage(HttpStatusCode.ProxyAuthenticationRequired);
+                }
                 // A 407 prompts the user for proxy credentials and then tries once more; because
                 // retry is false on the second call, there is at most one prompt per check.
                 if (response.StatusCode == HttpStatusCode.ProxyAuthenticationRequired)

@@ -116,6 +116,36 @@ namespace RequesterClient.Tests.Jobs
         }
 
         [Fact]
+        public void LinesDrawnOnTheFrozenFrameReachTheOtherSideAndUndoClearAndUnfreezeFollow()
+        {
+            using var caller = LoggedIn("expert@acme.test", "Expert123!");
+            using var callee = LoggedIn("tech1@acme.test", "Tech123!");
+            Connect(caller, callee);
+            caller.Do("tap #conferenceScreen_camera_button");
+            caller.WaitFor("IconCallVideoOn");
+            // The frozen frame goes to the callee, whose canvas then shows it.
+            caller.Do("tap #conferenceScreen_freeze_button");
+            callee.WaitFor("Canvas \"lines: 0");
+
+            caller.Do("tap #conferenceScreen_draw_button");
+            Assert.Contains("Canvas \"lines: 1", Draw(caller, "10,10 50,60 100,120"));
+            callee.WaitFor("Canvas \"lines: 1");
+            callee.Do("tap #conferenceScreen_draw_button");
+            Assert.Contains("Canvas \"lines: 2", Draw(callee, "200,200 250,260"));
+            caller.WaitFor("Canvas \"lines: 2");
+
+            Assert.Contains("Canvas \"lines: 1", callee.Do("tap #conferenceScreen_undo_button"));
+            caller.WaitFor("Canvas \"lines: 1");
+            Assert.Contains("Canvas \"lines: 0", caller.Do("tap #conferenceScreen_trash_button"));
+            callee.WaitFor("Canvas \"lines: 0");
+
+            caller.Do("tap #conferenceScreen_freeze_button");
+            WaitUntilGone(callee, "Canvas");
+            caller.Do("tap #conferenceScreen_hangUp_button");
+            callee.WaitFor("EndedCallPage");
+        }
+
+        [Fact]
         public void AnOlderPeerLowersTheCallVersionAndDisablesTheNewerFeatures()
         {
             var expert = new ProfileModel { Id = Guid.NewGuid(), FirstName = "Erika" };
@@ -215,6 +245,12 @@ namespace RequesterClient.Tests.Jobs
             caller.WaitFor("#conferenceScreen_hangUp_button");
             callee.WaitFor("#conferenceScreen_hangUp_button");
             WaitForLog(caller, "is Connected");
+        }
+
+        /// <summary>One finger along the points on the conference's canvas; returns the screen after it.</summary>
+        private static string Draw(Device device, string points)
+        {
+            return device.Do($"draw {Device.Number(device.Do("show"), "Canvas")} {points}");
         }
 
         private static void WaitUntilGone(Device device, string text)

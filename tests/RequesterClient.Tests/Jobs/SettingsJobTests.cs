@@ -169,9 +169,9 @@ namespace RequesterClient.Tests.Jobs
             {
                 var screen = device.Tap(device.Do("wait 2"), "#networkstatus_refresh_button");
                 screen = device.Do("wait 1");
-                // The hub stays down here: the server stand-in refuses the tokens of its earlier run.
                 passing = screen.Contains("IconTick.xml\"\n[" + (int.Parse(Device.Number(screen, "\"Identity service\"")) + "]"))
-                    && screen.Contains("IconTick.xml\"\n[" + (int.Parse(Device.Number(screen, "\"Business service\"")) + "]"));
+                    && screen.Contains("IconTick.xml\"\n[" + (int.Parse(Device.Number(screen, "\"Business service\"")) + "]"))
+                    && screen.Contains("IconTick.xml\"\n[" + (int.Parse(Device.Number(screen, "\"Web sync\"")) + "]"));
             }
 
             Assert.True(passing, "the service checks still fail after the server is back");
