@@ -46,11 +46,11 @@ namespace RequesterClient.Tests.Jobs
             var config = Path.Combine(folder, "tinyproxy.conf");
             File.WriteAllText(config, $"Port {Port}\nListen 127.0.0.1\nTimeout 60\nMaxClients 50\nBasicAuth {User} {Password}\n" +
                                       $"LogLevel Info\nLogfile \"{folder}/tinyproxy.log\"\nPidFile \"{folder}/tinyproxy.pid\"\n");
-            process = Process.Start(new ProcessStartInfo(tinyproxy, $"-d -c {config}") { RedirectStandardOutput = true, RedirectStandardError = true });
+            process = Process.Start(new ProcessStartInfo(tinyproxy, $"-d -c {config}"));
             var deadline = DateTime.UtcNow.AddSeconds(10);
             while (!Listening())
             {
-                Assert.False(process.HasExited || DateTime.UtcNow > deadline, "tinyproxy did not start: " + process.StandardError.ReadToEnd());
+                Assert.False(process.HasExited || DateTime.UtcNow > deadline, "tinyproxy did not start");
                 Thread.Sleep(100);
             }
         }
