@@ -207,7 +207,16 @@ namespace FM.IceLink
         {
             if (State == MediaSourceState.Started)
             {
-                Stop().WaitForResult();
+                // A stop still running is not waited for: a source that stops on the UI thread (the AR camera) could
+                // not stop while the UI thread waits here. It is destroyed once stopped.
+                var stop = Stop();
+                if (stop.State == FutureState.Pending)
+                {
+                    stop.Then(_ => Destroy());
+                    return;
+                }
+
+                stop.WaitForResult();
             }
             State = MediaSourceState.Destroying;
             DoDestroy();

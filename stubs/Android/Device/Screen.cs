@@ -413,6 +413,8 @@ namespace Device
                     var pointers = (annotations?.Pointers.Count() ?? 0) + ((annotations as ConferenceViewModel)?.ArTrackables?.Count ?? 0);
                     Add(indent, "Canvas", $"lines: {annotations?.AnnotationPaths.Count() ?? 0}, pointers: {pointers}", canvas).OnDraw =
                         points => Touch(canvas, points);
+                    // Its canvases are shown (and so paint) as before.
+                    Children(canvas, indent + 1, null);
                     return;
             }
 

@@ -146,6 +146,28 @@ namespace RequesterClient.Tests.Jobs
         }
 
         [Fact]
+        public void WhileTheArCoreStandInTracksATapAnchorsAPointerAndThePeerLearnsThatArIsOn()
+        {
+            using var caller = LoggedIn("expert@acme.test", "Expert123!");
+            using var callee = LoggedIn("tech1@acme.test", "Tech123!");
+            caller.Tap(caller.Do("link rfremote://x/toggleFeature?feature=ArAnnotations"), "\"OK\"");
+            Connect(caller, callee);
+            caller.Do("tap #conferenceScreen_camera_button");
+            caller.WaitFor("#conferenceScreen_ar_button");
+
+            // A line tool chosen before AR becomes the pointer tool in AR.
+            caller.Do("tap #conferenceScreen_draw_button");
+            caller.Do("tap #conferenceScreen_ar_button");
+            callee.WaitFor("IconEditDrawDisabled");
+            caller.WaitFor("Canvas \"lines: 0");
+            Draw(caller, "100,100");
+            caller.WaitFor("pointers: 1");
+
+            caller.Do("tap #conferenceScreen_hangUp_button");
+            callee.WaitFor("EndedCallPage");
+        }
+
+        [Fact]
         public void AnOlderPeerLowersTheCallVersionAndDisablesTheNewerFeatures()
         {
             var expert = new ProfileModel { Id = Guid.NewGuid(), FirstName = "Erika" };
