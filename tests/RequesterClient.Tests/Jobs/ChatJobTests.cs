@@ -106,6 +106,8 @@ namespace RequesterClient.Tests.Jobs
             screen = tech.WaitFor("\"pump.png\" #imagePreviewScreen_imgName_text");
             screen = tech.Tap(screen, "#imagePreviewScreen_edit_button");
             Assert.Contains("#annotationColor_primary_button", screen);
+            screen = tech.Do($"draw {Device.Number(screen, "Canvas \"")} 10,10 40,40 80,60");
+            Assert.Contains("Canvas \"lines: 1", screen);
             tech.Tap(screen, "#imagePreviewScreen_send_button");
             screen = tech.WaitFor("#chats_my_file");
             Assert.Contains("\"png\" #chats_fileType_text", screen);
