@@ -108,6 +108,7 @@ namespace FM.IceLink
         internal const byte FrameText = 2;
         internal const byte FrameBinary = 3;
         internal const byte FrameBye = 4;
+        internal const byte FrameVideo = 5;
         private const string Tag = "FM.IceLink.Connection";
 
         private readonly object stateLock = new object();
@@ -120,6 +121,9 @@ namespace FM.IceLink
         private TcpClient client;
         private Stream stream;
         private Timer connectTimer;
+        private Timer videoTimer;
+        private VideoBuffer placeholder;
+        private int videoSequenceNumber;
 
         public Connection(AudioStream audioStream, VideoStream videoStream, DataStream dataStream)
         {
@@ -477,6 +481,13 @@ namespace FM.IceLink
                         End(ConnectionState.Closing, ConnectionState.Closed, false, null);
                         return;
                     }
+                    if (frame.Item1 == FrameVideo)
+                    {
+                        var video = frame.Item3;
+                        VideoStream?.Receive(BinaryPrimitives.ReadInt32BigEndian(video), BinaryPrimitives.ReadInt32BigEndian(video.AsSpan(4)),
+                            BinaryPrimitives.ReadInt32BigEndian(video.AsSpan(8)), BinaryPrimitives.ReadInt32BigEndian(video.AsSpan(12)));
+                        continue;
+                    }
                     var channel = DataChannels.FirstOrDefault(c => c.Label == frame.Item2);
                     if (channel == null)
                     {
@@ -549,6 +560,10 @@ namespace FM.IceLink
                     else if (next == ConnectionState.Connected)
                     {
                         connectTimer?.Dispose();
+                        if (VideoStream != null)
+                        {
+                            videoTimer = new Timer(_ => SendVideoFrame(), null, 0, 100);
+                        }
                     }
                     foreach (var channel in DataChannels)
                     {
@@ -563,6 +578,50 @@ namespace FM.IceLink
                     }
                     RaiseStateChange();
                 }
+            }
+        }
+
+        /// <summary>
+        /// One numbered frame of the local video source, while it is started: its last raised picture,
+        /// or a black one of its size. The peer gets its size, orientation and number.
+        /// </summary>
+        private void SendVideoFrame()
+        {
+            var source = VideoStream.LocalMedia?.VideoSource;
+            if (source == null || source.State != MediaSourceState.Started || !VideoStream.Sends || State != ConnectionState.Connected)
+            {
+                return;
+            }
+            var last = source.LastBuffer;
+            if (last == null)
+            {
+                var size = source.PlaceholderSize;
+                if (placeholder == null || placeholder.Width != size.Width || placeholder.Height != size.Height)
+                {
+                    placeholder = VideoBuffer.Blank(size.Width, size.Height, source.OutputFormat);
+                }
+                last = placeholder;
+            }
+            var sequenceNumber = Interlocked.Increment(ref videoSequenceNumber);
+            var buffer = new VideoBuffer(last.Width, last.Height, last.DataBuffer, last.Format)
+            {
+                Orientation = last.Orientation,
+                RtpSequenceNumbers = new[] { sequenceNumber }
+            };
+            try
+            {
+                VideoStream.Processed(new VideoFrame(buffer) { RtpSequenceNumber = sequenceNumber });
+                var payload = new byte[16];
+                BinaryPrimitives.WriteInt32BigEndian(payload, buffer.Width);
+                BinaryPrimitives.WriteInt32BigEndian(payload.AsSpan(4), buffer.Height);
+                BinaryPrimitives.WriteInt32BigEndian(payload.AsSpan(8), buffer.Orientation);
+                BinaryPrimitives.WriteInt32BigEndian(payload.AsSpan(12), sequenceNumber);
+                Send(FrameVideo, "", payload);
+            }
+            catch (Exception e)
+            {
+                // The link went down; End stops the timer.
+                Log.Debug(Tag, $"Connection {Id} sent no video frame: {e.Message}");
             }
         }
 
@@ -597,6 +656,7 @@ namespace FM.IceLink
                     channel.SetState(ended == ConnectionState.Failed ? DataChannelState.Failed : DataChannelState.Closing);
                 }
                 connectTimer?.Dispose();
+                videoTimer?.Dispose();
                 listener?.Stop();
                 if (sendBye && client != null)
                 {

@@ -1,4 +1,4 @@
-// Stand-in for FM.IceLink's Future/Promise, delegate types and ManagedThread: continuations run on the thread pool.
+// Stand-in for FM.IceLink's Future/Promise, delegate types and ManagedThread: continuations run on the thread pool; dispatched actions run in order on one worker.
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -229,12 +229,34 @@ namespace FM.IceLink
 
     public static class ManagedThread
     {
+        private static readonly System.Collections.Concurrent.BlockingCollection<Action0> Queue = StartWorker();
+
         /// <summary>
-        /// Runs the action on the thread pool.
+        /// Runs the action on a background worker, after the actions dispatched before it.
         /// </summary>
         public static void Dispatch(Action0 action)
         {
-            ThreadPool.QueueUserWorkItem(_ => action());
+            Queue.Add(action);
+        }
+
+        private static System.Collections.Concurrent.BlockingCollection<Action0> StartWorker()
+        {
+            var queue = new System.Collections.Concurrent.BlockingCollection<Action0>();
+            new Thread(() =>
+            {
+                foreach (var action in queue.GetConsumingEnumerable())
+                {
+                    try
+                    {
+                        action();
+                    }
+                    catch (Exception e)
+                    {
+                        Log.Error("FM.IceLink.ManagedThread", "A dispatched action threw.", e);
+                    }
+                }
+            }) { IsBackground = true, Name = "FM.IceLink dispatch" }.Start();
+            return queue;
         }
     }
 }

@@ -1,6 +1,7 @@
-// Stand-in for FM.IceLink's media model (configs, formats, frames, sources, pipes, sinks, local/remote media, audio and video streams): placeholders that hold state and carry no real audio or video.
+// Stand-in for FM.IceLink's media model (configs, formats, frames, sources, pipes, sinks, local/remote media, audio and video streams): placeholders that hold state and carry no real audio; video crosses the link as numbered black frames of the source's size.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace FM.IceLink
 {
@@ -327,14 +328,19 @@ namespace FM.IceLink
         public VideoSource Source { get; }
 
         /// <summary>
-        /// The source's last raised frame, or a black BGRA frame of its size while it is started;
-        /// rejects when there is no started source.
+        /// A remote track's last received frame.
+        /// </summary>
+        internal VideoBuffer ReceivedBuffer { get; set; }
+
+        /// <summary>
+        /// The source's last raised frame (a remote track's last received one), or a black BGRA frame
+        /// of its size while it is started; rejects when there is neither.
         /// </summary>
         public Future<VideoBuffer> GrabFrame()
         {
-            if (Source?.LastBuffer != null)
+            if ((Source?.LastBuffer ?? ReceivedBuffer) != null)
             {
-                return Promise<VideoBuffer>.ResolveNow(Source.LastBuffer);
+                return Promise<VideoBuffer>.ResolveNow(Source?.LastBuffer ?? ReceivedBuffer);
             }
             if (Source == null || Source.State != MediaSourceState.Started)
             {
@@ -361,6 +367,13 @@ namespace FM.IceLink
 
     public class VideoDecoder : VideoPipe
     {
+        /// <summary>
+        /// The stand-in's frames are already decoded; they are raised as they are.
+        /// </summary>
+        internal void Decode(VideoFrame frame)
+        {
+            RaiseFrame(frame);
+        }
     }
 
     public class VideoSink
@@ -445,14 +458,16 @@ namespace FM.IceLink
         public VideoTrack VideoTrack { get; } = new VideoTrack(null);
 
         /// <summary>
-        /// Stays 0x0: no video is received.
+        /// The size of the last received frame; 0x0 before the first.
         /// </summary>
-        public Size VideoSize { get; } = new Size(0, 0);
+        public Size VideoSize { get; protected set; } = new Size(0, 0);
 
         /// <summary>
-        /// Stays null: no video is decoded.
+        /// Null until the first frame is received.
         /// </summary>
-        public VideoDecoder ActiveVideoDecoder { get; }
+        public VideoDecoder ActiveVideoDecoder { get; protected set; }
+
+        internal abstract void ReceiveFrame(VideoFrame frame);
     }
 
     public abstract class RtcLocalMedia<T> : RtcLocalMedia
@@ -618,6 +633,32 @@ namespace FM.IceLink
             pipeline.Clear();
         }
 
+        /// <summary>
+        /// The first frame makes the first video decoder active; a frame of another size raises
+        /// OnVideoSize; then the decoder raises the frame.
+        /// </summary>
+        internal override void ReceiveFrame(VideoFrame frame)
+        {
+            if (ActiveVideoDecoder == null)
+            {
+                var decoder = pipeline.OfType<VideoDecoder>().FirstOrDefault();
+                if (decoder == null)
+                {
+                    return;
+                }
+                ActiveVideoDecoder = decoder;
+                OnActiveVideoDecoderChange?.Invoke(decoder);
+            }
+            var buffer = frame.LastBuffer;
+            if (VideoSize.Width != buffer.Width || VideoSize.Height != buffer.Height)
+            {
+                VideoSize = new Size(buffer.Width, buffer.Height);
+                OnVideoSize?.Invoke(VideoSize);
+            }
+            VideoTrack.ReceivedBuffer = buffer;
+            ActiveVideoDecoder.Decode(frame);
+        }
+
         protected virtual AudioSink CreateAudioRecorder(AudioFormat inputFormat) => null;
 
         protected virtual AudioSink CreateAudioSink(AudioConfig config) => null;
@@ -674,8 +715,9 @@ namespace FM.IceLink
     }
 
     /// <summary>
-    /// A video stream: its direction is announced in the descriptions; no frames are sent, processed
-    /// or received, so OnProcessedFrame and OnReceiveFrame are never raised.
+    /// A video stream: its direction is announced in the descriptions. While the link is up, the local
+    /// source is started and both directions allow it, the connection sends a numbered frame ten times a
+    /// second (OnProcessedFrame here, OnReceiveFrame and the remote media's decoder on the peer).
     /// </summary>
     public class VideoStream
     {
@@ -697,5 +739,34 @@ namespace FM.IceLink
         public event Action1<VideoFrame> OnProcessedFrame;
 
         public event Action1<VideoFrame> OnReceiveFrame;
+
+        private VideoBuffer received;
+
+        internal bool Sends => (Direction == StreamDirection.SendReceive || Direction == StreamDirection.SendOnly)
+                               && (RemoteDirection == StreamDirection.SendReceive || RemoteDirection == StreamDirection.ReceiveOnly);
+
+        internal void Processed(VideoFrame frame)
+        {
+            OnProcessedFrame?.Invoke(frame);
+        }
+
+        /// <summary>
+        /// A frame from the peer: a black BGRA picture of its size and orientation.
+        /// </summary>
+        internal void Receive(int width, int height, int orientation, int sequenceNumber)
+        {
+            if (received == null || received.Width != width || received.Height != height)
+            {
+                received = VideoBuffer.Blank(width, height, VideoFormat.Bgra);
+            }
+            var buffer = new VideoBuffer(width, height, received.DataBuffer, VideoFormat.Bgra)
+            {
+                Orientation = orientation,
+                RtpSequenceNumbers = new[] { sequenceNumber }
+            };
+            var frame = new VideoFrame(buffer) { RtpSequenceNumber = sequenceNumber };
+            RemoteMedia?.ReceiveFrame(frame);
+            OnReceiveFrame?.Invoke(frame);
+        }
     }
 }

@@ -82,8 +82,8 @@ namespace Device
     internal sealed class Screen
     {
         private static readonly FieldInfo TappedField = typeof(TapGestureRecognizer).GetField("Tapped", BindingFlags.Instance | BindingFlags.NonPublic);
-        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<ListView, IVisualElementRenderer> Renderers =
-            new System.Runtime.CompilerServices.ConditionalWeakTable<ListView, IVisualElementRenderer>();
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<VisualElement, IVisualElementRenderer> Renderers =
+            new System.Runtime.CompilerServices.ConditionalWeakTable<VisualElement, IVisualElementRenderer>();
         private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Layout, global::Android.Views.View> Natives =
             new System.Runtime.CompilerServices.ConditionalWeakTable<Layout, global::Android.Views.View>();
         private static List<Page> shown = new List<Page>();
@@ -142,6 +142,13 @@ namespace Device
                 var chain = new List<string>();
                 screen.AddPage(modal ?? mainPage, chain);
                 screen.header.Add((modal != null ? "modal: " : "page: ") + string.Join(" > ", chain));
+            }
+
+            // What the platform does with a shown window: it lays the page out over the whole screen.
+            var bounds = new Rectangle(Point.Zero, Xamarin.Forms.Device.Info.ScaledScreenSize);
+            foreach (var page in new[] { mainPage, modal, popup }.Where(p => p != null && p.Bounds != bounds))
+            {
+                page.Layout(bounds);
             }
 
             return screen;
@@ -264,6 +271,8 @@ namespace Device
             chain.Add(page.GetType().Name + (string.IsNullOrEmpty(page.Title) ? string.Empty : " \"" + page.Title + "\"") + (page.IsBusy ? " (busy)" : string.Empty));
             if (page is MultiPage<Page> tabs)
             {
+                // A tab bar is rendered as it comes into view.
+                RendererOf(tabs);
                 foreach (var child in tabs.Children)
                 {
                     var tab = child;
@@ -586,16 +595,25 @@ namespace Device
         /// </summary>
         private static void ScrollToTop(ListView list)
         {
-            if (!Renderers.TryGetValue(list, out var renderer))
-            {
-                renderer = Platform.CreateRendererWithContext(list, Program.Activities.Top);
-                Renderers.Add(list, renderer);
-            }
-
+            var renderer = RendererOf(list);
             var native = renderer?.View is global::Android.Views.ViewGroup group ? Enumerable.Range(0, group.ChildCount).Select(group.GetChildAt).OfType<global::Android.Widget.AbsListView>().FirstOrDefault() : null;
             var count = list.TemplatedItems.Count;
             native?.RaiseScroll(Math.Max(count - 1, 1), 1, count);
             native?.RaiseScroll(0, 1, count);
+        }
+
+        /// <summary>
+        /// The element's registered renderer, made once per element.
+        /// </summary>
+        private static IVisualElementRenderer RendererOf(VisualElement element)
+        {
+            if (!Renderers.TryGetValue(element, out var renderer))
+            {
+                renderer = Platform.CreateRendererWithContext(element, Program.Activities.Top);
+                Renderers.Add(element, renderer);
+            }
+
+            return renderer;
         }
 
         private void AddCell(Cell cell, string kind, int indent, Action tap)

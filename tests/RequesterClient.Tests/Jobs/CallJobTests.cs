@@ -116,52 +116,57 @@ namespace RequesterClient.Tests.Jobs
         }
 
         [Fact]
-        public void LinesDrawnOnTheFrozenFrameReachTheOtherSideAndUndoClearAndUnfreezeFollow()
+        public void LinesDrawnOnTheLiveVideoReachTheOtherSideAndUndoClearAndFreezeFollow()
         {
             using var caller = LoggedIn("expert@acme.test", "Expert123!");
             using var callee = LoggedIn("tech1@acme.test", "Tech123!");
             Connect(caller, callee);
             caller.Do("tap #conferenceScreen_camera_button");
-            caller.WaitFor("IconCallVideoOn");
-            // The frozen frame goes to the callee, whose canvas then shows it.
-            caller.Do("tap #conferenceScreen_freeze_button");
+            // The caller's video goes live on the callee, whose canvas then shows it.
             callee.WaitFor("Canvas \"lines: 0");
 
-            caller.Do("tap #conferenceScreen_draw_button");
-            Assert.Contains("Canvas \"lines: 1", Draw(caller, "10,10 50,60 100,120"));
-            callee.WaitFor("Canvas \"lines: 1");
             callee.Do("tap #conferenceScreen_draw_button");
-            Assert.Contains("Canvas \"lines: 2", Draw(callee, "200,200 250,260"));
-            caller.WaitFor("Canvas \"lines: 2");
+            Assert.Contains("Canvas \"lines: 1", Draw(callee, "10,10 50,60 100,120"));
+            caller.WaitFor("Canvas \"lines: 1");
+            caller.Do("tap #conferenceScreen_draw_button");
+            Assert.Contains("Canvas \"lines: 2", Draw(caller, "200,200 250,260"));
+            callee.WaitFor("Canvas \"lines: 2");
 
             Assert.Contains("Canvas \"lines: 1", callee.Do("tap #conferenceScreen_undo_button"));
             caller.WaitFor("Canvas \"lines: 1");
-            Assert.Contains("Canvas \"lines: 0", caller.Do("tap #conferenceScreen_trash_button"));
+            caller.Do("tap #conferenceScreen_trash_button");
+            caller.WaitFor("Canvas \"lines: 0");
             callee.WaitFor("Canvas \"lines: 0");
 
+            // Freezing holds the caller's camera on its frame; unfreezing starts it again.
             caller.Do("tap #conferenceScreen_freeze_button");
-            WaitUntilGone(callee, "Canvas");
+            caller.WaitFor("IconCallVideoOff");
+            caller.Do("tap #conferenceScreen_freeze_button");
+            caller.WaitFor("IconCallVideoOn");
             caller.Do("tap #conferenceScreen_hangUp_button");
             callee.WaitFor("EndedCallPage");
         }
 
         [Fact]
-        public void WhileTheArCoreStandInTracksATapAnchorsAPointerAndThePeerLearnsThatArIsOn()
+        public void APointerTappedOnTheArVideoIsAnchoredByTheSharerAndShownOnBothSides()
         {
             using var caller = LoggedIn("expert@acme.test", "Expert123!");
             using var callee = LoggedIn("tech1@acme.test", "Tech123!");
             caller.Tap(caller.Do("link rfremote://x/toggleFeature?feature=ArAnnotations"), "\"OK\"");
             Connect(caller, callee);
             caller.Do("tap #conferenceScreen_camera_button");
+            callee.WaitFor("Canvas \"lines: 0");
             caller.WaitFor("#conferenceScreen_ar_button");
 
             // A line tool chosen before AR becomes the pointer tool in AR.
-            caller.Do("tap #conferenceScreen_draw_button");
+            callee.Do("tap #conferenceScreen_draw_button");
             caller.Do("tap #conferenceScreen_ar_button");
             callee.WaitFor("IconEditDrawDisabled");
-            caller.WaitFor("Canvas \"lines: 0");
-            Draw(caller, "100,100");
+            // Pointers are taken once the ARCore stand-in has tracked for three seconds.
+            callee.WaitFor("Tap on the video to place an annotation.");
+            Draw(callee, "500,900");
             caller.WaitFor("pointers: 1");
+            callee.WaitFor("pointers: 1");
 
             caller.Do("tap #conferenceScreen_hangUp_button");
             callee.WaitFor("EndedCallPage");

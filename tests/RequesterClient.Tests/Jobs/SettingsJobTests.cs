@@ -239,6 +239,8 @@ namespace RequesterClient.Tests.Jobs
         {
             using var device = new Device();
             var screen = ToMainPage(device);
+            // The tab bar's renderer reports its buttons' bounds, which the overlay points at, half a second after it shows.
+            device.Do("wait 1");
             screen = device.Do("tap " + (int.Parse(Device.Number(screen, "#mainScreen_filter_button")) + 1));
             Assert.Contains("popup: HelpOverlay", screen);
 

@@ -67,6 +67,8 @@ namespace SelmeVex.TeleService.RequesterClient.Droid.Ar
         private Handler backgroundImageHandler;
         private Size desiredCpuImageSize;
         private CancellationTokenSource stateCts;
+
+        private ArTrackingState? delayedTrackingState;
         /// <summary>
         /// Bounded to 16 pending taps; each entry is (id, x, y) in screen coordinates and only one
         /// is consumed per scene update.
@@ -403,18 +405,25 @@ namespace SelmeVex.TeleService.RequesterClient.Droid.Ar
         }
 
         /// <summary>
-        /// A non-zero delay defers the change until the timer fires; any newer call disposes the
-        /// pending source, so a later state cancels a delayed one. A delay of 0 applies at once.
+        /// A non-zero delay defers the change until the timer fires; asking again for the pending
+        /// state keeps its timer, and a call for another state disposes the pending source, so a
+        /// later state cancels a delayed one. A delay of 0 applies at once.
         /// </summary>
         private void RaiseArTrackingStateChanged(ArTrackingState newTrackingState, int millisecondsDelay = default(int))
         {
-            if (arTrackingState == newTrackingState)
+            if (newTrackingState == (delayedTrackingState ?? arTrackingState))
             {
                 return;
             }
 
             // Disposing the previous source drops its pending delayed transition.
             stateCts.TryDispose();
+            delayedTrackingState = null;
+            if (arTrackingState == newTrackingState)
+            {
+                return;
+            }
+
             if (millisecondsDelay == default(int))
             {
                 arTrackingState = newTrackingState;
@@ -423,9 +432,11 @@ namespace SelmeVex.TeleService.RequesterClient.Droid.Ar
             else
             {
                 stateCts = new CancellationTokenSource();
+                delayedTrackingState = newTrackingState;
                 stateCts.Token.Register(() =>
                 {
                     arTrackingState = newTrackingState;
+                    delayedTrackingState = null;
                     ManagedThread.Dispatch(() => ArTrackingStateChanged?.Invoke(this, arTrackingState));
                 });
                 // The Register callback runs when the timer cancels the token, which performs the

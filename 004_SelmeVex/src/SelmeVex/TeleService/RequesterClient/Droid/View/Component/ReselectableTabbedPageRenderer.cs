@@ -15,6 +15,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using AView = Android.Views.View;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(ReselectableTabbedPage), typeof(SelmeVex.TeleService.RequesterClient.Droid.View.Component.ReselectableTabbedPageRenderer))]
 namespace SelmeVex.TeleService.RequesterClient.Droid.View.Component
 {
     public class ReselectableTabbedPageRenderer : Xamarin.Forms.Platform.Android.AppCompat.TabbedPageRenderer, Android.Support.Design.Widget.BottomNavigationView.IOnNavigationItemReselectedListener
