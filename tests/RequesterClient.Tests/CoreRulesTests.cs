@@ -97,11 +97,20 @@ namespace RequesterClient.Tests
             }
         }
 
-        private sealed class HttpManagerDouble : IHttpManager
+        /// <summary>Sends through the given handler; proxy set-up answers <paramref name="proxySetUp"/> and is recorded.</summary>
+        internal sealed class HttpManagerDouble : IHttpManager
         {
             private readonly HttpMessageHandler handler;
+            private readonly bool proxySetUp;
 
-            public HttpManagerDouble(HttpMessageHandler handler) => this.handler = handler;
+            public HttpManagerDouble(HttpMessageHandler handler, bool proxySetUp = false)
+            {
+                this.handler = handler;
+                this.proxySetUp = proxySetUp;
+            }
+
+            /// <summary>The forceRequest argument of each proxy set-up.</summary>
+            public List<bool> SetupCalls { get; } = new List<bool>();
 
             public int? TenantId => 1;
             public event EventHandler HttpClientConfigurationChanged { add { } remove { } }
@@ -113,7 +122,11 @@ namespace RequesterClient.Tests
             public Task<string> GetActiveToken(bool forceRefresh = false) => Task.FromResult("token");
             public void Reset() { }
             public Task<HttpClient> CreateSecureHttpClientAndToken(string accountName, string password) => Task.FromResult(CreateSecureHttpClient());
-            public Task<bool> SetupProxyAuthentication(bool forceRequest = false) => Task.FromResult(false);
+            public Task<bool> SetupProxyAuthentication(bool forceRequest = false)
+            {
+                SetupCalls.Add(forceRequest);
+                return Task.FromResult(proxySetUp);
+            }
         }
 
         private sealed class NullLogger : ILogger

@@ -245,12 +245,7 @@ namespace RequesterClient.Tests.Jobs
         private static Device LoggedIn(string email, string password)
         {
             var device = new Device();
-            device.LogIn(device.StartToLogin(), email, password);
-            var screen = device.WaitFor("#EulaScreen_accept_switch");
-            device.Tap(screen, "#EulaScreen_accept_switch");
-            device.Do("tap #EulaScreen_continue_button");
-            device.WaitFor("#safetyInstructionScreen_accept_button");
-            device.Do("tap #safetyInstructionScreen_accept_button");
+            device.LogInAsNewInstall(email, password);
             device.WaitFor("Pump P-12 makes noise");
             return device;
         }

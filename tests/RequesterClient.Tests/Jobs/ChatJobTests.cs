@@ -310,12 +310,7 @@ namespace RequesterClient.Tests.Jobs
         private static Device LoggedIn(string email, string password)
         {
             var device = new Device();
-            device.LogIn(device.StartToLogin(), email, password);
-            var screen = device.WaitFor("#EulaScreen_accept_switch");
-            screen = device.Tap(screen, "#EulaScreen_accept_switch");
-            device.Tap(screen, "#EulaScreen_continue_button");
-            screen = device.WaitFor("#safetyInstructionScreen_accept_button");
-            device.Tap(screen, "#safetyInstructionScreen_accept_button");
+            device.LogInAsNewInstall(email, password);
             device.WaitFor("Tab \"Incidents\"");
             return device;
         }

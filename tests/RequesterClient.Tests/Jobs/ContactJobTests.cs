@@ -309,13 +309,8 @@ namespace RequesterClient.Tests.Jobs
         /// <summary>Logs in as a new install (EULA, safety instructions) and opens the contacts tab.</summary>
         public static string OpenContacts(Device device, string email, string password)
         {
-            device.LogIn(device.StartToLogin(), email, password);
-            var screen = device.WaitFor("#EulaScreen_accept_switch");
-            screen = device.Tap(screen, "#EulaScreen_accept_switch");
-            device.Tap(screen, "#EulaScreen_continue_button");
-            screen = device.WaitFor("#safetyInstructionScreen_accept_button");
-            device.Tap(screen, "#safetyInstructionScreen_accept_button");
-            screen = device.WaitFor("Tab \"Contacts\"");
+            device.LogInAsNewInstall(email, password);
+            var screen = device.WaitFor("Tab \"Contacts\"");
             device.Tap(screen, "Tab \"Contacts\"");
             return device.WaitFor("#contacts_contact");
         }

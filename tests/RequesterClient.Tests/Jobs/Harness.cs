@@ -7,26 +7,73 @@ using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace RequesterClient.Tests.Jobs
 {
     /// <summary>
-    /// The server stand-in on localhost:5000/5001 with a fresh copy of the seed, as the README starts it.
+    /// The server stand-in on localhost:5000/5001 with a fresh copy of the seed, as the README starts it; a test may
+    /// change its seed, share a certificate folder, stop and start it again (same data file), read what it stores
+    /// and what it logs.
     /// </summary>
-    public sealed class ServerFixture : IDisposable
+    public class ServerFixture : IDisposable
     {
-        private readonly Process process;
+        private readonly string certificateFolder;
+        private readonly StringBuilder output = new StringBuilder();
+        private Process process;
 
         public ServerFixture()
+            : this(seed => { })
         {
-            var folder = Paths.NewFolder("server");
-            Certificate = Path.Combine(folder, "localhost.crt");
-            Run("sh", $"{Paths.Repo}/stubs/Server/make-cert.sh {folder}");
+        }
+
+        /// <summary>A test fixture has one public constructor; <see cref="WithSeed"/> makes the others.</summary>
+        protected ServerFixture(Action<JObject> changeSeed, string certificateFolder = null)
+        {
+            Folder = Paths.NewFolder("server");
+            this.certificateFolder = certificateFolder ?? Folder;
+            Certificate = Path.Combine(this.certificateFolder, "localhost.crt");
+            if (!File.Exists(Path.Combine(this.certificateFolder, "localhost.pfx")))
+            {
+                Run("sh", $"{Paths.Repo}/stubs/Server/make-cert.sh {this.certificateFolder}");
+            }
+
+            var seed = JObject.Parse(File.ReadAllText(Path.Combine(Paths.Repo, "stubs", "Server", "seed.json")));
+            changeSeed(seed);
+            File.WriteAllText(Path.Combine(Folder, "seed.json"), seed.ToString());
+            Start();
+        }
+
+        public string Folder { get; }
+
+        /// <summary>A server whose seed the test changes, with the certificate in the given folder (made once there).</summary>
+        public static ServerFixture WithSeed(Action<JObject> changeSeed, string certificateFolder) => new ServerFixture(changeSeed, certificateFolder);
+
+        /// <summary>The server's certificate, for stand-ins of other devices that trust it.</summary>
+        public string Certificate { get; }
+
+        /// <summary>What the server logged so far.</summary>
+        public string Output
+        {
+            get
+            {
+                lock (output)
+                {
+                    return output.ToString();
+                }
+            }
+        }
+
+        /// <summary>The server's data file as it is now.</summary>
+        public JObject Data => JObject.Parse(File.ReadAllText(Path.Combine(Folder, "data.json")));
+
+        public void Start()
+        {
             process = Paths.Start(Paths.Output("Server", "TeleService.Server.dll"),
-                $"--seed {Paths.Repo}/stubs/Server/seed.json --cert {folder}/localhost.pfx --data {folder}/data.json", Path.Combine(Paths.Repo, "stubs", "Server"));
-            process.OutputDataReceived += (s, e) => { };
-            process.ErrorDataReceived += (s, e) => { };
+                $"--seed {Folder}/seed.json --cert {certificateFolder}/localhost.pfx --data {Folder}/data.json", Path.Combine(Paths.Repo, "stubs", "Server"));
+            process.OutputDataReceived += (s, e) => { lock (output) { output.Append(e.Data).Append('\n'); } };
+            process.ErrorDataReceived += (s, e) => { lock (output) { output.Append(e.Data).Append('\n'); } };
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
             var deadline = DateTime.UtcNow.AddSeconds(60);
@@ -37,13 +84,18 @@ namespace RequesterClient.Tests.Jobs
             }
         }
 
-        /// <summary>The server's certificate, for stand-ins of other devices that trust it.</summary>
-        public string Certificate { get; }
-
-        public void Dispose()
+        public void Stop()
         {
             process.Kill(true);
             process.WaitForExit();
+        }
+
+        public void Dispose()
+        {
+            if (!process.HasExited)
+            {
+                Stop();
+            }
         }
 
         private static bool Listening(int port)
@@ -164,6 +216,15 @@ namespace RequesterClient.Tests.Jobs
             screen = Type(screen, "#loginScreen_email_entry", email);
             screen = Type(screen, "#loginScreen_password_entry", password);
             return Tap(screen, "#loginScreen_logIn_button");
+        }
+
+        /// <summary>Logs in on a fresh install and accepts the EULA and the safety instructions; returns the screen after them.</summary>
+        public string LogInAsNewInstall(string email, string password)
+        {
+            LogIn(StartToLogin(), email, password);
+            var screen = Tap(WaitFor("#EulaScreen_accept_switch"), "#EulaScreen_accept_switch");
+            Tap(screen, "#EulaScreen_continue_button");
+            return Tap(WaitFor("#safetyInstructionScreen_accept_button"), "#safetyInstructionScreen_accept_button");
         }
 
         public void Dispose()

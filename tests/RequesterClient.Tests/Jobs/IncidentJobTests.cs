@@ -234,12 +234,7 @@ namespace RequesterClient.Tests.Jobs
         /// <summary>Logs in as a new install (EULA, safety instructions) and waits for the incident list.</summary>
         public static string LogIn(Device device, string email, string password)
         {
-            device.LogIn(device.StartToLogin(), email, password);
-            var screen = device.WaitFor("#EulaScreen_accept_switch");
-            screen = device.Tap(screen, "#EulaScreen_accept_switch");
-            device.Tap(screen, "#EulaScreen_continue_button");
-            screen = device.WaitFor("#safetyInstructionScreen_accept_button");
-            device.Tap(screen, "#safetyInstructionScreen_accept_button");
+            device.LogInAsNewInstall(email, password);
             return device.WaitFor("Pump P-12 makes noise", 30);
         }
 

@@ -124,12 +124,9 @@ namespace RequesterClient.Tests.Jobs
         /// </summary>
         private Glasses Pair(Device device)
         {
-            var screen = device.LogIn(device.StartToLogin(), "tech1@acme.test", "Tech123!");
-            screen = device.Tap(device.WaitFor("#EulaScreen_accept_switch"), "#EulaScreen_accept_switch");
-            device.Tap(screen, "#EulaScreen_continue_button");
-            device.Tap(device.WaitFor("#safetyInstructionScreen_accept_button"), "#safetyInstructionScreen_accept_button");
+            device.LogInAsNewInstall("tech1@acme.test", "Tech123!");
             device.Tap(device.WaitFor("#mainScreen_profile_button"), "#mainScreen_profile_button");
-            screen = device.Tap(device.WaitFor("#profileScreen_pairWithGlasses_button"), "#profileScreen_pairWithGlasses_button");
+            var screen = device.Tap(device.WaitFor("#profileScreen_pairWithGlasses_button"), "#profileScreen_pairWithGlasses_button");
             Assert.Contains(NotPairedText, screen);
             device.Tap(device.WaitFor("#pairDeviceScreen_generate_button"), "#pairDeviceScreen_generate_button");
 

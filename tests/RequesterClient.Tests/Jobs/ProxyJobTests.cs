@@ -118,12 +118,7 @@ namespace RequesterClient.Tests.Jobs
             using var device = proxy.StartDevice();
             EnterProxyCredentials(device, TinyproxyFixture.User, TinyproxyFixture.Password);
 
-            var screen = device.LogIn(device.StartToLogin(), "tech1@acme.test", "Tech123!");
-            screen = device.WaitFor("#EulaScreen_accept_switch");
-            screen = device.Tap(screen, "#EulaScreen_accept_switch");
-            device.Tap(screen, "#EulaScreen_continue_button");
-            screen = device.WaitFor("#safetyInstructionScreen_accept_button");
-            device.Tap(screen, "#safetyInstructionScreen_accept_button");
+            device.LogInAsNewInstall("tech1@acme.test", "Tech123!");
             device.WaitFor("Pump P-12 makes noise");
 
             Assert.Single(Regex.Matches(device.Log.ToString(), "Updated proxy authentication credentials"));
@@ -148,7 +143,7 @@ namespace RequesterClient.Tests.Jobs
         {
             ApiConfigurationManager.LoadConfiguration(new Assets("localhost"), new SettingsImplementation(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json")));
             var handler = new TunnelHandler();
-            var manager = new ProxyHttpManager(handler);
+            var manager = new CoreRulesTests.HttpManagerDouble(handler, proxySetUp: true);
             var service = new ApiService(new NullLogger(), CrossConnectivity.Current, manager, null);
 
             var realms = await service.GetRealmsByAppId("app-remote", CancellationToken.None);
@@ -179,32 +174,6 @@ namespace RequesterClient.Tests.Jobs
                 }
 
                 return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("[]", Encoding.UTF8, "application/json") });
-            }
-        }
-
-        private sealed class ProxyHttpManager : IHttpManager
-        {
-            private readonly HttpMessageHandler handler;
-
-            public ProxyHttpManager(HttpMessageHandler handler) => this.handler = handler;
-
-            public List<bool> SetupCalls { get; } = new List<bool>();
-
-            public int? TenantId => 1;
-            public event EventHandler HttpClientConfigurationChanged { add { } remove { } }
-            public HttpClient CreateSecureHttpClient(bool forceUnauthenticated = false) => new HttpClient(handler, false);
-            public Task RequestAndSetToken(string accountName, string password, int tenantId) => Task.CompletedTask;
-            public void SetToken(string token, int tenantId) { }
-            public Task RefreshToken() => Task.CompletedTask;
-            public HttpMessageHandler CreateSecureProxyHttpMessageHandler() => handler;
-            public Task<string> GetActiveToken(bool forceRefresh = false) => Task.FromResult("token");
-            public void Reset() { }
-            public Task<HttpClient> CreateSecureHttpClientAndToken(string accountName, string password) => Task.FromResult(CreateSecureHttpClient());
-
-            public Task<bool> SetupProxyAuthentication(bool forceRequest = false)
-            {
-                SetupCalls.Add(forceRequest);
-                return Task.FromResult(true);
             }
         }
 

@@ -1,8 +1,6 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using SelmeVex.TeleService.RequesterClient.Core.Enums;
@@ -14,84 +12,14 @@ using Xunit;
 namespace RequesterClient.Tests.Jobs
 {
     /// <summary>
-    /// The server stand-in as <see cref="ServerFixture"/> starts it, but one a test may stop and start again
-    /// (same data file), and whose stored data a test may read.
-    /// </summary>
-    public sealed class StoppableServerFixture : IDisposable
-    {
-        private readonly string folder = Paths.NewFolder("server");
-        private Process process;
-
-        public StoppableServerFixture()
-        {
-            using (var cert = Process.Start(new ProcessStartInfo("sh", $"{Paths.Repo}/stubs/Server/make-cert.sh {folder}") { RedirectStandardOutput = true }))
-            {
-                cert.WaitForExit();
-            }
-
-            Start();
-        }
-
-        public void Start()
-        {
-            process = Paths.Start(Paths.Output("Server", "TeleService.Server.dll"),
-                $"--seed {Paths.Repo}/stubs/Server/seed.json --cert {folder}/localhost.pfx --data {folder}/data.json", Path.Combine(Paths.Repo, "stubs", "Server"));
-            process.OutputDataReceived += (s, e) => { };
-            process.ErrorDataReceived += (s, e) => { };
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
-            var deadline = DateTime.UtcNow.AddSeconds(60);
-            while (!Listening(5000) || !Listening(5001))
-            {
-                Assert.False(process.HasExited || DateTime.UtcNow > deadline, "the server stand-in did not start");
-                Thread.Sleep(250);
-            }
-        }
-
-        public void Stop()
-        {
-            process.Kill(true);
-            process.WaitForExit();
-        }
-
-        /// <summary>The push registrations the server keeps (registration id, device token).</summary>
-        public (string RegistrationId, string Token)[] Registrations()
-        {
-            var data = JObject.Parse(File.ReadAllText(Path.Combine(folder, "data.json")));
-            return data["devices"].Select(d => ((string)d["registrationId"], (string)d["device"]["pnsChannelHandle"])).ToArray();
-        }
-
-        public void Dispose()
-        {
-            if (!process.HasExited)
-            {
-                Stop();
-            }
-        }
-
-        private static bool Listening(int port)
-        {
-            try
-            {
-                using var client = new TcpClient("127.0.0.1", port);
-                return true;
-            }
-            catch (SocketException)
-            {
-                return false;
-            }
-        }
-    }
-
-    /// <summary>
     /// J31–J33, J36–J38, J40, J41 against the server stand-in, each as a new user of a fresh install.
     /// </summary>
     [Collection("device")]
-    public class SettingsJobTests : IClassFixture<StoppableServerFixture>
+    public class SettingsJobTests : IClassFixture<ServerFixture>
     {
-        private readonly StoppableServerFixture server;
+        private readonly ServerFixture server;
 
-        public SettingsJobTests(StoppableServerFixture server)
+        public SettingsJobTests(ServerFixture server)
         {
             this.server = server;
         }
@@ -183,7 +111,7 @@ namespace RequesterClient.Tests.Jobs
             using var device = new Device();
             var screen = ToMainPage(device);
             var token = File.ReadAllText(Path.Combine(device.DataFolder, "fcm.token")).Trim();
-            var registration = server.Registrations().Single(r => r.Token == token);
+            var registration = Registrations(server.Data).Single(r => r.Token == token);
 
             screen = OpenProfileItem(device, screen, "#profileScreen_imprint_button");
             screen = device.Tap(screen, "#imprintScreen_selmevex_image");
@@ -195,7 +123,7 @@ namespace RequesterClient.Tests.Jobs
             device.Do("back");
             device.Tap(device.WaitFor("#profileScreen_logOut_button"), "#profileScreen_logOut_button");
             device.WaitFor("#loginScreen_logIn_button");
-            Assert.DoesNotContain(server.Registrations(), r => r.Token == token);
+            Assert.DoesNotContain(Registrations(server.Data), r => r.Token == token);
         }
 
         [Fact]
@@ -305,14 +233,13 @@ namespace RequesterClient.Tests.Jobs
         }
 
         /// <summary>Logs a new user in on a fresh install, through the EULA and the safety instructions.</summary>
+        /// <summary>The push registrations the server keeps (registration id, device token).</summary>
+        private static (string RegistrationId, string Token)[] Registrations(JObject data) =>
+            data["devices"].Select(d => ((string)d["registrationId"], (string)d["device"]["pnsChannelHandle"])).ToArray();
+
         private static string ToMainPage(Device device, string email = "tech1@acme.test", string password = "Tech123!")
         {
-            device.LogIn(device.StartToLogin(), email, password);
-            var screen = device.WaitFor("#EulaScreen_continue_button");
-            screen = device.Tap(screen, "#EulaScreen_accept_switch");
-            device.Tap(screen, "#EulaScreen_continue_button");
-            screen = device.WaitFor("#safetyInstructionScreen_accept_button");
-            device.Tap(screen, "#safetyInstructionScreen_accept_button");
+            device.LogInAsNewInstall(email, password);
             return device.WaitFor("Pump P-12 makes noise", 30);
         }
 

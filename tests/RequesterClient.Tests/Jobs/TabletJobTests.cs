@@ -46,12 +46,7 @@ namespace RequesterClient.Tests.Jobs
 
         private static string LogInToMainPage(Device device)
         {
-            device.LogIn(device.StartToLogin(), "tech1@acme.test", "Tech123!");
-            var screen = device.WaitFor("#EulaScreen_continue_button");
-            screen = device.Tap(screen, "#EulaScreen_accept_switch");
-            device.Tap(screen, "#EulaScreen_continue_button");
-            screen = device.WaitFor("#safetyInstructionScreen_accept_button");
-            device.Tap(screen, "#safetyInstructionScreen_accept_button");
+            device.LogInAsNewInstall("tech1@acme.test", "Tech123!");
             return device.WaitFor("Pane \"master\"");
         }
     }
