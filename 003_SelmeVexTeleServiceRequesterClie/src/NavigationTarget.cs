@@ -100,9 +100,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core
 
         PasswordGuidelinesByInvitePage,
 
-        NetworkStatusPage,
-
-        Settings = SettingsPage
+        NetworkStatusPage
 
     }
 

@@ -90,11 +90,6 @@ namespace FM.IceLink
 
         internal Connection Connection { get; set; }
 
-        public Future<object> SendDataString(string dataString)
-        {
-            return Send(Connection.FrameText, Encoding.UTF8.GetBytes(dataString));
-        }
-
         public Future<object> SendDataBytes(DataBuffer dataBytes)
         {
             return Send(Connection.FrameBinary, dataBytes.Data);

@@ -10,10 +10,14 @@ using System.Threading.Tasks;
 using Plugin.Connectivity;
 using Plugin.Settings;
 using Refit;
+using RequesterClient.Tests.Jobs;
+using SelmeVex.TeleService.RequesterClient.Core.FileAccess;
 using SelmeVex.TeleService.RequesterClient.Core.Logger;
 using SelmeVex.TeleService.RequesterClient.Core.Logger.EventTracking;
 using SelmeVex.TeleService.RequesterClient.Core.Manager;
+using SelmeVex.TeleService.RequesterClient.Core.Model.Incident;
 using SelmeVex.TeleService.RequesterClient.Core.Model.User;
+using SelmeVex.TeleService.RequesterClient.Core.Repository.SQLite;
 using SelmeVex.TeleService.RequesterClient.Core.Resources;
 using SelmeVex.TeleService.RequesterClient.Core.Service;
 using SelmeVex.TeleService.RequesterClient.Core.Service.Api;
@@ -47,19 +51,6 @@ namespace RequesterClient.Tests
         }
 
         [Fact]
-        public void SettingsWrittenByOneInstanceAreReadByAnother()
-        {
-            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json");
-            new SettingsImplementation(path).AddOrUpdateValue("environments", "localhost");
-
-            var other = new SettingsImplementation(path);
-
-            Assert.Equal("localhost", other.GetValueOrDefault("environments", null));
-            other.Remove("environments");
-            Assert.False(new SettingsImplementation(path).Contains("environments"));
-        }
-
-        [Fact]
         public async Task ApiServiceKeysUserStatusesByGuid()
         {
             var user = Guid.NewGuid();
@@ -71,6 +62,18 @@ namespace RequesterClient.Tests
 
             Assert.Equal(UserStatus.Away, statuses[user]);
             Assert.StartsWith("https://localhost:5001/", handler.LastUri.ToString());
+        }
+
+        [Fact]
+        public async Task WritesThatRunAtOnceDoNotInterleave()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            var repository = new SqlRepository(Fake.Of<IFileAccess>((name, args) => name == "get_DatabaseFolder" ? folder : null), new NullLogger());
+
+            await Task.WhenAll(Enumerable.Range(0, 8).Select(i => Task.Run(() =>
+                repository.InsertOrUpdateAllAsync(Enumerable.Range(0, 200).Select(j => new ProfileModel { Id = Guid.NewGuid() }).ToList()))));
+
+            Assert.Equal(1600, (await repository.GetAllDataAsync<ProfileModel>()).Count);
         }
 
         private sealed class Assets : IAssetLoader

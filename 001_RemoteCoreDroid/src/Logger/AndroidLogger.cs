@@ -17,9 +17,9 @@ namespace Remote.Core.Droid.Logger
         /// <param name="exception">The log exception if available.</param>
         public override void Log(LogLevel level, string tag, string message, System.Exception exception = null)
         {
-            // When the AndroidLogging feature is off, every message is dropped, whatever its
+            // When the LoggingEnabled feature is off, every message is dropped, whatever its
             // level.
-            if (!FeatureConfigService.Value.FeatureConfig.IsFeatureEnabled(ToggleableFeature.AndroidLogging))
+            if (!FeatureConfigService.Value.FeatureConfig.IsFeatureEnabled(ToggleableFeature.LoggingEnabled))
             {
                 return;
             }

@@ -225,15 +225,15 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Certificates
 
             try
             {
-                var message = $"The server {host} presented a certificate that this device does not trust ({sslPolicyErrors}).\n\n" +
+                var message = string.Format(AppResources.CertificateTrustPromptMessage, host, sslPolicyErrors) + "\n\n" +
                               $"{AppResources.CertificateSubjectLabel}{presentedCertificate.Subject}\n" +
                               $"{AppResources.CertificateIssuerLabel}{presentedCertificate.Issuer}\n" +
                               $"{AppResources.CertificateThumbprintLabel}{presentedCertificate.Id}\n" +
                               $"{AppResources.CertificateExpirationDateLabel}{presentedCertificate.ExpirationDate:D}\n\n" +
-                              "Trust this certificate? It stays trusted until you remove it in the settings.";
+                              AppResources.CertificateTrustPromptQuestion;
 
                 isAccepted = await SimpleIoc.Default.GetInstance<IDialogService>()
-                    .ShowTwoButtonDialog(message, "Untrusted certificate", "Trust", "Cancel");
+                    .ShowTwoButtonDialog(message, AppResources.CertificateTrustPromptTitle, AppResources.CertificateTrustPromptTrustButton, AppResources.GeneralCancel);
 
                 if (isAccepted)
                 {

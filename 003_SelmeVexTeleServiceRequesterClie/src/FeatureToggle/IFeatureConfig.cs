@@ -31,8 +31,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core.FeatureToggle
         UseAec,
         ArAnnotations,
         LightPreLoginPages,
-        TrustCustomCertificates,
-        AndroidLogging = LoggingEnabled
+        TrustCustomCertificates
     }
 
     /// <summary>

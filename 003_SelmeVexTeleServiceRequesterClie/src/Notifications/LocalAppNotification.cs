@@ -30,6 +30,27 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Notifications
         public bool IconAspectFit { get; }
 
         /// <summary>
+        /// Does the notification stay until the user dismisses it, whatever its duration?
+        /// </summary>
+        public bool WaitForUserDismissal { get; }
+
+        /// <summary>
+        /// May the user dismiss the notification?
+        /// </summary>
+        public bool ManuallyDismissable { get; }
+
+        /// <summary>
+        /// A file that belongs to the notification alone: it is deleted when the notification is
+        /// dismissed without being tapped.
+        /// </summary>
+        public string FilePathToDelete { get; }
+
+        /// <summary>
+        /// Does the notification's automation id carry a timestamp, to tell repeated ones apart?
+        /// </summary>
+        public bool TimestampForAutomationId { get; }
+
+        /// <summary>
         /// Initializes a new instance of the <see cref="LocalAppNotification"/> class.
         /// </summary>
         public LocalAppNotification(LocalAppNotificationType type, string title = "", string message = "", Func<Task> tapAction = null, Func<Task> dismissAction = null , int duration = 3000, long incidentId = 0, bool hasTwoButtons = false, string iconPath = null, bool iconAspectFit = false,
@@ -39,8 +60,8 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Notifications
             this.Message = message;
             this.Type = type;
             this.HasTwoButtons = hasTwoButtons;
-            // Two-button notifications get the user placeholder image when no icon is given;
-            // others keep no icon.
+            // The first of icon path, image resource and user image that is given; without any,
+            // two-button notifications get the user placeholder image and others keep no icon.
             this.IconPath = iconPath ?? imageResource ?? userImageUrl ?? (hasTwoButtons ? ImageResources.ProfilePageUserImagePlaceholder : null);
 
             // New notifications always start out needing display.
@@ -50,6 +71,10 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Notifications
             this.Duration = displayTime ?? duration;
             this.IncidentId = incidentId;
             this.IconAspectFit = iconAspectFit;
+            this.WaitForUserDismissal = waitForUserDismissal;
+            this.ManuallyDismissable = manuallyDismissable;
+            this.FilePathToDelete = filePathToDelele;
+            this.TimestampForAutomationId = timestampForAutomationId;
         }
 
         /// <summary>

@@ -651,6 +651,42 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Resources {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to The server {0} presented a certificate that this device does not trust ({1})..
+        /// </summary>
+        public static string CertificateTrustPromptMessage {
+            get {
+                return ResourceManager.GetString("CertificateTrustPromptMessage", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Trust this certificate? It stays trusted until you remove it in the settings..
+        /// </summary>
+        public static string CertificateTrustPromptQuestion {
+            get {
+                return ResourceManager.GetString("CertificateTrustPromptQuestion", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Untrusted certificate.
+        /// </summary>
+        public static string CertificateTrustPromptTitle {
+            get {
+                return ResourceManager.GetString("CertificateTrustPromptTitle", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Trust.
+        /// </summary>
+        public static string CertificateTrustPromptTrustButton {
+            get {
+                return ResourceManager.GetString("CertificateTrustPromptTrustButton", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Change password.
         /// </summary>
         public static string ChangePasswordPageTitle {

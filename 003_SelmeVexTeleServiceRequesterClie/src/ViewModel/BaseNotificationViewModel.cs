@@ -4,9 +4,11 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
+using GalaSoft.MvvmLight.Ioc;
 using GalaSoft.MvvmLight.Messaging;
 using Plugin.Connectivity.Abstractions;
 using SelmeVex.TeleService.RequesterClient.Core.Common;
+using SelmeVex.TeleService.RequesterClient.Core.FileAccess;
 using SelmeVex.TeleService.RequesterClient.Core.Logger;
 using SelmeVex.TeleService.RequesterClient.Core.Manager;
 using SelmeVex.TeleService.RequesterClient.Core.Notifications;
@@ -162,11 +164,18 @@ namespace SelmeVex.TeleService.RequesterClient.Core.ViewModel
             SyncRoot.Release();
         }
 
-        protected async void DismissViewNotification(Notification notification)
+        protected async void DismissViewNotification(Notification notification, bool tapped = false)
         {
             if (notification == null)
             {
                 return;
+            }
+
+            // A notification that goes without being tapped takes its own file with it; a tapped
+            // one leaves the file to its tap action.
+            if (!tapped && notification is LocalAppNotification localNotification && localNotification.FilePathToDelete != null)
+            {
+                SimpleIoc.Default.GetInstance<IFileAccess>().DeleteFile(localNotification.FilePathToDelete);
             }
 
             if (!await SyncRoot.WaitAsync(SyncRootMillisecondsTimeout))

@@ -14,11 +14,11 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Converters
         {
             switch (value)
             {
-                case IncidentStatus.Pending:
+                case IncidentStatus.Open:
                     return AppResources.IncidentStateOpen.ToUpper();
                 case IncidentStatus.InProgress:
                     return AppResources.IncidentStateInProgress.ToUpper();
-                case IncidentStatus.Done:
+                case IncidentStatus.Closed:
                     return AppResources.IncidentStateClosed.ToUpper();
                 default:
                     return String.Empty;

@@ -25,13 +25,13 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Converters
             // Unknown enum values also show the pending icon.
             switch (incidentStatus)
             {
-                case IncidentStatus.Pending:
+                case IncidentStatus.Open:
                     return ImageResources.IconIncidentStatusPending;
 
                 case IncidentStatus.InProgress:
                     return ImageResources.IconIncidentInProgress;
 
-                case IncidentStatus.Done:
+                case IncidentStatus.Closed:
                     return ImageResources.IconIncidentStatusDone;
 
                 default:

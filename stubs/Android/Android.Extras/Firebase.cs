@@ -12,22 +12,10 @@ using System.Threading.Tasks;
 using Android.App;
 using Android.Content;
 
-namespace Firebase
-{
-    public class FirebaseApp : Java.Lang.Object
-    {
-        public static FirebaseApp Instance { get; private set; }
-
-        public static FirebaseApp InitializeApp(Context context) => Instance ??= new FirebaseApp();
-    }
-}
-
 namespace Firebase.Iid
 {
     public interface IInstanceIdResult : Android.Runtime.IJavaObject
     {
-        string Id { get; }
-
         string Token { get; }
     }
 
@@ -67,8 +55,6 @@ namespace Firebase.Iid
             {
                 Token = token;
             }
-
-            public string Id => "device";
 
             public string Token { get; }
         }
@@ -183,8 +169,6 @@ namespace Android.Gms.Tasks
         {
             this.task = task;
         }
-
-        public bool IsComplete => task.IsCompleted;
 
         public Java.Lang.Object Result => task.Result;
 

@@ -28,7 +28,7 @@ namespace Device
     {
         private const string Help =
             "commands: show | tap N|#id | long N | type N text | clear N | done N | scroll N top | pull N | back | wait SECONDS | background | foreground\n" +
-            "          font N | pick PATH | draw N x1,y1 x2,y2 ... | push key=value ... | link URL | shade | notify N [action] | help | quit";
+            "          font N | pick PATH | draw N x1,y1 x2,y2 ... | shot N PATH | push key=value ... | link URL | shade | notify N [action] | help | quit";
 
         private static readonly BlockingCollection<string> Input = new BlockingCollection<string>();
         private static readonly object OutputLock = new object();
@@ -68,6 +68,7 @@ namespace Device
 
             DeviceHost.AssetsDirectory ??= repo == null ? null : Path.Combine(repo, "004_SelmeVex", "Assets");
             DeviceHost.ResourcesDirectory ??= repo == null ? null : Path.Combine(repo, "004_SelmeVex", "Resources");
+            DeviceHost.ManifestFile ??= repo == null ? null : Path.Combine(repo, "004_SelmeVex", "Properties", "AndroidManifest.xml");
             Directory.CreateDirectory(DeviceHost.DataDirectory);
 
             // As Xamarin.Android's runtime does: HOME and SpecialFolder.Personal are the app's files folder, TMPDIR its
@@ -364,6 +365,22 @@ namespace Device
 
                     pickedMedia = Path.GetFullPath(argument);
                     Say("* the next photo, video or camera request gets " + pickedMedia);
+                    return true;
+                case "shot":
+                    // What a painted canvas shows, as a PNG file.
+                    var canvas = words.Length > 2 ? (current ?? Screen.Capture()).Find(words[1])?.Element as SkiaSharp.Views.Forms.SKCanvasView : null;
+                    if (canvas?.LastSnapshot == null)
+                    {
+                        Say("! no painted canvas " + argument + " on the screen (see show)");
+                        return false;
+                    }
+
+                    using (var png = canvas.LastSnapshot.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100))
+                    {
+                        File.WriteAllBytes(words[2], png.ToArray());
+                    }
+
+                    Say($"* [{words[1]}] written to {words[2]}");
                     return true;
                 case "notify":
                     var n = argument.Split(' ', 2);

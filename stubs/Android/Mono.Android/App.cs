@@ -281,17 +281,6 @@ namespace Android.App
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class ApplicationAttribute : Attribute
     {
-        public string Name { get; set; }
-
-        public string Label { get; set; }
-
-        public string Icon { get; set; }
-
-        public string Theme { get; set; }
-
-        public bool AllowBackup { get; set; }
-
-        public bool Debuggable { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
@@ -355,8 +344,6 @@ namespace Android.App
         public string DataScheme { get; set; }
 
         public string DataHost { get; set; }
-
-        public string DataPath { get; set; }
 
         public string Icon { get; set; }
 

@@ -56,7 +56,7 @@ namespace Android.Content
 
         private static readonly Dictionary<string, Java.Lang.Object> systemServices = new Dictionary<string, Java.Lang.Object>();
 
-        public virtual string PackageName => DeviceHost.GetSetting("package.name", "com.selmevex.remote");
+        public virtual string PackageName => AppManifest.Package;
 
         public virtual PackageManager PackageManager { get; } = new PackageManager();
 
@@ -340,8 +340,8 @@ namespace Android.Content.PM
         public PackageInfo GetPackageInfo(string packageName, int flags) => new PackageInfo
         {
             PackageName = packageName,
-            VersionName = DeviceHost.GetSetting("version.name", "1.0"),
-            VersionCode = DeviceHost.GetIntSetting("version.code", 1)
+            VersionName = AppManifest.VersionName,
+            VersionCode = AppManifest.VersionCode
         };
     }
 
@@ -354,14 +354,33 @@ namespace Android.Content.PM
         public int VersionCode { get; set; }
     }
 
+    /// <summary>
+    /// The application's label from the manifest: a resource reference gives LabelRes, plain text NonLocalizedLabel.
+    /// </summary>
     public class ApplicationInfo : Java.Lang.Object
     {
-        /// <summary>
-        /// 0: the label is <see cref="NonLocalizedLabel"/> (the device setting app.label).
-        /// </summary>
-        public int LabelRes { get; set; }
+        public int LabelRes => Resources.IdOf(AppManifest.Label);
 
-        public Java.Lang.ICharSequence NonLocalizedLabel { get; set; } = new Java.Lang.String(DeviceHost.GetSetting("app.label", "app"));
+        public Java.Lang.ICharSequence NonLocalizedLabel => LabelRes == 0 ? new Java.Lang.String(AppManifest.Label) : null;
+    }
+
+    /// <summary>
+    /// The app's AndroidManifest.xml (<see cref="DeviceHost.ManifestFile"/>) as the package manager reads it.
+    /// </summary>
+    internal static class AppManifest
+    {
+        private static readonly XNamespace AndroidNamespace = "http://schemas.android.com/apk/res/android";
+        private static XElement root;
+
+        public static string Package => (string)Root.Attribute("package");
+
+        public static string VersionName => (string)Root.Attribute(AndroidNamespace + "versionName");
+
+        public static int VersionCode => (int?)Root.Attribute(AndroidNamespace + "versionCode") ?? 0;
+
+        public static string Label => (string)Root.Element("application")?.Attribute(AndroidNamespace + "label");
+
+        private static XElement Root => root ??= XDocument.Load(DeviceHost.ManifestFile ?? "AndroidManifest.xml").Root;
     }
 }
 
@@ -445,8 +464,15 @@ namespace Android.Content.Res
             return Android.Graphics.Color.ParseColor(value).ToArgb();
         }
 
-        public string GetResourceEntryName(int id) =>
-            new[] { "String", "Color", "Drawable", "Id", "Layout", "Mipmap", "Style" }.Select(k => GetResourceName(k, id)).FirstOrDefault(n => n != null);
+        /// <summary>
+        /// The id of a reference such as @string/app_name; 0 for anything else.
+        /// </summary>
+        internal static int IdOf(string reference)
+        {
+            var parts = reference != null && reference.StartsWith("@") ? reference.Substring(1).Split('/') : null;
+            var kind = parts?.Length == 2 ? char.ToUpperInvariant(parts[0][0]) + parts[0].Substring(1) : null;
+            return kind == null ? 0 : (int?)DeviceHost.ResourceClass?.GetNestedType(kind)?.GetField(parts[1])?.GetValue(null) ?? 0;
+        }
 
         private static string GetResourceName(string kind, int id)
         {
@@ -509,8 +535,6 @@ namespace Android.Net
         public string Path => System.Uri.TryCreate(text, UriKind.Absolute, out var uri) ? uri.AbsolutePath : text;
 
         public static Uri Parse(string uriString) => new Uri(uriString);
-
-        public static Uri FromFile(Java.IO.File file) => new Uri(new System.Uri(file.AbsolutePath).AbsoluteUri);
 
         public override string ToString() => text;
     }

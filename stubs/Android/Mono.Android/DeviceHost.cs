@@ -4,10 +4,10 @@
 //   * Folders: DataDirectory (ANDROID_DEVICE_DIR, default <temp>/android-device: FilesDir, keystore, prefs),
 //     AssetsDirectory (ANDROID_ASSETS_DIR; AssetManager reads here), ResourcesDirectory (ANDROID_RES_DIR, the
 //     res/ folder whose values/*.xml give strings and colours) with ResourceClass (the app's aapt Resource class,
-//     mapping ids to names).
+//     mapping ids to names), ManifestFile (ANDROID_MANIFEST, the app's AndroidManifest.xml: package, version, label).
 //   * Settings: Settings / GetSetting(key, default); a missing key falls back to the environment variable
-//     ANDROID_<KEY> (upper case, '.' -> '_'). Keys read by the stand-ins: sdk (29), package.name, version.name,
-//     version.code, app.label, idiom (phone|tablet), scaling (1), screen.width/screen.height (pixels, 1080x1920),
+//     ANDROID_<KEY> (upper case, '.' -> '_'). Keys read by the stand-ins: sdk (29),
+//     idiom (phone|tablet), scaling (1), screen.width/screen.height (pixels, 1080x1920),
 //     playservices (0 = available), arcore (an ArCoreApk.Availability name, default SupportedInstalled),
 //     ar.tracking (Tracking|Paused|Stopped, default Tracking), headset (wired|bluetooth|none), fcm.token.
 //   * Activities: StartActivity is called for every Context.StartActivity (after StartedIntents records it); the
@@ -41,6 +41,8 @@ namespace Android.App
         public static string AssetsDirectory { get; set; } = Environment.GetEnvironmentVariable("ANDROID_ASSETS_DIR");
 
         public static string ResourcesDirectory { get; set; } = Environment.GetEnvironmentVariable("ANDROID_RES_DIR");
+
+        public static string ManifestFile { get; set; } = Environment.GetEnvironmentVariable("ANDROID_MANIFEST");
 
         /// <summary>
         /// The app's generated Resource class; its nested classes (String, Color, Drawable, ...) map ids to names.
@@ -127,23 +129,6 @@ namespace Android.App
             }
 
             service.OnStartCommand(intent, 0, System.Threading.Interlocked.Increment(ref startId));
-        }
-
-        /// <summary>
-        /// Destroys a running service (what stopService does).
-        /// </summary>
-        public static void StopService(Type serviceType)
-        {
-            Service service;
-            lock (services)
-            {
-                if (!services.Remove(serviceType, out service))
-                {
-                    return;
-                }
-            }
-
-            service.OnDestroy();
         }
 
         internal static void Register(BroadcastReceiver receiver, IntentFilter filter)

@@ -121,8 +121,6 @@ namespace Android.Graphics
 
         public static Bitmap CreateBitmap(int width, int height, Config config) => new Bitmap(width, height);
 
-        public int GetPixel(int x, int y) => Pixels[y * Width + x];
-
         public void SetPixel(int x, int y, int color) => Pixels[y * Width + x] = color;
 
         public void Recycle() => IsRecycled = true;

@@ -158,16 +158,6 @@ namespace Android.OS
             }
         }
 
-        public void Quit()
-        {
-            lock (queue)
-            {
-                quitting = true;
-                queue.Clear();
-                Monitor.PulseAll(queue);
-            }
-        }
-
         public void QuitSafely()
         {
             lock (queue)

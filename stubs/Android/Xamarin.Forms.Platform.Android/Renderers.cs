@@ -295,17 +295,9 @@ namespace Xamarin.Forms.Platform.Android
 
     public class CellRenderer : IRegisterable
     {
-        public Cell Cell { get; private set; }
-
         /// <summary>
-        /// The native view of a list cell (what the list's adapter asks for).
+        /// The native view of a list cell.
         /// </summary>
-        public AView GetCell(Cell item, AView convertView, ViewGroup parent, Context context)
-        {
-            Cell = item;
-            return GetCellCore(item, convertView, parent, context);
-        }
-
         protected virtual AView GetCellCore(Cell item, AView convertView, ViewGroup parent, Context context) =>
             convertView ?? new FrameLayout(context);
     }
@@ -373,7 +365,8 @@ namespace Xamarin.Forms.Platform.Android.FastRenderers
 namespace Xamarin.Forms.Platform.Android.AppCompat
 {
     /// <summary>
-    /// Holds a bottom tab bar (BottomNavigationView) with one view per page.
+    /// Holds a bottom tab bar (BottomNavigationView) with one view per page, laid out over the screen's width at its
+    /// bottom, the pages' views side by side.
     /// </summary>
     public class TabbedPageRenderer : VisualElementRenderer<TabbedPage>
     {
@@ -390,11 +383,14 @@ namespace Xamarin.Forms.Platform.Android.AppCompat
                 return;
             }
 
-            var bar = new BottomNavigationView(Context);
-            var items = new FrameLayout(Context);
+            var screen = Xamarin.Forms.Device.Info.PixelScreenSize;
+            var height = (int)(56 * Xamarin.Forms.Device.Info.ScalingFactor);
+            var bar = new BottomNavigationView(Context) { Top = (int)screen.Height - height, Width = (int)screen.Width, Height = height };
+            var items = new FrameLayout(Context) { Width = bar.Width, Height = height };
+            var width = bar.Width / Math.Max(1, e.NewElement.Children.Count);
             foreach (var page in e.NewElement.Children)
             {
-                items.AddView(new TextView(Context) { Text = page.Title });
+                items.AddView(new TextView(Context) { Text = page.Title, Left = items.ChildCount * width, Width = width, Height = height });
             }
 
             bar.AddView(items);

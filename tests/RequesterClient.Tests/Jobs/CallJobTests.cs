@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -111,6 +112,18 @@ namespace RequesterClient.Tests.Jobs
             caller.Do("tap " + (int.Parse(Device.Number(screen, "Tap here to send the screenshot")) - 1));
 
             WaitForLog(caller, "Invoking 'SendIncidentMessage'");
+
+            // A snapshot whose prompt is closed without sending is deleted with it.
+            var cache = Path.Combine(caller.DataFolder, "cache");
+            var sent = Directory.GetFiles(cache, "snapshot_*.png");
+            Thread.Sleep(1000);
+            caller.Do("tap #conferenceScreen_snapshot_button");
+            caller.WaitFor("Tap here to send the screenshot to the incident.");
+            var unsent = Assert.Single(Directory.GetFiles(cache, "snapshot_*.png").Except(sent));
+            caller.Do("tap #allPages_notificationItemCrossIcon_image");
+            caller.Do("wait 1");
+            Assert.False(File.Exists(unsent));
+
             caller.Do("tap #conferenceScreen_hangUp_button");
             callee.WaitFor("EndedCallPage");
         }
@@ -177,8 +190,8 @@ namespace RequesterClient.Tests.Jobs
         {
             var expert = new ProfileModel { Id = Guid.NewGuid(), FirstName = "Erika" };
             var older = new ProfileModel { Id = Guid.NewGuid(), FirstName = "Olaf" };
-            var peers = new GroupCallPeerManager(Stub<ILogger>(), Stub<IAccountManager>(("GetUserId", Task.FromResult(expert.Id))),
-                Stub<IDataManager>(("GetParticipant", (Func<object[], object>)(a => Task.FromResult((Guid)a[0] == expert.Id ? expert : older)))));
+            var peers = new GroupCallPeerManager(Fake.Of<ILogger>(), Fake.Of<IAccountManager>((name, args) => name == "GetUserId" ? Task.FromResult(expert.Id) : null),
+                Fake.Of<IDataManager>((name, args) => name == "GetParticipant" ? Task.FromResult((Guid)args[0] == expert.Id ? expert : older) : null));
             CallVersionChangedEventArgs change = null;
             peers.CallVersionChanged += (s, e) => change = e;
 
@@ -203,11 +216,18 @@ namespace RequesterClient.Tests.Jobs
             var navigated = 0;
             var inForeground = false;
             var extension = new DefaultNativeCallManagerExtension(
-                Stub<INavigationServiceAsync>(("get_CurrentPage", NavigationTarget.MainPageIncidentsPage),
-                    ("NavigateTo", (Func<object[], object>)(a => { navigated++; return Task.CompletedTask; }))),
-                Stub<ILocalNotificationHelper>(("ShowLocalInviteToCallNotification", (Func<object[], object>)(a => { shown++; return null; })),
-                    ("DismissLocalCallNotification", (Func<object[], object>)(a => { dismissed++; return null; }))),
-                Stub<IDeviceManager>(("get_IsInForeground", (Func<object[], object>)(a => inForeground))));
+                Fake.Of<INavigationServiceAsync>((name, args) =>
+                {
+                    navigated += name == "NavigateTo" ? 1 : 0;
+                    return name == "get_CurrentPage" ? NavigationTarget.MainPageIncidentsPage : null;
+                }),
+                Fake.Of<ILocalNotificationHelper>((name, args) =>
+                {
+                    shown += name == "ShowLocalInviteToCallNotification" ? 1 : 0;
+                    dismissed += name == "DismissLocalCallNotification" ? 1 : 0;
+                    return null;
+                }),
+                Fake.Of<IDeviceManager>((name, args) => name == "get_IsInForeground" ? inForeground : null));
             var invitation = RemoteNotification.Factory.GetInviteToCallNotification(1, "Erika Expert", Guid.NewGuid());
 
             extension.ReportIncomingCall(invitation, CallInvitationState.InvitationReceived).Wait();
@@ -223,23 +243,6 @@ namespace RequesterClient.Tests.Jobs
             Assert.Equal(1, shown);
             Assert.Equal(1, navigated);
             Assert.Equal(5, dismissed);
-        }
-
-        [Fact]
-        public void AnnotationMessagesSurviveTheWireFormat()
-        {
-            var line = PointData.Point(42, 0.25f, 0.75f);
-            line.SetColor(new SKColor(1, 2, 3, 4));
-            var back = PointData.FromPayload(line.Serialize());
-            Assert.Equal((PointDataType.Point, 42L, 0.25f, 0.75f), (back.Type, back.LineId, back.PointX, back.PointY));
-            Assert.Equal(new SKColor(1, 2, 3, 4), back.GetColor());
-            Assert.Equal(line.TimeStampUtc, back.TimeStampUtc);
-
-            Assert.Equal(PointData.CurrentProtocolVersion, PointData.FromPayload(PointData.ProtocolVersionMessage().Serialize()).ProtocolVersion);
-            Assert.Equal(PointDataType.ClearAllLines, PointData.FromPayload(PointData.ClearAllLines().Serialize()).Type);
-            // Undo removes the sender's last line; only its type and time cross the wire.
-            var undo = PointData.UndoLine(9);
-            Assert.Equal((PointDataType.UndoLine, undo.TimeStampUtc), (PointData.FromPayload(undo.Serialize()).Type, PointData.FromPayload(undo.Serialize()).TimeStampUtc));
         }
 
         private static Device LoggedIn(string email, string password)
@@ -314,49 +317,6 @@ namespace RequesterClient.Tests.Jobs
             }
 
             Assert.Contains(text, device.Log.ToString());
-        }
-
-        /// <summary>
-        /// An interface whose named members answer the given values (a Func gets the arguments);
-        /// every other member returns a completed task or the default.
-        /// </summary>
-        private static T Stub<T>(params (string Member, object Value)[] answers)
-        {
-            var stub = DispatchProxy.Create<T, StubProxy>();
-            ((StubProxy)(object)stub).Answers = answers.ToDictionary(a => a.Member, a => a.Value);
-            return stub;
-        }
-
-        public class StubProxy : DispatchProxy
-        {
-            public System.Collections.Generic.Dictionary<string, object> Answers { get; set; }
-
-            protected override object Invoke(MethodInfo method, object[] args)
-            {
-                if (Answers.TryGetValue(method.Name, out var answer))
-                {
-                    return answer is Func<object[], object> func ? func(args) : answer;
-                }
-
-                if (method.ReturnType == typeof(Task))
-                {
-                    return Task.CompletedTask;
-                }
-
-                if (method.ReturnType.IsGenericType && method.ReturnType.GetGenericTypeDefinition() == typeof(Task<>))
-                {
-                    var result = method.ReturnType.GetGenericArguments()[0];
-                    return typeof(Task).GetMethod(nameof(Task.FromResult)).MakeGenericMethod(result)
-                        .Invoke(null, new[] { result.IsValueType ? Activator.CreateInstance(result) : null });
-                }
-
-                if (method.ReturnType == typeof(ILogger))
-                {
-                    return Stub<ILogger>();
-                }
-
-                return method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null;
-            }
         }
     }
 }

@@ -240,16 +240,16 @@ namespace RequesterClient.Tests.Jobs
         {
             var asked = new List<string>();
             var pages = new Queue<int>(new[] { 25, 3 });
-            var api = Fake<IApiService>.Create((method, args) =>
+            var api = Fake.Of<IApiService>((name, args) =>
             {
                 asked.Add((string)args[3]);
                 var count = pages.Dequeue();
                 return Task.FromResult(Enumerable.Range(1, count).Select(i => new Message { Id = i, MessageType = MessageType.Text, Content = "m" + i }).ToList());
             });
-            var incidents = Fake<IIncidentManager>.Create((method, args) =>
-                method.Name == "get_SelectedIncident" ? new Incident(new Remote.Sdk.Models.Incident { Id = 7 }, Guid.Empty) : null);
-            var manager = new MessageManager(api, null, Fake<IDeviceManager>.Create((m, a) => null), Fake<ILogger>.Create((m, a) => null),
-                Fake<IDataManager>.Create((m, a) => null), incidents);
+            var incidents = Fake.Of<IIncidentManager>((name, args) =>
+                name == "get_SelectedIncident" ? new Incident(new Remote.Sdk.Models.Incident { Id = 7 }, Guid.Empty) : null);
+            var manager = new MessageManager(api, null, Fake.Of<IDeviceManager>(), Fake.Of<ILogger>(),
+                Fake.Of<IDataManager>(), incidents);
             manager.CachedMessages.AddRange(new[] { 40L, 31L, 35L }.Select(id => new MessageModel { Id = id }));
 
             Assert.Equal(25, (await manager.LoadNextMessagesPage()).Count);
@@ -281,7 +281,7 @@ namespace RequesterClient.Tests.Jobs
         public async Task TheChatListsMessagesOldestFirstUnderOneHeaderADayAndAnAddedPageIsInPlaceWhenTheTaskEnds()
         {
             var posted = new List<Action>();
-            var device = Fake<IDeviceManager>.Create((method, args) =>
+            var device = Fake.Of<IDeviceManager>((name, args) =>
             {
                 posted.Add((Action)args[0]);
                 return Task.Run(async () => { await Task.Delay(50); posted.ForEach(a => a()); posted.Clear(); });
@@ -419,42 +419,5 @@ namespace RequesterClient.Tests.Jobs
             }
         }
 
-        /// <summary>
-        /// An interface answered by one function; members it leaves to null give their type's default (a completed task).
-        /// </summary>
-        public class Fake<T> : DispatchProxy
-        {
-            private Func<MethodInfo, object[], object> answer;
-
-            public static T Create(Func<MethodInfo, object[], object> answer)
-            {
-                var fake = Create<T, Fake<T>>();
-                ((Fake<T>)(object)fake).answer = answer;
-                return fake;
-            }
-
-            protected override object Invoke(MethodInfo targetMethod, object[] args)
-            {
-                var result = answer(targetMethod, args);
-                var type = targetMethod.ReturnType;
-                if (result != null || type == typeof(void))
-                {
-                    return result;
-                }
-
-                if (type == typeof(Task))
-                {
-                    return Task.CompletedTask;
-                }
-
-                if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Task<>))
-                {
-                    var value = type.GenericTypeArguments[0].IsValueType ? Activator.CreateInstance(type.GenericTypeArguments[0]) : null;
-                    return typeof(Task).GetMethod(nameof(Task.FromResult)).MakeGenericMethod(type.GenericTypeArguments[0]).Invoke(null, new[] { value });
-                }
-
-                return type.IsValueType ? Activator.CreateInstance(type) : null;
-            }
-        }
     }
 }

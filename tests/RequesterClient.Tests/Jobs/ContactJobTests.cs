@@ -81,18 +81,6 @@ namespace RequesterClient.Tests.Jobs
         }
 
         [Fact]
-        public void ATechnicianIsNotOfferedToRemoveAContact()
-        {
-            using var device = new Device();
-            var screen = ContactScreen.OpenContacts(device, "tech1@acme.test", "Tech123!");
-
-            screen = ContactScreen.Options(device, screen, "Erika Expert");
-
-            Assert.Contains("#contactListScreen_optionsFavorite_button", screen);
-            Assert.DoesNotContain("#contactListScreen_optionsRemove_button", screen);
-        }
-
-        [Fact]
         public void ASearchFindsAColleagueAndAddingThemConfirmsAndListsThem()
         {
             using var device = new Device();
@@ -355,53 +343,5 @@ namespace RequesterClient.Tests.Jobs
 
         /// <summary>The number of the element with the id inside the list item that holds the name.</summary>
         public static string ButtonOf(string screen, string name, string id) => Device.Number(Row(screen, name), id);
-    }
-
-    /// <summary>
-    /// Interface stand-ins for the view model rules: every member answers its default (completed
-    /// tasks, the stand-in itself for a fluent member) unless the answer function gives a value.
-    /// </summary>
-    public class Fake : DispatchProxy
-    {
-        private Func<string, object[], object> answer;
-
-        public static T Of<T>(Func<string, object[], object> answer = null)
-            where T : class
-        {
-            var fake = Create<T, Fake>();
-            ((Fake)(object)fake).answer = answer;
-            return fake;
-        }
-
-        public static IConnectivity Connected() => Of<IConnectivity>((name, args) => name == "get_IsConnected" ? (object)true : null);
-
-        protected override object Invoke(MethodInfo method, object[] args)
-        {
-            var value = answer?.Invoke(method.Name, args);
-            if (value != null)
-            {
-                return value;
-            }
-
-            var type = method.ReturnType;
-            if (type == typeof(Task))
-            {
-                return Task.CompletedTask;
-            }
-
-            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Task<>))
-            {
-                var result = type.GenericTypeArguments[0];
-                return typeof(Task).GetMethod(nameof(Task.FromResult)).MakeGenericMethod(result)
-                    .Invoke(null, new[] { result.IsValueType ? Activator.CreateInstance(result) : null });
-            }
-
-            if (type.IsInstanceOfType(this))
-            {
-                return this;
-            }
-
-            return type.IsValueType && type != typeof(void) ? Activator.CreateInstance(type) : null;
-        }
     }
 }

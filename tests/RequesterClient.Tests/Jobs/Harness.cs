@@ -4,10 +4,13 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
+using Plugin.Connectivity.Abstractions;
 using Xunit;
 
 namespace RequesterClient.Tests.Jobs
@@ -70,7 +73,7 @@ namespace RequesterClient.Tests.Jobs
 
         public void Start()
         {
-            process = Paths.Start(Paths.Output("Server", "TeleService.Server.dll"),
+            process = Paths.Start(Paths.Output("stubs/Server", "TeleService.Server.dll"),
                 $"--seed {Folder}/seed.json --cert {certificateFolder}/localhost.pfx --data {Folder}/data.json", Path.Combine(Paths.Repo, "stubs", "Server"));
             process.OutputDataReceived += (s, e) => { lock (output) { output.Append(e.Data).Append('\n'); } };
             process.ErrorDataReceived += (s, e) => { lock (output) { output.Append(e.Data).Append('\n'); } };
@@ -135,7 +138,7 @@ namespace RequesterClient.Tests.Jobs
         public Device(string dataFolder = null, string idiom = "phone")
         {
             DataFolder = dataFolder ?? Paths.NewFolder("device");
-            process = Paths.Start(Paths.Output("Device", "device.dll"), $"--idiom {idiom} --data {DataFolder}", Paths.Repo);
+            process = Paths.Start(Paths.Output("stubs/Android/Device", "device.dll"), $"--idiom {idiom} --data {DataFolder}", Paths.Repo);
             process.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Add(e.Data); };
             process.BeginOutputReadLine();
             process.ErrorDataReceived += (s, e) => { if (e.Data != null) Log.Append(e.Data).Append('\n'); };
@@ -240,6 +243,54 @@ namespace RequesterClient.Tests.Jobs
         }
     }
 
+    /// <summary>
+    /// Interface stand-ins for the rules tests: every member answers its default (completed
+    /// tasks, the stand-in itself for a fluent member) unless the answer function gives a value.
+    /// </summary>
+    public class Fake : DispatchProxy
+    {
+        private Func<string, object[], object> answer;
+
+        public static T Of<T>(Func<string, object[], object> answer = null)
+            where T : class
+        {
+            var fake = Create<T, Fake>();
+            ((Fake)(object)fake).answer = answer;
+            return fake;
+        }
+
+        public static IConnectivity Connected() => Of<IConnectivity>((name, args) => name == "get_IsConnected" ? (object)true : null);
+
+        protected override object Invoke(MethodInfo method, object[] args)
+        {
+            var value = answer?.Invoke(method.Name, args);
+            if (value != null)
+            {
+                return value;
+            }
+
+            var type = method.ReturnType;
+            if (type == typeof(Task))
+            {
+                return Task.CompletedTask;
+            }
+
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Task<>))
+            {
+                var result = type.GenericTypeArguments[0];
+                return typeof(Task).GetMethod(nameof(Task.FromResult)).MakeGenericMethod(result)
+                    .Invoke(null, new[] { result.IsValueType ? Activator.CreateInstance(result) : null });
+            }
+
+            if (type.IsInstanceOfType(this))
+            {
+                return this;
+            }
+
+            return type.IsValueType && type != typeof(void) ? Activator.CreateInstance(type) : null;
+        }
+    }
+
     internal static class Paths
     {
         public static readonly string Repo = FindRepo();
@@ -251,14 +302,10 @@ namespace RequesterClient.Tests.Jobs
             return folder;
         }
 
-        /// <summary>Where the solution build put a project's output (BUILD_SLOT moves it, see Directory.Build.props).</summary>
-        public static string Output(string project, string file)
+        /// <summary>Where the solution build put the output of the project in the folder.</summary>
+        public static string Output(string folder, string file)
         {
-            var slot = Environment.GetEnvironmentVariable("BUILD_SLOT");
-            var folder = string.IsNullOrEmpty(slot)
-                ? Path.Combine(Repo, project == "Server" ? "stubs/Server" : "stubs/Android/Device", "bin")
-                : Path.Combine("/tmp/build-slots", slot, project, "bin");
-            return Path.Combine(folder, "Debug", "net10.0", file);
+            return Path.Combine(Repo, folder, "bin", "Debug", "net10.0", file);
         }
 
         public static Process Start(string dll, string arguments, string workingDirectory)

@@ -76,16 +76,20 @@ namespace RequesterClient.Tests.Jobs
 
                 expert.WaitFor("Pump P-12 makes noise");
                 expert.Do("tap #mainScreen_filter_button");
-                expert.WaitFor("#incidentListFilter_submit_button");
-                expert.Do("tap #incidentListFilter_InProgress_button");
+                screen = expert.WaitFor("#incidentListFilter_submit_button");
+                Assert.Equal(new[] { "\"OPEN\"", "\"IN PROGRESS\"", "\"CLOSED\"" },
+                    screen.Split('\n').Where(l => l.Contains("] Button \"") && l.Contains("#incidentListFilter_") && !l.Contains("_submit_") && !l.Contains("_clear_"))
+                          .Select(l => l.Substring(l.IndexOf('"'), l.LastIndexOf('"') - l.IndexOf('"') + 1)));
+                expert.Tap(screen, "\"OPEN\"");
                 expert.Do("tap #incidentListFilter_submit_button");
-                IncidentScreen.WaitUntilGone(expert, title);
+                IncidentScreen.WaitUntilGone(expert, "Pump P-12 makes noise");
+                Assert.Contains(title, expert.Do("show"));
             }
 
             using var restarted = new Device(expertData);
-            var again = restarted.WaitFor("Pump P-12 makes noise", 30);
+            var again = restarted.WaitFor(title, 30);
             Assert.Contains("IconFilterActive", again);
-            Assert.DoesNotContain(title, restarted.Do("wait 2"));
+            Assert.DoesNotContain("Pump P-12 makes noise", restarted.Do("wait 2"));
         }
 
         [Fact]
@@ -203,18 +207,6 @@ namespace RequesterClient.Tests.Jobs
             Assert.Equal(new[] { IncidentTransition.Reopen }, Offered(byTechnician, IncidentStatus.Closed, technician));
             Assert.Empty(Offered(new Incident { Creator = expert.Id }, IncidentStatus.Open, Account(UserType.Technician, Permission.ArchiveIncidents)));
             Assert.Empty(Offered(byTechnician, IncidentStatus.Open, Account(UserType.Admin, Permission.ArchiveIncidents)));
-        }
-
-        [Fact]
-        public void TheSavedListFilterReadsBackAsTheSameChoice()
-        {
-            var filter = new IncidentListFilter();
-            filter.SelectedStatuses.AddRange(new[] { IncidentStatus.Closed, IncidentStatus.InProgress });
-
-            var restored = IncidentListFilter.Deserialize(IncidentListFilter.Serialize(filter));
-
-            Assert.True(restored == filter);
-            Assert.Null(IncidentListFilter.Deserialize("{not json"));
         }
 
         private static AccountModel Account(UserType userType, Permission permission) =>

@@ -27,6 +27,7 @@ namespace RequesterClient.Tests.Jobs
 
                 screen = device.WaitFor("Tab \"Incidents\"");
                 Assert.Contains("Tab \"Contacts\"", screen);
+                Assert.Contains("Label \"SelmeVex Remote\" #mainScreen_header_title", screen);
                 device.WaitFor("Pump P-12 makes noise");
                 Assert.Contains("IsSignallingConnected:True", device.Log.ToString());
             }

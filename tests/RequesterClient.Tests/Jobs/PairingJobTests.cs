@@ -179,8 +179,6 @@ namespace RequesterClient.Tests.Jobs
 
             public Glasses(string payload, string certificate)
             {
-                var slot = Environment.GetEnvironmentVariable("BUILD_SLOT");
-                var folder = string.IsNullOrEmpty(slot) ? Path.Combine(Paths.Repo, "stubs", "Glasses", "bin") : Path.Combine("/tmp/build-slots", slot, "Glasses", "bin");
                 var info = new ProcessStartInfo("dotnet")
                 {
                     RedirectStandardInput = true,
@@ -188,7 +186,7 @@ namespace RequesterClient.Tests.Jobs
                     RedirectStandardError = true,
                     UseShellExecute = false
                 };
-                info.ArgumentList.Add(Path.Combine(folder, "Debug", "net10.0", "glasses.dll"));
+                info.ArgumentList.Add(Paths.Output("stubs/Glasses", "glasses.dll"));
                 info.ArgumentList.Add("--cert");
                 info.ArgumentList.Add(certificate);
                 info.ArgumentList.Add("--qr");
@@ -278,22 +276,22 @@ namespace RequesterClient.Tests.Jobs
             var channel = new Channel();
             var shown = new List<Notification>();
             var dismissed = new List<Notification>();
-            var notifications = Fake<INotificationManager>.Create((method, args) =>
+            var notifications = Fake.Of<INotificationManager>((name, args) =>
             {
-                if (method.Name == nameof(INotificationManager.HandleNotification))
+                if (name == nameof(INotificationManager.HandleNotification))
                 {
                     shown.Add((Notification)args[0]);
                 }
-                else if (method.Name == nameof(INotificationManager.DismissNotification))
+                else if (name == nameof(INotificationManager.DismissNotification))
                 {
                     dismissed.Add((Notification)args[0]);
                 }
 
                 return null;
             });
-            var pairing = Fake<IPairingManager>.Create((method, args) =>
-                method.Name == "get_DeviceId" ? "phone" : method.Name == "get_PairedDeviceId" ? "glasses-1" : method.Name == "get_State" ? DevicePairingState.Paired : null);
-            new HostDeviceCallManager(Fake<ILogger>.Create(), Account(), channel.Signalling, notifications, Fake<INavigationServiceAsync>.Create(), pairing);
+            var pairing = Fake.Of<IPairingManager>((name, args) =>
+                name == "get_DeviceId" ? "phone" : name == "get_PairedDeviceId" ? "glasses-1" : name == "get_State" ? DevicePairingState.Paired : null);
+            new HostDeviceCallManager(Fake.Of<ILogger>(), Account(), channel.Signalling, notifications, Fake.Of<INavigationServiceAsync>(), pairing);
             channel.Connect();
 
             channel.Receive("/paireddevice/call", "tagPairedDeviceCallStarted", "phone", "glasses-2", new JObject { ["IncidentId"] = 7 });
@@ -313,9 +311,9 @@ namespace RequesterClient.Tests.Jobs
 
         private static PairingManager NewPairingManager(Channel channel, Dictionary<string, string> stored)
         {
-            var settings = Fake<ISettings>.Create((method, args) =>
+            var settings = Fake.Of<ISettings>((name, args) =>
             {
-                switch (method.Name)
+                switch (name)
                 {
                     case nameof(ISettings.GetValueOrDefault):
                         return stored.TryGetValue((string)args[0], out var value) ? value : args[1];
@@ -326,13 +324,13 @@ namespace RequesterClient.Tests.Jobs
                         return null;
                 }
             });
-            var connectivity = Fake<IConnectivity>.Create((method, args) => method.Name == "get_IsConnected" ? true : null);
-            var device = Fake<IDeviceManager>.Create((method, args) => method.Name == "get_IsGlass" ? false : null);
-            return new PairingManager(channel.Signalling, Fake<ILogger>.Create(), Account(), settings, connectivity, device);
+            var connectivity = Fake.Of<IConnectivity>((name, args) => name == "get_IsConnected" ? true : null);
+            var device = Fake.Of<IDeviceManager>((name, args) => name == "get_IsGlass" ? false : null);
+            return new PairingManager(channel.Signalling, Fake.Of<ILogger>(), Account(), settings, connectivity, device);
         }
 
         private static IAccountManager Account() =>
-            Fake<IAccountManager>.Create((method, args) => method.Name == nameof(IAccountManager.GetUserId) ? Task.FromResult(UserId) : null);
+            Fake.Of<IAccountManager>((name, args) => name == nameof(IAccountManager.GetUserId) ? Task.FromResult(UserId) : null);
 
         /// <summary>
         /// The hub as the managers see it: subscriptions by channel, published payloads recorded.
@@ -344,9 +342,9 @@ namespace RequesterClient.Tests.Jobs
 
             public Channel()
             {
-                Signalling = Fake<ISignalling>.Create((method, args) =>
+                Signalling = Fake.Of<ISignalling>((name, args) =>
                 {
-                    switch (method.Name)
+                    switch (name)
                     {
                         case "add_ConnectionChanged":
                             connectionChanged += (EventHandler<ConnectionState>)args[0];
@@ -387,44 +385,5 @@ namespace RequesterClient.Tests.Jobs
             }
         }
 
-        /// <summary>
-        /// An interface answered by a function; without one, or where it returns null, members answer their type's default
-        /// (a completed task for tasks).
-        /// </summary>
-        private class Fake<T> : DispatchProxy
-            where T : class
-        {
-            private Func<MethodInfo, object[], object> answer;
-
-            public static T Create(Func<MethodInfo, object[], object> answer = null)
-            {
-                var proxy = Create<T, Fake<T>>();
-                ((Fake<T>)(object)proxy).answer = answer;
-                return proxy;
-            }
-
-            protected override object Invoke(MethodInfo targetMethod, object[] args)
-            {
-                var result = answer?.Invoke(targetMethod, args);
-                if (result != null || targetMethod.ReturnType == typeof(void))
-                {
-                    return result;
-                }
-
-                var type = targetMethod.ReturnType;
-                if (type == typeof(Task))
-                {
-                    return Task.CompletedTask;
-                }
-
-                if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Task<>))
-                {
-                    var inner = type.GetGenericArguments()[0];
-                    return typeof(Task).GetMethod(nameof(Task.FromResult)).MakeGenericMethod(inner).Invoke(null, new[] { inner.IsValueType ? Activator.CreateInstance(inner) : null });
-                }
-
-                return type.IsValueType ? Activator.CreateInstance(type) : null;
-            }
-        }
     }
 }

@@ -7,6 +7,7 @@ using SelmeVex.TeleService.RequesterClient.Core.Enums;
 using SelmeVex.TeleService.RequesterClient.Core.Logger;
 using SelmeVex.TeleService.RequesterClient.Core.Logger.EventTracking;
 using SelmeVex.TeleService.RequesterClient.Core.Manager;
+using SkiaSharp;
 using Xunit;
 
 namespace RequesterClient.Tests.Jobs
@@ -171,6 +172,14 @@ namespace RequesterClient.Tests.Jobs
             device.Do("wait 1");
             screen = device.Do("tap " + (int.Parse(Device.Number(screen, "#mainScreen_filter_button")) + 1));
             Assert.Contains("popup: HelpOverlay", screen);
+            // The overlay leaves a hole over each target it points at, the three tab buttons at the screen's bottom among them.
+            var shot = Path.Combine(Paths.NewFolder("shot"), "overlay.png");
+            device.Do($"shot {Device.Number(screen, "] Tap")} {shot}");
+            using (var overlay = SKBitmap.Decode(shot))
+            {
+                Assert.All(new[] { 1, 3, 5 }, sixth => Assert.Equal(0, overlay.GetPixel(overlay.Width * sixth / 6, overlay.Height - 28).Alpha));
+                Assert.NotEqual(0, overlay.GetPixel(overlay.Width / 2, overlay.Height / 2).Alpha);
+            }
 
             screen = device.Do("tap " + Device.Number(screen, "] Tap"));
             screen = device.Do("wait 1");
@@ -184,7 +193,10 @@ namespace RequesterClient.Tests.Jobs
             var screen = OpenProfileItem(device, ToMainPage(device), "#profileScreen_imprint_button");
             screen = device.Tap(screen, "#imprintScreen_selmevex_image");
 
-            screen = device.Tap(device.WaitFor("Debug Page"), "Tap \"Notifications\"");
+            screen = device.Tap(device.WaitFor("Debug Page"), "Tap \"Feature Config\"");
+            Assert.Single(screen.Split('\n'), l => l.Contains("] Label \"LoggingEnabled\""));
+
+            screen = device.Tap(screen, "Tap \"Notifications\"");
             screen = device.Do("tap " + (int.Parse(Device.Number(screen, "Remote Notification type:")) + 1));
             screen = device.Tap(screen, "\"ChatMessage\"");
             device.Tap(screen, "Show remote notification");

@@ -11,10 +11,6 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Model.Incident
         Open,
         InProgress,
         Closed,
-        Archived,
-        Pending,
-        Done,
-        Close,
-        None
+        Archived
     }
 }

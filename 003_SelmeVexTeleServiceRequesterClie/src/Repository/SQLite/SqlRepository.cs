@@ -39,9 +39,10 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Repository.SQLite
             }
 
             this.DatabasePath = Path.Combine(fileAccess.DatabaseFolder, "TeleService.db3");
-            // FullMutex serializes access on the one shared connection, since callers on different
-            // threads use this instance at once.
-            this.asyncConnection = new SQLiteAsyncConnection(this.DatabasePath, SQLiteOpenFlags.Create | SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.FullMutex);
+            // Callers on different threads use this instance at once. Without FullMutex the async
+            // connection takes its own lock around each call, so that one call's transaction is
+            // never interleaved with another's on the shared connection.
+            this.asyncConnection = new SQLiteAsyncConnection(this.DatabasePath, SQLiteOpenFlags.Create | SQLiteOpenFlags.ReadWrite);
         }
 
         /// <inheritdoc />

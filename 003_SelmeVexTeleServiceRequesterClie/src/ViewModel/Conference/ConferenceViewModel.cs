@@ -1871,7 +1871,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core.ViewModel.Conference
                 sendSnapshotNotifcation = new LocalAppNotification(LocalAppNotificationType.System, "", AppResources.SendScreenshotIncidentConfirmation, () =>
                 {
                     MessengerInstance.Send(new SendFileMessage(filePath, Incident.Id));
-                    DismissSnapshotNotification();
+                    DismissSnapshotNotification(tapped: true);
                     return Task.CompletedTask;
                 }, () => Task.FromResult(sendSnapshotTaskCompletionSource.TrySetResult(true)), 3000, manuallyDismissable: true, filePathToDelele: filePath,
                         timestampForAutomationId: true);
@@ -2250,14 +2250,14 @@ namespace SelmeVex.TeleService.RequesterClient.Core.ViewModel.Conference
 #pragma warning restore 4014
         }
 
-        private void DismissSnapshotNotification()
+        private void DismissSnapshotNotification(bool tapped = false)
         {
             if (sendSnapshotTaskCompletionSource == null || sendSnapshotTaskCompletionSource.Task.IsCompleted)
             {
                 return;
             }
 
-            DismissViewNotification(sendSnapshotNotifcation);
+            DismissViewNotification(sendSnapshotNotifcation, tapped);
             sendSnapshotTaskCompletionSource.TrySetResult(true);
         }
 

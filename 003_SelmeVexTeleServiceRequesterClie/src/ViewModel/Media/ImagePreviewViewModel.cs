@@ -347,7 +347,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core.ViewModel.Media
                 IsLoading = false;
 
                 await NavigationService.GoBackUntil(ViewerMode == FileViewerMode.ProfilePicturePreview
-                        ? NavigationTarget.Settings
+                        ? NavigationTarget.ProfilePage
                         : NavigationTarget.IncidentPage);
 
                 // Temporary files are deleted only in the profile case; for incidents they must

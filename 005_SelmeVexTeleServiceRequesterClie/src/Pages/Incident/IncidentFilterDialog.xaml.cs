@@ -66,7 +66,7 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Pages.Incident
 
             var incidentStatuses = Enum.GetValues(typeof(IncidentStatus))
                                        .Cast<IncidentStatus>()
-                                       .Where(s => s != IncidentStatus.None && s != IncidentStatus.Close);
+                                       .Where(s => s != IncidentStatus.Unknown && s != IncidentStatus.Archived);
 
             Statuses = incidentStatuses.Select(s => new IncidentListFilterStatusModel(s, currentFilter.SelectedStatuses.Contains(s)))
                                        .ToList();
