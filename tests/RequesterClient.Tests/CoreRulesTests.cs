@@ -13,7 +13,6 @@ using Refit;
 using RequesterClient.Tests.Jobs;
 using SelmeVex.TeleService.RequesterClient.Core.FileAccess;
 using SelmeVex.TeleService.RequesterClient.Core.Logger;
-using SelmeVex.TeleService.RequesterClient.Core.Logger.EventTracking;
 using SelmeVex.TeleService.RequesterClient.Core.Manager;
 using SelmeVex.TeleService.RequesterClient.Core.Model.Incident;
 using SelmeVex.TeleService.RequesterClient.Core.Model.User;
@@ -56,7 +55,7 @@ namespace RequesterClient.Tests
             var user = Guid.NewGuid();
             var handler = new JsonHandler("{\"" + user + "\":\"Away\"}");
             ApiConfigurationManager.LoadConfiguration(new Assets("localhost"), new SettingsImplementation(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json")));
-            var service = new ApiService(new NullLogger(), CrossConnectivity.Current, new HttpManagerDouble(handler), null);
+            var service = new ApiService(Fake.Of<ILogger>(), CrossConnectivity.Current, new HttpManagerDouble(handler), null);
 
             var statuses = await service.GetUserStatuses(new[] { user }, CancellationToken.None);
 
@@ -68,7 +67,7 @@ namespace RequesterClient.Tests
         public async Task WritesThatRunAtOnceDoNotInterleave()
         {
             var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            var repository = new SqlRepository(Fake.Of<IFileAccess>((name, args) => name == "get_DatabaseFolder" ? folder : null), new NullLogger());
+            var repository = new SqlRepository(Fake.Of<IFileAccess>((name, args) => name == "get_DatabaseFolder" ? folder : null), Fake.Of<ILogger>());
 
             await Task.WhenAll(Enumerable.Range(0, 8).Select(i => Task.Run(() =>
                 repository.InsertOrUpdateAllAsync(Enumerable.Range(0, 200).Select(j => new ProfileModel { Id = Guid.NewGuid() }).ToList()))));
@@ -130,14 +129,6 @@ namespace RequesterClient.Tests
                 SetupCalls.Add(forceRequest);
                 return Task.FromResult(proxySetUp);
             }
-        }
-
-        private sealed class NullLogger : ILogger
-        {
-            public void Log(LogLevel level, string tag, string message, Exception exception = null) { }
-            public void LogEvent(EventType eventType, Dictionary<string, string> properties = null) { }
-            public void LogEvent(EventType eventType, MetricsType metricsType, double metricsValue) { }
-            public void LogEvent(EventType eventType, MetricsType metricsType, string metricsValue) { }
         }
     }
 }

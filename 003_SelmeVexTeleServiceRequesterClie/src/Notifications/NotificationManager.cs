@@ -242,12 +242,6 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Notifications
                 return;
             }
 
-            // a notification that waits for the user is never dismissed by time
-            if ((notification as LocalAppNotification)?.WaitForUserDismissal == true)
-            {
-                return;
-            }
-
             // possibly the dismiss animation has removed the notification meanwhile or whatever else
             if (!this.currentDisplayedNotifications.ContainsKey(notification))
             {

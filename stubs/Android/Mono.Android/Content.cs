@@ -355,11 +355,11 @@ namespace Android.Content.PM
     }
 
     /// <summary>
-    /// The application's label from the manifest: a resource reference gives LabelRes, plain text NonLocalizedLabel.
+    /// The application's label from the manifest: a string reference gives LabelRes, plain text NonLocalizedLabel.
     /// </summary>
     public class ApplicationInfo : Java.Lang.Object
     {
-        public int LabelRes => Resources.IdOf(AppManifest.Label);
+        public int LabelRes => Resources.StringIdOf(AppManifest.Label);
 
         public Java.Lang.ICharSequence NonLocalizedLabel => LabelRes == 0 ? new Java.Lang.String(AppManifest.Label) : null;
     }
@@ -465,14 +465,10 @@ namespace Android.Content.Res
         }
 
         /// <summary>
-        /// The id of a reference such as @string/app_name; 0 for anything else.
+        /// The id of a string reference such as @string/app_name; 0 for anything else.
         /// </summary>
-        internal static int IdOf(string reference)
-        {
-            var parts = reference != null && reference.StartsWith("@") ? reference.Substring(1).Split('/') : null;
-            var kind = parts?.Length == 2 ? char.ToUpperInvariant(parts[0][0]) + parts[0].Substring(1) : null;
-            return kind == null ? 0 : (int?)DeviceHost.ResourceClass?.GetNestedType(kind)?.GetField(parts[1])?.GetValue(null) ?? 0;
-        }
+        internal static int StringIdOf(string reference) =>
+            reference?.StartsWith("@string/") == true ? (int?)DeviceHost.ResourceClass?.GetNestedType("String")?.GetField(reference.Substring(8))?.GetValue(null) ?? 0 : 0;
 
         private static string GetResourceName(string kind, int id)
         {

@@ -12,7 +12,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
-using Plugin.Connectivity.Abstractions;
 using Plugin.Settings.Abstractions;
 using SelmeVex.TeleService.RequesterClient.Core.CallHandling;
 using SelmeVex.TeleService.RequesterClient.Core.Common;
@@ -324,7 +323,7 @@ namespace RequesterClient.Tests.Jobs
                         return null;
                 }
             });
-            var connectivity = Fake.Of<IConnectivity>((name, args) => name == "get_IsConnected" ? true : null);
+            var connectivity = Fake.Connected();
             var device = Fake.Of<IDeviceManager>((name, args) => name == "get_IsGlass" ? false : null);
             return new PairingManager(channel.Signalling, Fake.Of<ILogger>(), Account(), settings, connectivity, device);
         }

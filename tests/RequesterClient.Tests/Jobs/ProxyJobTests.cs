@@ -13,7 +13,6 @@ using System.Threading.Tasks;
 using Plugin.Connectivity;
 using Plugin.Settings;
 using SelmeVex.TeleService.RequesterClient.Core.Logger;
-using SelmeVex.TeleService.RequesterClient.Core.Logger.EventTracking;
 using SelmeVex.TeleService.RequesterClient.Core.Manager;
 using SelmeVex.TeleService.RequesterClient.Core.Resources;
 using SelmeVex.TeleService.RequesterClient.Core.Service;
@@ -144,7 +143,7 @@ namespace RequesterClient.Tests.Jobs
             ApiConfigurationManager.LoadConfiguration(new Assets("localhost"), new SettingsImplementation(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json")));
             var handler = new TunnelHandler();
             var manager = new CoreRulesTests.HttpManagerDouble(handler, proxySetUp: true);
-            var service = new ApiService(new NullLogger(), CrossConnectivity.Current, manager, null);
+            var service = new ApiService(Fake.Of<ILogger>(), CrossConnectivity.Current, manager, null);
 
             var realms = await service.GetRealmsByAppId("app-remote", CancellationToken.None);
 
@@ -184,14 +183,6 @@ namespace RequesterClient.Tests.Jobs
             public Assets(string environment) => this.environment = environment;
 
             public string LoadStringAsset(string name) => environment;
-        }
-
-        private sealed class NullLogger : ILogger
-        {
-            public void Log(LogLevel level, string tag, string message, Exception exception = null) { }
-            public void LogEvent(EventType eventType, Dictionary<string, string> properties = null) { }
-            public void LogEvent(EventType eventType, MetricsType metricsType, double metricsValue) { }
-            public void LogEvent(EventType eventType, MetricsType metricsType, string metricsValue) { }
         }
     }
 }

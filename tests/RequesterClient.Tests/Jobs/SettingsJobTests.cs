@@ -5,7 +5,6 @@ using System.Threading;
 using Newtonsoft.Json.Linq;
 using SelmeVex.TeleService.RequesterClient.Core.Enums;
 using SelmeVex.TeleService.RequesterClient.Core.Logger;
-using SelmeVex.TeleService.RequesterClient.Core.Logger.EventTracking;
 using SelmeVex.TeleService.RequesterClient.Core.Manager;
 using SkiaSharp;
 using Xunit;
@@ -227,7 +226,7 @@ namespace RequesterClient.Tests.Jobs
         [Fact]
         public void TheIdleTimerReportsActivityOnceAndOnlyWhileStarted()
         {
-            var tracker = new UserActivityTrackerManager(new NoLogger());
+            var tracker = new UserActivityTrackerManager(Fake.Of<ILogger>());
             var changes = 0;
             tracker.UserActivityChanged += (s, state) => changes++;
 
@@ -244,7 +243,6 @@ namespace RequesterClient.Tests.Jobs
             Assert.Equal(UsersActivityState.Undefined, tracker.LastTrackedUserState);
         }
 
-        /// <summary>Logs a new user in on a fresh install, through the EULA and the safety instructions.</summary>
         /// <summary>The push registrations the server keeps (registration id, device token).</summary>
         private static (string RegistrationId, string Token)[] Registrations(JObject data) =>
             data["devices"].Select(d => ((string)d["registrationId"], (string)d["device"]["pnsChannelHandle"])).ToArray();
@@ -276,25 +274,6 @@ namespace RequesterClient.Tests.Jobs
             }
 
             return false;
-        }
-
-        private sealed class NoLogger : ILogger
-        {
-            public void Log(LogLevel level, string tag, string message, Exception exception = null)
-            {
-            }
-
-            public void LogEvent(EventType eventType, System.Collections.Generic.Dictionary<string, string> properties = null)
-            {
-            }
-
-            public void LogEvent(EventType eventType, MetricsType metricsType, double metricsValue)
-            {
-            }
-
-            public void LogEvent(EventType eventType, MetricsType metricsType, string metricsValue)
-            {
-            }
         }
     }
 }
