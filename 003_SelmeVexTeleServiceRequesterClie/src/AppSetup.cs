@@ -102,19 +102,33 @@ namespace SelmeVex.TeleService.RequesterClient.Core
 
             this.backgroundTaskCompletionSource = new TaskCompletionSource<Enums.AppInitializationResult>();
 
-            var credentials = await SimpleIoc.Default.GetInstance<ICredentialsManager>().GetCredentialsAndMigrate();
+            UserCredentials credentials;
+            IAccountManager accountManager;
+            IConnectivity connectivity;
+            AccountModel model;
 
-            await SimpleIoc.Default.GetInstance<IDatabaseManager>().UpdateIfRequired();
+            try
+            {
+                credentials = await SimpleIoc.Default.GetInstance<ICredentialsManager>().GetCredentialsAndMigrate();
 
-            await SimpleIoc.Default.GetInstance<ICertificatePinManager>().InitializeCertificatePinning();
+                await SimpleIoc.Default.GetInstance<IDatabaseManager>().UpdateIfRequired();
 
-            await this.CheckIfAppUpdateIsRequired();
+                await SimpleIoc.Default.GetInstance<ICertificatePinManager>().InitializeCertificatePinning();
 
-            var accountManager = SimpleIoc.Default.GetInstance<IAccountManager>();
+                await this.CheckIfAppUpdateIsRequired();
 
-            var connectivity = SimpleIoc.Default.GetInstance<IConnectivity>();
+                accountManager = SimpleIoc.Default.GetInstance<IAccountManager>();
 
-            var model = await this.RestoreAccountModel(credentials, connectivity, accountManager);
+                connectivity = SimpleIoc.Default.GetInstance<IConnectivity>();
+
+                model = await this.RestoreAccountModel(credentials, connectivity, accountManager);
+            }
+            catch (Exception e)
+            {
+                this.backgroundTaskCompletionSource.TrySetException(e);
+
+                throw;
+            }
 
             if (!model.IsAuthenticated)
             {
