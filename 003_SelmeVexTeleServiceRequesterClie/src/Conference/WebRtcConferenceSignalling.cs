@@ -37,9 +37,11 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Conference
 
         public virtual async Task Join(string channel, Action<SignallingMessage> onConferenceNotification)
         {
-            // The boolean result is ignored, so after 30 seconds the method goes on even without
-            // the semaphore.
-            await Semaphore.WaitAsync(SemaphoreTimeout);
+            // If the semaphore is not acquired within 30 seconds, the join is abandoned.
+            if (!await Semaphore.WaitAsync(SemaphoreTimeout))
+            {
+                throw new SignalException(-1, "Timed out waiting to join a conference!");
+            }
 
             if (HasConferenceActive)
             {
@@ -97,7 +99,9 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Conference
 
         public async Task Leave(string channel)
         {
-            await Semaphore.WaitAsync(SemaphoreTimeout);
+            // After 30 seconds the leave goes on without the semaphore, and then does not release
+            // it.
+            var acquired = await Semaphore.WaitAsync(SemaphoreTimeout);
             try
             {
                 var userId = await accountManager.GetUserId();
@@ -109,11 +113,17 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Conference
                 CloseAllOpenConnections();
                 ConferenceChannelName = string.Empty;
                 HasConferenceActive = false;
-                Semaphore.Release();
+                if (acquired)
+                {
+                    Semaphore.Release();
+                }
             }
             catch (Exception)
             {
-                Semaphore.Release();
+                if (acquired)
+                {
+                    Semaphore.Release();
+                }
                 throw;
             }
         }
