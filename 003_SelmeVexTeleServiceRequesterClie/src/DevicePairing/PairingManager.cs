@@ -57,6 +57,8 @@ namespace SelmeVex.TeleService.RequesterClient.Core.DevicePairing
             {
                 this.State = DevicePairingState.ConnectionLost;
                 this.PingRemoteDevice();
+                Messenger.Default.Register<AppDidEnterBackgroundMessage>(this, this.HandleAppEnterBackground);
+                Messenger.Default.Register<AppDidEnterForegroundMessage>(this, this.HandleAppEnterForeground);
             }
         }
 

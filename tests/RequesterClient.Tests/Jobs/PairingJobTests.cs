@@ -11,6 +11,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using GalaSoft.MvvmLight.Messaging;
 using Newtonsoft.Json.Linq;
 using Plugin.Settings.Abstractions;
 using SelmeVex.TeleService.RequesterClient.Core.CallHandling;
@@ -20,6 +21,7 @@ using SelmeVex.TeleService.RequesterClient.Core.DevicePairing;
 using SelmeVex.TeleService.RequesterClient.Core.Enums;
 using SelmeVex.TeleService.RequesterClient.Core.Logger;
 using SelmeVex.TeleService.RequesterClient.Core.Manager;
+using SelmeVex.TeleService.RequesterClient.Core.Messages;
 using SelmeVex.TeleService.RequesterClient.Core.Notifications;
 using SelmeVex.TeleService.RequesterClient.Core.Service;
 using Xunit;
@@ -267,6 +269,10 @@ namespace RequesterClient.Tests.Jobs
 
             channel.Receive("/paireddevice", "tagPairedDevicePing", "phone", "glasses-1");
             Assert.Equal(DevicePairingState.Paired, manager.State);
+
+            // The peer is told when the app goes to the background, so it does not unpair.
+            Messenger.Default.Send(new AppDidEnterBackgroundMessage());
+            channel.WaitForSent("tagHostAppSuspended", 2);
         }
 
         [Fact]
