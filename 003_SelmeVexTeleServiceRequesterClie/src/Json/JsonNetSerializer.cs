@@ -35,7 +35,8 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Json
                 settings = new JsonSerializerSettings()
                 {
                     DateFormatHandling = DateFormatHandling.IsoDateFormat,
-                    Formatting = Formatting.Indented
+                    Formatting = Formatting.Indented,
+                    Converters = converters
                 };
             }
             
@@ -58,9 +59,9 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Json
         {
             try
             {
-                // Uses the default Json.NET settings, without the converters or indented
+                // Uses the configured settings, including the converters and indented
                 // formatting.
-                return JsonConvert.SerializeObject(jsonObject);
+                return JsonConvert.SerializeObject(jsonObject, settings);
             }
             catch (Exception)
             {
