@@ -39,7 +39,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Logger
 
         /// <summary>
         /// Events are dropped in development builds. The caller's dictionary is modified in place
-        /// by the Add calls below.
+        /// by the assignments below.
         /// </summary>
         public void LogEvent(EventType eventType, Dictionary<string, string> properties = null)
         {
@@ -64,10 +64,10 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Logger
             {
             }
 
-            // Add throws if the caller already supplied a Platform, OSVersion or Device key.
-            properties.Add(Enum.GetName(typeof(MetricsType), MetricsType.Platform), Enum.GetName(typeof(Plugin.DeviceInfo.Abstractions.Platform), currentPlatform));
-            properties.Add(Enum.GetName(typeof(MetricsType), MetricsType.OSVersion), Enum.GetName(typeof(Plugin.DeviceInfo.Abstractions.Platform), currentPlatform) + " " + CrossDeviceInfo.Current.Version);
-            properties.Add(Enum.GetName(typeof(MetricsType), MetricsType.Device), CrossDeviceInfo.Current.Model);
+            // Any Platform, OSVersion or Device value already supplied by the caller is replaced.
+            properties[Enum.GetName(typeof(MetricsType), MetricsType.Platform)] = Enum.GetName(typeof(Plugin.DeviceInfo.Abstractions.Platform), currentPlatform);
+            properties[Enum.GetName(typeof(MetricsType), MetricsType.OSVersion)] = Enum.GetName(typeof(Plugin.DeviceInfo.Abstractions.Platform), currentPlatform) + " " + CrossDeviceInfo.Current.Version;
+            properties[Enum.GetName(typeof(MetricsType), MetricsType.Device)] = CrossDeviceInfo.Current.Model;
 
             Analytics.TrackEvent(Enum.GetName(typeof(EventType), eventType), properties);
         }
