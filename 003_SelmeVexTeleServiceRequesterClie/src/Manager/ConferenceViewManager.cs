@@ -609,9 +609,9 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Manager
             else
             {
                 logger.Warn($"Main view already set for '{userId}'. Ensuring the main view visibility is correct.");
-                // Same media as before, so only visibility is refreshed. Both sides null would
-                // throw here, and SetViewToMainView does not catch it.
-                await conferenceLayout.SetIsMainViewVisible(currentMainStreamMedia.IsAlive);
+                // Same media as before, so only visibility is refreshed. Both sides null hides
+                // the main view.
+                await conferenceLayout.SetIsMainViewVisible(currentMainStreamMedia?.IsAlive ?? false);
             }
 
             foreach (var peer in peerManager.Peers)
