@@ -178,7 +178,15 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Manager
             if (forceRequest || credentials == null)
             {
                 // Forcing a request asks the user again even when stored credentials exist.
-                credentials = await credentialsManager.RequestProxyCredentials();
+                try
+                {
+                    credentials = await credentialsManager.RequestProxyCredentials();
+                }
+                catch (Exception exception)
+                {
+                    setupProxyAuthTcs.TrySetException(exception);
+                    return await setupProxyAuthTcs.Task;
+                }
             }
 
             if (credentials != null)
@@ -197,8 +205,8 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Manager
                 setupProxyAuthTcs.TrySetResult(false);
             }
 
-            // A failed credential request leaves this source unfinished, and later calls then wait
-            // on it.
+            // A failed credential request completes this source with its exception, so later calls
+            // do not wait on it.
             return await setupProxyAuthTcs.Task;
         }
 
