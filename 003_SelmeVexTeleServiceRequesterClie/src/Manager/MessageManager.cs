@@ -136,20 +136,24 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Manager
             // Cancels any overlapping request so that only the latest call's results are kept.
             this.CleanupCts(this.newMessagesCts);
 
-            this.newMessagesCts = new CancellationTokenSource();
+            var cts = new CancellationTokenSource();
+            this.newMessagesCts = cts;
 
             var incomingMessages = await apiService.GetIncidentMessages(Incident.Id, 1, PageSize, null, cancellationToken);
 
             // Only a CleanupCts call from another request, Initialize or Clean sets this token.
             // Then, or when the incident was deselected while awaiting, the response is dropped.
-            if ((newMessagesCts != null && newMessagesCts.IsCancellationRequested)
+            if (cts.IsCancellationRequested
                 || Incident == null)
             {
                 return null;
             }
 
-            newMessagesCts?.Dispose();
-            newMessagesCts = null;
+            cts.Dispose();
+            if (newMessagesCts == cts)
+            {
+                newMessagesCts = null;
+            }
 
             // Keeps only messages whose Id is not in CachedMessages. This is a linear scan per
             // message, so a 25-message page against 1000 cached messages does up to 25000
@@ -157,7 +161,10 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Manager
             var notCachedMessages = incomingMessages?.Where(msg => CachedMessages.All(cmsg => cmsg.Id != msg.Id))
                 .Select(msg => new MessageModel(msg, this.userId, Incident.Id)).ToList();
 
-            await SetMessagesAuthorName(notCachedMessages);
+            if (notCachedMessages != null)
+            {
+                await SetMessagesAuthorName(notCachedMessages);
+            }
 
             return notCachedMessages;
         }
@@ -167,7 +174,8 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Manager
             if (CanLoadMore && Incident != null)
             {
                 this.CleanupCts(this.messagesCts);
-                this.messagesCts = new CancellationTokenSource();
+                var pageCts = new CancellationTokenSource();
+                this.messagesCts = pageCts;
 
                 // The smallest cached Id is the paging anchor sent to the service. When nothing is
                 // cached, fromId is null and the request is for the first page.
@@ -180,18 +188,24 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Manager
                 // also counts as a short page, so paging stops.
                 CanLoadMore = incomingMessages?.Count() == PageSize;
 
-                if ((this.messagesCts != null && this.messagesCts.IsCancellationRequested)
+                if (pageCts.IsCancellationRequested
                     || Incident == null)
                 {
                     return null;
                 }
 
-                this.messagesCts?.Dispose();
-                this.messagesCts = null;
+                pageCts.Dispose();
+                if (this.messagesCts == pageCts)
+                {
+                    this.messagesCts = null;
+                }
 
                 var messages = incomingMessages?.Select(msg => new MessageModel(msg, this.userId, Incident.Id))?.ToList();
 
-                await SetMessagesAuthorName(messages);
+                if (messages != null)
+                {
+                    await SetMessagesAuthorName(messages);
+                }
 
                 return messages;
             }
