@@ -201,11 +201,8 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Manager
             }
             var owner = participants.FirstOrDefault(p => p.Id == SelectedIncident?.Owner);
             var creator = participants.FirstOrDefault(p => p.Id == SelectedIncident?.Creator);
-            participants.Sort((x, y) => {
-                if (x.Id == creator?.Id) { return -1; }
-                if ((x.Id != owner?.Id && x.Id != creator?.Id) || y.Id == creator?.Id) { return 1; }
-                return 0;
-            });
+            Func<ProfileModel, int> rank = p => p.Id == creator?.Id ? 0 : p.Id == owner?.Id ? 1 : 2;
+            participants.Sort((x, y) => rank(x).CompareTo(rank(y)));
             IncidentSubTitle = participants.GetProfileNamesAsString();
         }
 
