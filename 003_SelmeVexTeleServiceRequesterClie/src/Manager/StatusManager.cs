@@ -50,8 +50,8 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Manager
         }
 
         /// <summary>
-        /// Only the activity and notification handlers are detached here; the signalling
-        /// ConnectionChanged handler added in OnLogin stays attached after logout.
+        /// Detaches the activity, notification and signalling ConnectionChanged handlers
+        /// added in OnLogin.
         /// </summary>
         public void OnLogout()
         {
@@ -59,6 +59,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Manager
             userActivityTracker.Stop();
 
             notificationManager.NotificationReceived -= NotificationReceivedHandler;
+            signalManager.ConnectionChanged -= SignallingConnectionChanged;
 
             LoginState = LoginState.LoggedOut;
         }
