@@ -387,6 +387,8 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Model.Incident
                         goto default;
                     }
 
+                    State = MessageFileModelState.NotDownloaded;
+                    UpdateTransferProgress(0);
                     break;
                 default:
                     State = MessageFileModelState.NotDownloaded;
