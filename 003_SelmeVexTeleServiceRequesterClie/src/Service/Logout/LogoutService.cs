@@ -131,7 +131,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Service.Logout
             }
             else
             {
-                await LogoutAsync();
+                await LogoutAsync(isEmergencyLogout: true);
             }
         }
 
@@ -141,7 +141,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Service.Logout
         /// </summary>
         public async Task EmergencyLogoutAsync(string dialogMessage)
         {
-            await LogoutAsync();
+            await LogoutAsync(isEmergencyLogout: true);
 
             if (!string.IsNullOrEmpty(dialogMessage))
             {
