@@ -143,11 +143,16 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Service
 
         public async Task Connect()
         {
-            // A timed-out wait only throws when not connected. If already connected, the code goes
-            // on without holding the semaphore, and the finally block still releases it.
-            if (!await SemaphoreSlim.WaitAsync(SemaphoreTimeout) && !IsConnected)
+            // A timed-out wait only throws when not connected. If already connected, it returns
+            // without touching the semaphore.
+            var acquired = await SemaphoreSlim.WaitAsync(SemaphoreTimeout);
+            if (!acquired && !IsConnected)
             {
                 throw new SignalException(default, "Timeout_Connect");
+            }
+            if (!acquired)
+            {
+                return;
             }
 
             try
@@ -185,11 +190,16 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Service
                 return;
             }
 
-            // A timed-out wait only throws while connected. Otherwise it goes on without holding
-            // the gate, and the finally block still releases it.
-            if (!await SemaphoreSlim.WaitAsync(SemaphoreTimeout) && IsConnected)
+            // A timed-out wait only throws while connected. Otherwise it returns without touching
+            // the gate.
+            var acquired = await SemaphoreSlim.WaitAsync(SemaphoreTimeout);
+            if (!acquired && IsConnected)
             {
                 throw new SignalException(default, "Timeout_Disconnect");
+            }
+            if (!acquired)
+            {
+                return;
             }
 
             try
