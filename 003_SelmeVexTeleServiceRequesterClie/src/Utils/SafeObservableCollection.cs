@@ -315,7 +315,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Utils
 
         private void OnCollectionChanged(NotifyCollectionChangedAction action, object oldItem, object newItem, int index)
         {
-            OnCollectionChanged(new NotifyCollectionChangedEventArgs(action, oldItem, newItem, index));
+            OnCollectionChanged(new NotifyCollectionChangedEventArgs(action, newItem, oldItem, index));
         }
 
         private void OnCollectionChanged(NotifyCollectionChangedEventArgs args)
