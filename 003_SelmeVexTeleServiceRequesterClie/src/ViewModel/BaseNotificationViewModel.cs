@@ -193,7 +193,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core.ViewModel
             // Local notifications the manager is not showing belong to this screen only, so they
             // are removed here and their dismiss action is run; all others are dismissed through
             // the manager, which then raises NotificationDismissed.
-            if (notification is LocalAppNotification localNotification && !NotificationManager.CurrentDisplayedNotifications.Contains(notification))
+            if (notification is LocalAppNotification localNotification && NotificationManager.CurrentDisplayedNotifications?.Contains(notification) != true)
             {
                 DismissViewNotification(notification);
 
