@@ -112,9 +112,9 @@ namespace SelmeVex.TeleService.RequesterClient.Core.ViewModel.Contacts
                     {
                         // Select realm
                         realmId = await SelectRealmId(contact.Model);
-                        // A null realm id means no realm was chosen; the add is abandoned and the
+                        // An empty realm id means no realm was chosen; the add is abandoned and the
                         // spinner cleared before returning.
-                        if (!realmId.HasValue)
+                        if (!realmId.HasValue || realmId.Value == Guid.Empty)
                         {
                             IsLoading = false;
                             return; // Cancelled
@@ -145,8 +145,8 @@ namespace SelmeVex.TeleService.RequesterClient.Core.ViewModel.Contacts
         }
 
         /// <summary>
-        /// Returns Guid.Empty when there is no shared realm or nothing was picked, never null, so
-        /// the caller's cancel check never fires and the add goes ahead with an empty realm id.
+        /// Returns Guid.Empty when there is no shared realm or nothing was picked, never null; the
+        /// caller treats an empty id as cancelled.
         /// </summary>
         private async Task<Guid> SelectRealmId(Model.Contacts.Contact contact)
         {
