@@ -155,17 +155,17 @@ namespace RequesterClient.IceLink.Signalling
                             continue;
                         }
 
-                        // Returning here stops the whole broadcast, not just this receiver, when
-                        // AR data with anchors has no fresh frame number.
+                        // Only this receiver is skipped when AR data with anchors has no fresh
+                        // frame number.
                         if (!AddRtpSequenceNumber(pointData, dataChannel.Value))
                         {
-                            return;
+                            continue;
                         }
 
-                        // For AR data the payload from the first receiver is reused for the rest,
-                        // so later receivers get the first receiver's sequence number.
-                        payload = payload ?? pointData.Serialize();
-                        dataChannel.Key.SendDataBytes(DataBuffer.Wrap(payload));
+                        // For AR data the payload is serialized per receiver, so each receiver
+                        // gets its own sequence number.
+                        var channelPayload = payload ?? pointData.Serialize();
+                        dataChannel.Key.SendDataBytes(DataBuffer.Wrap(channelPayload));
                     }
                 }
                 catch (Exception e)
