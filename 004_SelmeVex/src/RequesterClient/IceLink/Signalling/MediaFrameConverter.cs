@@ -18,6 +18,7 @@ namespace RequesterClient.IceLink.Signalling
         private ImageConverter imageConverter;
         private int frameWidth;
         private int frameHeight;
+        private int frameOrientation;
 
         private TaskCompletionSource<Frame> captureCompletionSource;
 
@@ -56,6 +57,7 @@ namespace RequesterClient.IceLink.Signalling
 
                 // At 90 or 270 degrees width and height swap. For example, a 640x480 buffer at 90
                 // becomes 480x640.
+                frameOrientation = orientation;
                 if (orientation == 0 || orientation == 180)
                 {
                     frameWidth = videoBuffer.Width;
@@ -101,11 +103,11 @@ namespace RequesterClient.IceLink.Signalling
                 if (bufferData[startIndex - 4] == 0) break;
             }
 
-            var croppedArray = new byte[requiredIndex - startIndex + 3];
+            var croppedArray = new byte[requiredIndex - startIndex + 4];
 
             Array.Copy(bufferData, startIndex - 3, croppedArray, 0, croppedArray.Length);
 
-            captureCompletionSource?.TrySetResult(new Frame(croppedArray, frameWidth, frameHeight, videoBuffer.Orientation));
+            captureCompletionSource?.TrySetResult(new Frame(croppedArray, frameWidth, frameHeight, frameOrientation));
         }
     }
 }
