@@ -418,6 +418,16 @@ namespace Android.Content.Res
         }
     }
 
+    /// <summary>
+    /// One colour for every state.
+    /// </summary>
+    public class ColorStateList : Java.Lang.Object
+    {
+        public ColorStateList(int defaultColor) => DefaultColor = defaultColor;
+
+        public int DefaultColor { get; }
+    }
+
     public class Configuration : Java.Lang.Object
     {
         /// <summary>

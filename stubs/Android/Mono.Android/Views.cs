@@ -317,6 +317,8 @@ namespace Android.Widget
 
         public int CurrentTextColor { get; private set; } = Color.Black.ToArgb();
 
+        public Android.Content.Res.ColorStateList TextColors => new Android.Content.Res.ColorStateList(CurrentTextColor);
+
         public int LinkTextColor { get; private set; }
 
         public int MaxLines { get; private set; } = int.MaxValue;

@@ -40,6 +40,8 @@ namespace Xamarin.Forms.Platform.Android
     {
         public static AColor ToAndroid(this Color self) =>
             self.IsDefault ? AColor.Black : new AColor((int)(self.R * 255), (int)(self.G * 255), (int)(self.B * 255), (int)(self.A * 255));
+
+        public static Color ToColor(this AColor color) => Color.FromRgba(color.R, color.G, color.B, color.A);
     }
 
     public static class Platform

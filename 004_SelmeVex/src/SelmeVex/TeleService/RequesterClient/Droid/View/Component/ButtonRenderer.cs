@@ -34,7 +34,7 @@ namespace SelmeVex.TeleService.RequesterClient.Droid.View.Component
             if (Control == null || Element == null) return;
             // The base colour is captured once per element. A later TextColor change does not
             // update the enabled or disabled colours.
-            baseTextColor = Element.TextColor;
+            baseTextColor = Element.TextColor.IsDefault ? new Color(Control.TextColors.DefaultColor).ToColor() : Element.TextColor;
             disabledTextColor = new XFColor(baseTextColor.R, baseTextColor.G, baseTextColor.B, TransparencyFactor);
             SetButtonDisabledState();
         }
