@@ -237,11 +237,10 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Navigation
             return DoNavigation(async () =>
             {
                 // BaseSinglePage wraps the actual view, so the inner content type decides whether
-                // the page is a call page. A wrapped or plain page with an unmapped type throws
-                // inside TypeToNavigationTarget.
-                RemoveFromStack(page => CallPagesList.Contains(TypeToNavigationTarget(page is BaseSinglePage singleTabElement
+                // the page is a call page. A wrapped or plain page with an unmapped type is kept.
+                RemoveFromStack(page => CallPagesList.Select(t => NavigationTargetDictionary[t]).Contains(page is BaseSinglePage singleTabElement
                                                                                           ? singleTabElement.Content.GetType()
-                                                                                          : page.GetType())));
+                                                                                          : page.GetType()));
 
                 if (goBack)
                 {
