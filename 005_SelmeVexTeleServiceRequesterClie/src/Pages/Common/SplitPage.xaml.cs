@@ -37,6 +37,8 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Pages.Common
 	                mainGrid.Children.Remove(detail);
 
 	                (detail as PageView)?.CustomOnDisappearing();
+
+	                detail = null;
                 }
 	        }
 	    }
