@@ -93,9 +93,9 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Views.Component
                 }
 
                 // Detached while this method sets IsVisible, so its own write does not reach
-                // ElementVisibilityPropertyChanging. Removing before adding also keeps one handler
+                // ElementVisibilityPropertyChanged. Removing before adding also keeps one handler
                 // per element.
-                element.PropertyChanging -= ElementVisibilityPropertyChanging;
+                element.PropertyChanged -= ElementVisibilityPropertyChanged;
                 // With an inverted feature, visibility follows the check directly, so the element
                 // can be shown again.
                 if (invertFeature && feature != ToggleableFeature.None)
@@ -111,17 +111,17 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Views.Component
                         HasPermissionAndFeatureIsEnabled(permission, feature, invertFeature) && element.IsVisible;
                 }
 
-                element.PropertyChanging += ElementVisibilityPropertyChanging;
+                element.PropertyChanged += ElementVisibilityPropertyChanged;
             }
         }
 
         /// <summary>
-        /// Runs whenever IsVisible is about to change on an element using these properties; if the
-        /// check fails it sets IsVisible to false.
+        /// Runs whenever IsVisible has changed to true on an element using these properties; if
+        /// the check fails it sets IsVisible back to false.
         /// </summary>
-        private static void ElementVisibilityPropertyChanging(object sender, PropertyChangingEventArgs e)
+        private static void ElementVisibilityPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            if (!(sender is VisualElement element) || e.PropertyName != VisualElement.IsVisibleProperty.PropertyName)
+            if (!(sender is VisualElement element) || e.PropertyName != VisualElement.IsVisibleProperty.PropertyName || !element.IsVisible)
             {
                 return;
             }
