@@ -41,7 +41,7 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Views.Component.Behaviors
         protected override void OnAttachedTo(View bindable)
         {
             base.OnAttachedTo(bindable);
-            // When disabled, view stays null, so a later IsVisibleAnimated change would fail in
+            // When disabled, view stays null, so a later IsVisibleAnimated change is ignored in
             // AnimateIsVisible.
             if (!IsEnabled)
             {
@@ -70,9 +70,14 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Views.Component.Behaviors
         
         private void AnimateIsVisible(bool isVisible)
         {
+            if (view == null)
+            {
+                return;
+            }
+
             // Skips when already in the requested state, so repeated values do not restart the
-            // animation.
-            if (view.IsVisible == isVisible)
+            // animation; a running hide still counts as visible, so showing again stops it.
+            if (view.IsVisible == isVisible && !(isVisible && view.AnimationIsRunning("behavior-hide-view")))
             {
                 return;
             }
@@ -81,6 +86,7 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Views.Component.Behaviors
             {
                 // Height must be 0 before showing, or the view would flash at full size before
                 // growing.
+                view.AbortAnimation("behavior-hide-view");
                 view.HeightRequest = 0;
                 view.IsVisible = true;
                 view.Animate("behavior-show-view", height =>
@@ -99,7 +105,7 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Views.Component.Behaviors
                         view.HeightRequest = height;
                     },
                     HeightRequestAnimated,
-                    0, 16, 250, Easing.CubicInOut, (h, b) => { view.IsVisible = false; });
+                    0, 16, 250, Easing.CubicInOut, (h, b) => { if (!b) view.IsVisible = false; });
             }
         }
     }
