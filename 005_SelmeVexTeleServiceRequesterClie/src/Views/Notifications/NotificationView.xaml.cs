@@ -125,12 +125,23 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Views.Notifications
 
         private void Initialize(IEnumerable<Notification> notifications)
         {
+            ClearNotifications();
             // Snapshot first, so a change to the source while children are added does not break
             // the enumeration.
             var initialNotifications = notifications.ToArray();
             foreach (var notification in initialNotifications)
             {
                 AddNotification(notification);
+            }
+        }
+
+        private void ClearNotifications()
+        {
+            foreach (var notificationItem in Children.OfType<BaseNotificationItem>().ToArray())
+            {
+                notificationItem.Clicked -= OnNotificationItemClicked;
+                notificationItem.CloseClicked -= OnNotificationItemCloseClicked;
+                Children.Remove(notificationItem);
             }
         }
 
@@ -162,10 +173,19 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Views.Notifications
         {
             try
             {
-                // Only Add and Remove are handled; Replace, Move and Reset leave the children
+                // Only Add, Remove and Reset are handled; Replace and Move leave the children
                 // unchanged.
                 switch (e.Action)
                 {
+                    case NotifyCollectionChangedAction.Reset:
+                    {
+                        Device.BeginInvokeOnMainThread(() =>
+                        {
+                            ClearNotifications();
+                            UpdateChildrenLayout();
+                        });
+                        break;
+                    }
                     case NotifyCollectionChangedAction.Add:
                     {
                         // Add new notifications
