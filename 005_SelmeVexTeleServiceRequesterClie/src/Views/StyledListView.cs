@@ -41,7 +41,7 @@ namespace SelmeVex.TeleService.RequesterClient.Forms.Views
         {
             // An empty path leaves the existing GroupDisplayBinding in place rather than clearing
             // it.
-            if (bindable is StyledListView b && newValue.ToString() != string.Empty)
+            if (bindable is StyledListView b && newValue != null && newValue.ToString() != string.Empty)
             {
                 b.GroupDisplayBinding = new Binding(newValue.ToString());
             }
