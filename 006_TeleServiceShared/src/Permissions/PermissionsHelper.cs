@@ -19,7 +19,7 @@ namespace TeleService.Shared.Permissions
     {
         /// <summary>
         /// Lazy per-member caches filled through reflection, so each attribute is read once per
-        /// member. These are plain dictionaries with no locking.
+        /// member. These are plain dictionaries, each locked while it is read or filled.
         /// </summary>
         private static readonly Dictionary<Permission, string> descriptions = new Dictionary<Permission, string>();
         private static readonly Dictionary<Permission, char> characters = new Dictionary<Permission, char>();
@@ -139,31 +139,37 @@ namespace TeleService.Shared.Permissions
 
         private static string GetDescription(Permission permission)
         {
-            if (!descriptions.ContainsKey(permission))
+            lock (descriptions)
             {
-                // Reflection looks up the field by member name, so this expects a single defined
-                // member; a combined value such as "IncidentCreate, IncidentChangeState" finds no
-                // field and leads to a null dereference.
-                var fieldInfo = typeof(Permission).GetRuntimeField(permission.ToString());
-                descriptions[permission] = (from PermissionDescriptionAttribute attribute
-                                            in fieldInfo.GetCustomAttributes(typeof(PermissionDescriptionAttribute), false)
-                                            select attribute.Description).FirstOrDefault();
+                if (!descriptions.ContainsKey(permission))
+                {
+                    // Reflection looks up the field by member name, so this expects a single defined
+                    // member; a combined value such as "IncidentCreate, IncidentChangeState" finds no
+                    // field and leads to a null dereference.
+                    var fieldInfo = typeof(Permission).GetRuntimeField(permission.ToString());
+                    descriptions[permission] = (from PermissionDescriptionAttribute attribute
+                                                in fieldInfo.GetCustomAttributes(typeof(PermissionDescriptionAttribute), false)
+                                                select attribute.Description).FirstOrDefault();
+                }
+                return descriptions[permission];
             }
-            return descriptions[permission];
         }
 
         private static char GetChar(Permission permission)
         {
-            if (!characters.ContainsKey(permission))
+            lock (characters)
             {
-                var fieldInfo = typeof(Permission).GetRuntimeField(permission.ToString());
-                // A member without the attribute caches '\0', which every caller treats as having
-                // no character.
-                characters[permission] = (from PermissionValueAttribute attribute
-                                          in fieldInfo.GetCustomAttributes(typeof(PermissionValueAttribute), false)
-                                          select attribute.PermissionCharacter).FirstOrDefault();
+                if (!characters.ContainsKey(permission))
+                {
+                    var fieldInfo = typeof(Permission).GetRuntimeField(permission.ToString());
+                    // A member without the attribute caches '\0', which every caller treats as having
+                    // no character.
+                    characters[permission] = (from PermissionValueAttribute attribute
+                                              in fieldInfo.GetCustomAttributes(typeof(PermissionValueAttribute), false)
+                                              select attribute.PermissionCharacter).FirstOrDefault();
+                }
+                return characters[permission];
             }
-            return characters[permission];
         }
     }
 }
