@@ -21,7 +21,7 @@ using Xunit;
 namespace RequesterClient.Tests.Jobs
 {
     /// <summary>
-    /// J18–J21: the expert calls tech1 from incident #1, both on a device stand-in, through the
+    /// Video calls: the expert calls tech1 from incident #1, both on a device stand-in, through the
     /// server's hub and the IceLink stand-in.
     /// </summary>
     [Collection("device")]

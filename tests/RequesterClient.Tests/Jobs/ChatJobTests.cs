@@ -20,7 +20,8 @@ using Incident = SelmeVex.TeleService.RequesterClient.Core.Model.Incident.Incide
 namespace RequesterClient.Tests.Jobs
 {
     /// <summary>
-    /// J13, J14, J15, J25, J35 with tech1 and the expert on two devices against the server stand-in; each test
+    /// The incident chat, sending and opening files, the file library and notifications, with tech1
+    /// and the expert on two devices against the server stand-in; each test
     /// works in an incident it creates itself. Then the rules they rest on: message paging, read marks, the chat order.
     /// </summary>
     [Collection("device")]

@@ -26,7 +26,7 @@ using Xunit;
 namespace RequesterClient.Tests.Jobs
 {
     /// <summary>
-    /// J22, J23, J24 against the server stand-in: the contacts tab, finding and adding a contact, a
+    /// Contacts against the server stand-in: the contacts tab, finding and adding a contact, a
     /// contact's profile. Each test logs in a user whose contacts no other test of this class changes
     /// in a way it checks.
     /// </summary>
@@ -142,7 +142,7 @@ namespace RequesterClient.Tests.Jobs
     }
 
     /// <summary>
-    /// The rules J22 and J23 rest on, on the view models with stand-ins for their services: search
+    /// The rules that browsing, finding and adding contacts rest on, on the view models with stand-ins for their services: search
     /// paging, favourite grouping, who is offered to remove a contact.
     /// </summary>
     public class ContactRulesTests
@@ -255,7 +255,7 @@ namespace RequesterClient.Tests.Jobs
             viewModel.ContactGroups.Select(g => g.Title + ": " + string.Join(", ", g.Select(i => i.Model.Name)));
     }
 
-    /// <summary>J23 with the server down: a new server is started for the test and stopped before the search.</summary>
+    /// <summary>Finding a contact with the server down: a new server is started for the test and stopped before the search.</summary>
     [Collection("device")]
     public class ContactSearchServerDownTests
     {

@@ -10,7 +10,7 @@ using Xunit;
 namespace RequesterClient.Tests.Jobs
 {
     /// <summary>
-    /// J10, J11, J12, J16, J17 against the server stand-in: the incident list, status changes,
+    /// Incidents against the server stand-in: the incident list, status changes,
     /// creating an incident, its details and its participants. Each test works on incidents it
     /// creates itself; only the seed's incident #1 is read, never changed.
     /// </summary>

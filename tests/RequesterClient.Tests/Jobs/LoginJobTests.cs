@@ -3,7 +3,7 @@ using Xunit;
 namespace RequesterClient.Tests.Jobs
 {
     /// <summary>
-    /// J01, J03, J04, J05, J09 against the server stand-in, each as a new user of a fresh install.
+    /// Starting, logging in, the EULA, the safety instructions and the main screen against the server stand-in, each as a new user of a fresh install.
     /// </summary>
     [Collection("device")]
     public class LoginJobTests : IClassFixture<ServerFixture>

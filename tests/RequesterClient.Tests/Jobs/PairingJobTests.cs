@@ -29,7 +29,7 @@ using Xunit;
 namespace RequesterClient.Tests.Jobs
 {
     /// <summary>
-    /// J29 and J30: tech1 pairs the glasses stand-in from the profile's Pair-with-glasses page and
+    /// Pairing with glasses: tech1 pairs the glasses stand-in from the profile's Pair-with-glasses page and
     /// hands a call and a file to them.
     /// </summary>
     [Collection("device")]
@@ -222,7 +222,7 @@ namespace RequesterClient.Tests.Jobs
     }
 
     /// <summary>
-    /// The pairing rules under J29 and J30, on PairingManager and HostDeviceCallManager with a
+    /// The pairing rules, on PairingManager and HostDeviceCallManager with a
     /// recording signalling channel.
     /// </summary>
     public class PairingRulesTests

@@ -99,7 +99,7 @@ namespace RequesterClient.Tests.Jobs
     }
 
     /// <summary>
-    /// J39 behind an authenticating proxy set as the system proxy, and the rule it rests on.
+    /// Proxy authentication behind an authenticating proxy set as the system proxy, and the rule it rests on.
     /// </summary>
     [Collection("device")]
     public class ProxyJobTests : IClassFixture<ServerFixture>, IClassFixture<TinyproxyFixture>

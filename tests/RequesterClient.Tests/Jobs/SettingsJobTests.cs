@@ -12,7 +12,8 @@ using Xunit;
 namespace RequesterClient.Tests.Jobs
 {
     /// <summary>
-    /// J31–J33, J36–J38, J40, J41 against the server stand-in, each as a new user of a fresh install.
+    /// Settings, legal pages, network status, push registration, presence, deep links, the smart help
+    /// overlay and the debug page against the server stand-in, each as a new user of a fresh install.
     /// </summary>
     [Collection("device")]
     public class SettingsJobTests : IClassFixture<ServerFixture>
