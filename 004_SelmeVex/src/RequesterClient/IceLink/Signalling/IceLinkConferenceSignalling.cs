@@ -187,16 +187,15 @@ namespace RequesterClient.IceLink.Signalling
 
             // Removing first keeps a single subscription when CreateConnection returns an already
             // registered connection.
-            connection.OnLocalCandidate -= PeerConnectionOnRemoteCandidate;
-            connection.OnLocalCandidate += PeerConnectionOnRemoteCandidate;
+            connection.OnLocalCandidate -= PeerConnectionOnLocalCandidate;
+            connection.OnLocalCandidate += PeerConnectionOnLocalCandidate;
             return connection;
         }
 
         /// <summary>
-        /// Despite its name, this handles candidates gathered locally and sends them to the remote
-        /// user.
+        /// Sends candidates gathered locally to the remote user.
         /// </summary>
-        private async void PeerConnectionOnRemoteCandidate(Connection connection, Candidate candidate)
+        private async void PeerConnectionOnLocalCandidate(Connection connection, Candidate candidate)
         {
             if (connectionExternalIdToUserId.TryGetValue(connection.ExternalId, out var userId))
             {
@@ -204,7 +203,7 @@ namespace RequesterClient.IceLink.Signalling
             }
             else
             {
-                Logger.Warn($"PeerConnectionOnRemoteCandidate no userId found for connection:{connection.ExternalId}");
+                Logger.Warn($"PeerConnectionOnLocalCandidate no userId found for connection:{connection.ExternalId}");
             }
         }
     }
