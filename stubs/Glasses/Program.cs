@@ -1,6 +1,6 @@
 // Stand-in for the smart glasses app (not available here): a plain console program. It takes the pairing QR payload
-// "{phone device id} {tenant id} {token}" (003 PairWithGlassesViewModel), connects to the hub with that token and
-// speaks the glasses' side of the pairing channels (003 DevicePairing): "{userId}/paireddevice" (pair, ping, unpair,
+// "{phone device id} {tenant id} {token}" (RequesterClient.Core PairWithGlassesViewModel), connects to the hub with that token and
+// speaks the glasses' side of the pairing channels (RequesterClient.Core DevicePairing): "{userId}/paireddevice" (pair, ping, unpair,
 // suspended, resumed) and "{userId}/paireddevice/call" (invite, accept, call started, call state, call ended, file).
 // No call media: an invited or accepted call counts as joined at once. It trusts the server's certificate as the system does, or the one given with --cert.
 using System;

@@ -1,4 +1,4 @@
-// Server stand-in: the business REST API (routes of 002 V1/IBusinessApi.cs) on https://localhost:5001.
+// Server stand-in: the business REST API (routes of Remote.Sdk V1/IBusinessApi.cs) on https://localhost:5001.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -21,7 +21,7 @@ namespace TeleService.Server
 
     public static class Caller
     {
-        /// <summary>REST sends tortevex-tid (002 HttpClientExtensions), SignalR rfremote-tid (006 HttpConstants).</summary>
+        /// <summary>REST sends tortevex-tid (Remote.Sdk HttpClientExtensions), SignalR rfremote-tid (TeleService.Shared HttpConstants).</summary>
         public static readonly string[] TenantHeaders = { "tortevex-tid", TeleService.Shared.Constants.HttpConstants.TenantIdHeader };
 
         public static int? TenantFrom(HttpContext http)

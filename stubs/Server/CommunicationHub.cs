@@ -73,7 +73,7 @@ namespace TeleService.Server
         }
     }
 
-    /// <summary>Sends the flat string-map notifications the client parses (003 Notifications/RemoteNotification.cs).</summary>
+    /// <summary>Sends the flat string-map notifications the client parses (RequesterClient.Core Notifications/RemoteNotification.cs).</summary>
     public class Notifier
     {
         private readonly IHubContext<CommunicationHub> hub;

@@ -1,4 +1,4 @@
-// Server stand-in: the identity service (token endpoint and 002 V1/IIdentityApi.cs routes) on https://localhost:5000.
+// Server stand-in: the identity service (token endpoint and Remote.Sdk V1/IIdentityApi.cs routes) on https://localhost:5000.
 using System;
 using System.Linq;
 using System.Text;

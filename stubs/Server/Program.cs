@@ -9,7 +9,7 @@
 // seed when it exists, written after each change); without it nothing is kept. Uploaded files go
 // to --files (default: a "files" folder beside --data, or a temp folder).
 //
-// Listeners (the client's "localhost" environment, 003 Common/Environments.cs), loopback only:
+// Listeners (the client's "localhost" environment, RequesterClient.Core Common/Environments.cs), loopback only:
 //     https://localhost:5000  identity: /connect/token, /api/0.1/accounts...
 //     https://localhost:5001  business API /api/0.1/... and the SignalR hub /communication
 //

@@ -416,7 +416,7 @@ namespace Google.AR.Sceneform
 
 namespace Google.AR.Sceneform.UX
 {
-    // 004 imports this namespace without using a type of it; the namespace needs one type to exist.
+    // RequesterClient.Droid imports this namespace without using a type of it; the namespace needs one type to exist.
     public class ArFragment : Java.Lang.Object
     {
     }

@@ -66,9 +66,9 @@ namespace Device
                 }
             }
 
-            DeviceHost.AssetsDirectory ??= repo == null ? null : Path.Combine(repo, "004_SelmeVex", "Assets");
-            DeviceHost.ResourcesDirectory ??= repo == null ? null : Path.Combine(repo, "004_SelmeVex", "Resources");
-            DeviceHost.ManifestFile ??= repo == null ? null : Path.Combine(repo, "004_SelmeVex", "Properties", "AndroidManifest.xml");
+            DeviceHost.AssetsDirectory ??= repo == null ? null : Path.Combine(repo, "RequesterClient.Droid", "Assets");
+            DeviceHost.ResourcesDirectory ??= repo == null ? null : Path.Combine(repo, "RequesterClient.Droid", "Resources");
+            DeviceHost.ManifestFile ??= repo == null ? null : Path.Combine(repo, "RequesterClient.Droid", "Properties", "AndroidManifest.xml");
             Directory.CreateDirectory(DeviceHost.DataDirectory);
 
             // As Xamarin.Android's runtime does: HOME and SpecialFolder.Personal are the app's files folder, TMPDIR its
@@ -150,7 +150,7 @@ namespace Device
             {
                 for (var dir = new DirectoryInfo(start); dir != null; dir = dir.Parent)
                 {
-                    if (Directory.Exists(Path.Combine(dir.FullName, "004_SelmeVex")))
+                    if (Directory.Exists(Path.Combine(dir.FullName, "RequesterClient.Droid")))
                     {
                         return dir.FullName;
                     }

@@ -468,7 +468,7 @@ namespace Java.IO
 
 namespace Java.Util.Concurrent.Atomic
 {
-    // 004 imports this namespace without using a type of it; the namespace needs one type to exist.
+    // RequesterClient.Droid imports this namespace without using a type of it; the namespace needs one type to exist.
     public class AtomicBoolean : Java.Lang.Object
     {
         public AtomicBoolean(bool initialValue)

@@ -1,4 +1,4 @@
-// Stand-in for the Android Support libraries' bindings (Xamarin.Android.Support.v4/.v7.AppCompat/.Design): the types 001/004 use.
+// Stand-in for the Android Support libraries' bindings (Xamarin.Android.Support.v4/.v7.AppCompat/.Design): the types Remote.Core.Droid and RequesterClient.Droid use.
 using System;
 using Android.App;
 using Android.Content;
