@@ -161,10 +161,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Manager
             var notCachedMessages = incomingMessages?.Where(msg => CachedMessages.All(cmsg => cmsg.Id != msg.Id))
                 .Select(msg => new MessageModel(msg, this.userId, Incident.Id)).ToList();
 
-            if (notCachedMessages != null)
-            {
-                await SetMessagesAuthorName(notCachedMessages);
-            }
+            await SetMessagesAuthorName(notCachedMessages);
 
             return notCachedMessages;
         }
@@ -202,10 +199,7 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Manager
 
                 var messages = incomingMessages?.Select(msg => new MessageModel(msg, this.userId, Incident.Id))?.ToList();
 
-                if (messages != null)
-                {
-                    await SetMessagesAuthorName(messages);
-                }
+                await SetMessagesAuthorName(messages);
 
                 return messages;
             }
@@ -341,6 +335,12 @@ namespace SelmeVex.TeleService.RequesterClient.Core.Manager
 
         private async Task SetMessagesAuthorName(ICollection<MessageModel> models)
         {
+            // A page the service answered without a list has no names to set.
+            if (models == null)
+            {
+                return;
+            }
+
             var participants = this.incidentManager.IncidentParticipants
                 ?.ToDictionary(p => p.Id, p => p) ?? new Dictionary<Guid, ProfileModel>();
             var notLoadedParticipants = new HashSet<Guid>();
