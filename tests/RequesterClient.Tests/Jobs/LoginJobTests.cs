@@ -1,9 +1,26 @@
+using System;
+using System.Threading.Tasks;
+using GalaSoft.MvvmLight.Messaging;
+using Plugin.Connectivity.Abstractions;
+using Plugin.Settings.Abstractions;
+using SelmeVex.TeleService.RequesterClient.Core.CallHandling;
+using SelmeVex.TeleService.RequesterClient.Core.Common;
+using SelmeVex.TeleService.RequesterClient.Core.Conference;
+using SelmeVex.TeleService.RequesterClient.Core.FeatureToggle;
+using SelmeVex.TeleService.RequesterClient.Core.Logger;
+using SelmeVex.TeleService.RequesterClient.Core.Manager;
+using SelmeVex.TeleService.RequesterClient.Core.Model.User;
+using SelmeVex.TeleService.RequesterClient.Core.Notifications;
+using SelmeVex.TeleService.RequesterClient.Core.Service;
+using SelmeVex.TeleService.RequesterClient.Core.Settings;
+using SelmeVex.TeleService.RequesterClient.Core.ViewModel.MainPage;
 using Xunit;
 
 namespace RequesterClient.Tests.Jobs
 {
     /// <summary>
-    /// Starting, logging in, the EULA, the safety instructions and the main screen against the server stand-in, each as a new user of a fresh install.
+    /// Starting, logging in, the EULA, the safety instructions and the main screen against the server stand-in, each as a new user of a fresh install;
+    /// then the main screen's start when it fails.
     /// </summary>
     [Collection("device")]
     public class LoginJobTests : IClassFixture<ServerFixture>
@@ -67,6 +84,27 @@ namespace RequesterClient.Tests.Jobs
             device.LogIn(device.StartToLogin(), "admin@acme.test", "Admin123!");
 
             device.WaitFor("You do not have access to this content.");
+        }
+
+        [Fact]
+        public async Task AFailedStartOfTheMainScreenEndsAndTheNextStartRunsAgain()
+        {
+            AccountModel cached = null;
+            var accounts = Fake.Of<IAccountManager>((name, args) => name == nameof(IAccountManager.GetCachedAccountModel) ? Task.FromResult(cached) : null);
+            var features = Fake.Of<IFeatureConfigService>((name, args) => name == "get_FeatureConfig" ? Fake.Of<IFeatureConfig>() : null);
+            var main = new MainViewModel(Fake.Of<IDataManager>(), Fake.Of<INavigationServiceAsync>(), Fake.Of<ILogger>(), Fake.Of<IDialogService>(), accounts,
+                Fake.Of<INotificationManager>(), Fake.Of<IConnectivity>(), Fake.Of<IDeviceManager>(), Fake.Of<IStatusManager>(), features, Fake.Of<IAppInfo>(),
+                Fake.Of<INetworkManager>(), Fake.Of<ISignalling>(), Fake.Of<ISettings>(), Fake.Of<IUISettings>(), Fake.Of<IRealmManager>(),
+                Fake.Of<IPushRegistration>(), new Messenger(), Fake.Of<IGroupCallManager>());
+
+            // With no cached account the start throws.
+            await Assert.ThrowsAsync<NullReferenceException>(() => main.Initialize());
+
+            cached = new AccountModel { Id = Guid.NewGuid() };
+            var again = main.Initialize();
+            Assert.Same(again, await Task.WhenAny(again, Task.Delay(5000)));
+            await again;
+            Assert.Same(cached, main.AccountModel);
         }
     }
 }

@@ -163,41 +163,51 @@ namespace SelmeVex.TeleService.RequesterClient.Core.ViewModel.MainPage
             // Created before any await so that concurrent callers see it and join this run.
             initializeTaskCompletionSource = new TaskCompletionSource<bool>();
 
-            await base.Initialize(parameter);
-
-            IsLoading = false;
-
-            // The cached account must be loaded first: SetupAppearance reads accountModel.Id and
-            // would throw if no cached model was found.
-            await InitializeFromCache();
-            statusManager.LoginState = LoginState.LoggedIn;
-            SetupAppearance();
-
-            if (featureConfigService.FeatureConfig.IsFeatureEnabled(ToggleableFeature.DiagnosticsMode))
+            try
             {
-                await SimpleIoc.Default.GetInstance<IDiagnosticsHelper>().ShowDiagnosticsNotification();
-            }
+                await base.Initialize(parameter);
 
-            // Offline start completes the shared task with false before the slower offline
-            // loading, so waiting callers are released early; the online part runs later from
-            // OnConnectivityChanged.
-            if (!Connectivity.IsConnected)
+                IsLoading = false;
+
+                // The cached account must be loaded first: SetupAppearance reads accountModel.Id and
+                // would throw if no cached model was found.
+                await InitializeFromCache();
+                statusManager.LoginState = LoginState.LoggedIn;
+                SetupAppearance();
+
+                if (featureConfigService.FeatureConfig.IsFeatureEnabled(ToggleableFeature.DiagnosticsMode))
+                {
+                    await SimpleIoc.Default.GetInstance<IDiagnosticsHelper>().ShowDiagnosticsNotification();
+                }
+
+                // Offline start completes the shared task with false before the slower offline
+                // loading, so waiting callers are released early; the online part runs later from
+                // OnConnectivityChanged.
+                if (!Connectivity.IsConnected)
+                {
+                    initializeTaskCompletionSource.TrySetResult(false);
+
+                    // Subscribed only on the offline path; the handler removes itself on the first
+                    // connected event, so online initialization is tried once per offline start.
+                    Connectivity.ConnectivityChanged += OnConnectivityChanged;
+                    // Offline, only cached realms are read, whereas the online path fetches and caches
+                    // them.
+                    await Task.WhenAll(featureConfigService.LoadFeatureConfig(), realmManager.GetCachedRealms(), accountManager.GetUserId());
+                    statusManager.OnLogin();
+                    await networkManager.RefreshNetworkNotifications();
+                    return;
+                }
+
+                await OnlineInitialization();
+                initializeTaskCompletionSource.TrySetResult(true);
+            }
+            catch (Exception e)
             {
-                initializeTaskCompletionSource.TrySetResult(false);
-
-                // Subscribed only on the offline path; the handler removes itself on the first
-                // connected event, so online initialization is tried once per offline start.
-                Connectivity.ConnectivityChanged += OnConnectivityChanged;
-                // Offline, only cached realms are read, whereas the online path fetches and caches
-                // them.
-                await Task.WhenAll(featureConfigService.LoadFeatureConfig(), realmManager.GetCachedRealms(), accountManager.GetUserId());
-                statusManager.OnLogin();
-                await networkManager.RefreshNetworkNotifications();
-                return;
+                // A failed run completes the shared task too, so waiting callers get the failure
+                // and a later call starts over.
+                initializeTaskCompletionSource.TrySetException(e);
+                throw;
             }
-
-            await OnlineInitialization();
-            initializeTaskCompletionSource.TrySetResult(true);
         }
 
         public async Task InitializeFromCache()
