@@ -9,11 +9,18 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using GalaSoft.MvvmLight.Messaging;
+using MediaManager;
 using Remote.Sdk.Models;
+using SelmeVex.TeleService.RequesterClient.Core.Common;
+using SelmeVex.TeleService.RequesterClient.Core.DevicePairing;
+using IFileAccess = SelmeVex.TeleService.RequesterClient.Core.FileAccess.IFileAccess;
 using SelmeVex.TeleService.RequesterClient.Core.Logger;
 using SelmeVex.TeleService.RequesterClient.Core.Manager;
 using SelmeVex.TeleService.RequesterClient.Core.Model.Incident;
+using SelmeVex.TeleService.RequesterClient.Core.Notifications;
 using SelmeVex.TeleService.RequesterClient.Core.Service;
+using SelmeVex.TeleService.RequesterClient.Core.ViewModel.Media;
 using Xunit;
 using Incident = SelmeVex.TeleService.RequesterClient.Core.Model.Incident.Incident;
 
@@ -296,6 +303,26 @@ namespace RequesterClient.Tests.Jobs
 
             Assert.Equal(new long[] { 1, 2, 3 }, messages.Where(m => !(m is MessageHeaderViewModel)).Select(m => m.Model.Id).ToArray());
             Assert.Equal(new[] { true, false, false, true, false }, messages.Select(m => m is MessageHeaderViewModel).ToArray());
+        }
+
+        [Fact]
+        public async Task TheVideoPreviewTellsItsSendButtonThePreviewModeItHasSet()
+        {
+            var preview = new VideoPreviewViewModel(Fake.Of<IDataManager>(), Fake.Of<INavigationServiceAsync>(), Fake.Of<ILogger>(), Fake.Of<IDialogService>(),
+                Fake.Of<INotificationManager>(), Fake.Connected(), Fake.Of<IDeviceManager>(), Fake.Of<IPairedDeviceCallManager>(), Fake.Of<IPairingManager>(),
+                Fake.Of<IFileAccess>(), new Messenger(), Fake.Of<IMediaManager>());
+            var told = new List<bool>();
+            preview.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName == nameof(VideoPreviewViewModel.IsSendAvailable))
+                {
+                    told.Add(preview.IsSendAvailable);
+                }
+            };
+
+            await preview.Initialize(new MediaPageParameter(null, 7, FileViewerMode.MediaEditPreview, "/tmp/clip.mp4"));
+
+            Assert.True(told.Last());
         }
 
         private static void Eventually(Func<bool> condition)

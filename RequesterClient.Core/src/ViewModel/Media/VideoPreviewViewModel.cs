@@ -180,11 +180,11 @@ namespace SelmeVex.TeleService.RequesterClient.Core.ViewModel.Media
 
             IsLoading = true;
 
-            RaisePropertyChanged(nameof(IsSendAvailable));
             incidentId = mediaPageParameter.TargetIncidentId;
 
             isPreview = mediaPageParameter.ViewerMode == FileViewerMode.MediaPreview ||
                        mediaPageParameter.ViewerMode == FileViewerMode.MediaEditPreview;
+            RaisePropertyChanged(nameof(IsSendAvailable));
 
             MediaFile = mediaPageParameter.File;
             isTemporaryFile = !string.IsNullOrEmpty(mediaPageParameter.TemporaryMediaPath);
