@@ -22,10 +22,11 @@ namespace RequesterClient.IceLink.Signalling
         private readonly ConcurrentDictionary<Guid, int> previousSentRtpSequenceNumber = new ConcurrentDictionary<Guid, int>();
 
         /// <summary>
-        /// Holds AR pointer data that arrived before the video frame it refers to. It is released
-        /// once a frame with an equal or higher sequence number is received.
+        /// Keyed by user id. Holds AR pointer data that arrived before the video frame it refers
+        /// to. It is released once a frame of that user with an equal or higher sequence number is
+        /// received.
         /// </summary>
-        private readonly ConcurrentQueue<DataChannelArgs> receivedArPointerSynchronizationQueue = new ConcurrentQueue<DataChannelArgs>();
+        private readonly ConcurrentDictionary<Guid, ConcurrentQueue<DataChannelArgs>> receivedArPointerSynchronizationQueues = new ConcurrentDictionary<Guid, ConcurrentQueue<DataChannelArgs>>();
         private readonly Dictionary<Guid, int> lastReceivedRtpSequenceNumber = new Dictionary<Guid, int>();
 
         private readonly Dictionary<DataChannel, Guid> dataChannels = new Dictionary<DataChannel, Guid>();
@@ -72,9 +73,9 @@ namespace RequesterClient.IceLink.Signalling
                 lastReceivedRtpSequenceNumber[userId] = frame.RtpSequenceNumber;
 
                 DataChannelArgs args = null;
-                // Dequeues every queued item up to the current frame, but only the last one is
-                // raised. Older AR pointers that are overtaken are dropped. The queue is shared by
-                // all users, so the check uses this stream's frame number.
+                // Dequeues every queued item of this user up to the current frame, but only the
+                // last one is raised. Older AR pointers that are overtaken are dropped.
+                var receivedArPointerSynchronizationQueue = receivedArPointerSynchronizationQueues.GetOrAdd(userId, _ => new ConcurrentQueue<DataChannelArgs>());
                 while (receivedArPointerSynchronizationQueue.TryPeek(out DataChannelArgs args2)
                     && args2.PointData.RtpSequenceNumber <= frame.RtpSequenceNumber
                     && receivedArPointerSynchronizationQueue.TryDequeue(out args)) { }
@@ -111,7 +112,7 @@ namespace RequesterClient.IceLink.Signalling
                     if (pointData.Type == PointDataType.ArPointData
                         && pointData.RtpSequenceNumber > lastReceivedRtpSequenceNumberOfUser)
                     {
-                        receivedArPointerSynchronizationQueue.Enqueue(dataChannelArgs);
+                        receivedArPointerSynchronizationQueues.GetOrAdd(userId, _ => new ConcurrentQueue<DataChannelArgs>()).Enqueue(dataChannelArgs);
                     }
                     else
                     {
@@ -257,7 +258,7 @@ namespace RequesterClient.IceLink.Signalling
         {
             lastSentRtpSequenceNumber.Clear();
 
-            receivedArPointerSynchronizationQueue.Clear();
+            receivedArPointerSynchronizationQueues.Clear();
             lastReceivedRtpSequenceNumber.Clear();
 
             previousSentRtpSequenceNumber.Clear();
