@@ -166,6 +166,16 @@ namespace RequesterClient.Tests.Jobs
             using var caller = LoggedIn("expert@acme.test", "Expert123!");
             using var callee = LoggedIn("tech1@acme.test", "Tech123!");
             caller.Tap(caller.Do("link rfremote://x/toggleFeature?feature=ArAnnotations"), "\"OK\"");
+            // The debug page's 1280x720 camera takes the larger of the two ARCore configs that fit.
+            caller.Do("tap #mainScreen_profile_button");
+            caller.Tap(caller.WaitFor("#profileScreen_imprint_button"), "#profileScreen_imprint_button");
+            caller.Tap(caller.WaitFor("#imprintScreen_selmevex_image"), "#imprintScreen_selmevex_image");
+            var debug = caller.Tap(caller.WaitFor("\"Video Call Configuration\""), "\"Video Call Configuration\"");
+            caller.Tap(caller.Tap(debug, "Picker \"0x0"), "\"1280x720 @ 30 fps\"");
+            caller.Do("back");
+            caller.Do("back");
+            caller.Do("back");
+            caller.WaitFor("#incidents_incident");
             Connect(caller, callee);
             caller.Do("tap #conferenceScreen_camera_button");
             callee.WaitFor("Canvas \"lines: 0");
@@ -180,6 +190,7 @@ namespace RequesterClient.Tests.Jobs
             Draw(callee, "500,900");
             caller.WaitFor("pointers: 1");
             callee.WaitFor("pointers: 1");
+            Assert.Contains("Using camera config - Camera id: 0 - Image size: 1280x720", caller.Log.ToString());
 
             caller.Do("tap #conferenceScreen_hangUp_button");
             callee.WaitFor("EndedCallPage");

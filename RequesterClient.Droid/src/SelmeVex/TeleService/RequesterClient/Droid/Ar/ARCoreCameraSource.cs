@@ -360,9 +360,8 @@ namespace SelmeVex.TeleService.RequesterClient.Droid.Ar
             foreach (var cfg in cfgs)
             {
                 Log.Info(LogTag, $"Supported camera config - Camera id: {cfg.CameraId} - Image size: {cfg.ImageSize} - Texture size {cfg.TextureSize}");
-                if (cfg.ImageSize.Height <= imageTargetSize)
+                if (cfg.ImageSize.Height <= imageTargetSize && cfg.ImageSize.Height > (selectedCfg?.ImageSize.Height ?? 0))
                 {
-                    imageTargetSize = cfg.ImageSize.Height;
                     selectedCfg = cfg;
                 }
             }
