@@ -14,7 +14,6 @@ using MediaManager;
 using Remote.Sdk.Models;
 using SelmeVex.TeleService.RequesterClient.Core.Common;
 using SelmeVex.TeleService.RequesterClient.Core.DevicePairing;
-using IFileAccess = SelmeVex.TeleService.RequesterClient.Core.FileAccess.IFileAccess;
 using SelmeVex.TeleService.RequesterClient.Core.Logger;
 using SelmeVex.TeleService.RequesterClient.Core.Manager;
 using SelmeVex.TeleService.RequesterClient.Core.Model.Incident;
@@ -22,6 +21,7 @@ using SelmeVex.TeleService.RequesterClient.Core.Notifications;
 using SelmeVex.TeleService.RequesterClient.Core.Service;
 using SelmeVex.TeleService.RequesterClient.Core.ViewModel.Media;
 using Xunit;
+using IFileAccess = SelmeVex.TeleService.RequesterClient.Core.FileAccess.IFileAccess;
 using Incident = SelmeVex.TeleService.RequesterClient.Core.Model.Incident.Incident;
 
 namespace RequesterClient.Tests.Jobs
